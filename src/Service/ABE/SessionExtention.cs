@@ -12,18 +12,14 @@ using System.Web.Script.Serialization;
 using System.Xml;
 using Bravilio.ixreRio.ABE.Messaging;
 using Bravilio.ixreRio.ABE.Messaging.Enums;
-using Bravilio.ixreRio.Service.ABE.Workspace;
 using Bravilio.ixreRio.Service.ABE.SessionHandling;
-using Bravilio.ixreRio.Service.ABE.Translation;
 using Bravilio.ixreRio.Service.ABE.ExplorerObjects;
 using System.Web;
 using Newtonsoft.Json.Linq;
 using System.Web.UI.WebControls;
 using log4net;
 using System.Text.RegularExpressions;
-using Bravilio.ixreRio.ABE.Extensions;
 using System.Xml.Serialization;
-using ABE.Shared.Utilities;
 
 namespace Bravilio.ixreRio.Service.ABE
 {
@@ -33,9 +29,9 @@ namespace Bravilio.ixreRio.Service.ABE
     /// </summary>
     public static class SessionExtention
     {
-        private static readonly char[] specialCharacters = @"\<>".ToCharArray();
+        internal static readonly char[] specialCharacters = @"\<>".ToCharArray();
 
-        static Dictionary<string, string> minifyReplacements = new Dictionary<string, string>()
+        internal static Dictionary<string, string> minifyReplacements = new Dictionary<string, string>()
             {
                  { "\"" , "\\\"" },
                  { "> <" , "><" },
@@ -83,14 +79,14 @@ namespace Bravilio.ixreRio.Service.ABE
                     kb.Objects.Add(objMod);
                 }
             }
-           response = response.Clear().Append(XmlExtension.ToXml(KBs));
+           response = response.Clear().Append(XmlExtension.ToXml<List<KB>>(KBs));
         }
 
         public static void ListViewOptions(this Session session, string userName, StringBuilder response)
         {
             DatasheetOptions options = new DatasheetOptions(userName);
             options.ListViewOptions();
-            response = response.Clear().Append(XmlExtension.ToXml(options));
+            response = response.Clear().Append(XmlExtension.ToXml<DatasheetOptions>(options));
         }
 
         public static void ListPrintOptions(this Session session, string userName, StringBuilder response)
@@ -98,7 +94,7 @@ namespace Bravilio.ixreRio.Service.ABE
             DatasheetOptions options = new DatasheetOptions(userName);
             options.ListPrintOptions();
 
-            response = response.Clear().Append(XmlExtension.ToXml(options));
+            response = response.Clear().Append(XmlExtension.ToXml<DatasheetOptions>(options));
 
         }
 
@@ -154,7 +150,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 }
             }
 
-            response.Clear().Append(XmlExtension.ToXml(lstModTypes));
+            response.Clear().Append(XmlExtension.ToXml<List<ABEObj>>(lstModTypes));
         }
 
         public static void ExportDSToExcel(this Session session, string strCommand, StringBuilder response)
@@ -739,7 +735,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 }
             }
 
-            response = response.Clear().Append(XmlExtension.ToXml(folderEqps));
+            response = response.Clear().Append(XmlExtension.ToXml<List<ABEObj>>(folderEqps));
         }
         #endregion
 
@@ -907,7 +903,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 }
             }
             var resultList = fileLst.Concat(fileLstNoFil).ToList();
-            response = response.Clear().Append(XmlExtension.ToXml(resultList));
+            response = response.Clear().Append(XmlExtension.ToXml<List<ABEObj>>(resultList));
         }
 
 
@@ -1158,7 +1154,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 lstObjects.Add(nObj);
             }
 
-            response = response.Clear().Append(XmlExtension.ToXml(lstObjects));
+            response = response.Clear().Append(XmlExtension.ToXml<List<ABEObj>>(lstObjects));
         }
         #endregion
 

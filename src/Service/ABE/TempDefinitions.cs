@@ -12,8 +12,6 @@ using Newtonsoft.Json.Linq;
 using Bravilio.ixreRio.ABE.Messaging;
 using System.Text; 
 using System.IO;
-using ABBL.Common.KnowledgeBase; 
-using ABE.Shared.Utilities;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles; 
 

@@ -1,4 +1,4 @@
-using Bravilio.ABE.DatasheetService.Message;
+using Bravilio.ixreRio.Service.ABE.ShowDatasheet;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,3 @@
-using Bravilio.ixreRio.Service.ABE.ABECommon;
 
 namespace Bravilio.ixreRio.Service.ABE.Events
 {

@@ -1,5 +1,4 @@
 using AZClientTools;
-using Bravilio.ixreRio.ABE.Events;
 using Bravilio.ixreRio.ABE.Messaging;
 using Bravilio.ixreRio.ABE.Messaging.Enums;
 using Bravilio.ixreRio.ABE.Resource.Utilities;
@@ -12,11 +11,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using Bravilio.ixreRio.Service.ABE.Events;
-using Bravilio.ixreRio.Service.ABE.UserManagement;
-using Bravilio.ixreRio.ABE.Extensions;
 using Bravilio.ixreRio.ABE.Messaging.AddIns;
-using Bravilio.ixreRio.ABE.Resource.Constants;
-using Bravilio.ixreRio.ABE.Resource.Globalization;
 
 
 namespace Bravilio.ixreRio.Service.ABE.SessionHandling

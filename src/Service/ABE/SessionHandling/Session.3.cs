@@ -1,18 +1,8 @@
-using Bravilio.ixreRio.ABE.Common;
-using Bravilio.ixreRio.ABE.Exceptions;
 using Bravilio.ixreRio.ABE.Messaging;
 using Bravilio.ixreRio.ABE.Messaging.Enums;
 using Bravilio.ixreRio.ABE.Resource.Utilities;
-using Bravilio.ixreRio.ABEMessageUtility.Utilities;
-using Bravilio.ixreRio.ASM;
-using Bravilio.ixreRio.ASM.DataSheets;
-using Bravilio.ixreRio.ASM.Security;
-using Bravilio.ixreRio.ASM.Sheets;
-using Bravilio.ixreRio.ASM.Utilities;
 using Bravilio.ixreRio.ESBCommon;
-using Bravilio.ixreRio.Message;
 using Bravilio.ixreRio.Service.ABE.ExplorerObjects;
-using Bravilio.ixreRio.Service.ABEMessageUtility.Utilities;
 using AZClientTools;
 using log4net;
 using Newtonsoft.Json;
@@ -274,7 +264,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             {
                 // Errors are swallowed here as well, so the caller sees a completed task and reads
                 // aZDBServer.ResponseText, which may hold the reply of an earlier request.
-                await this.aZDBServer.SendRequest(strAZServiceType, ServiceMethodName, strCommand);
+                await this.AsyncSendAbeAzDbRequest(strAZServiceType, ServiceMethodName, strCommand, cmdFlag);
             }
             catch (Exception e)
             {

@@ -5,16 +5,11 @@ using System.Text;
 using System.Xml;
 using System.IO;
 using System.Xml.Linq;
-using Bravilio.ixreRio.MessageUtility;
 using Bravilio.ixreRio.Service;
-using Bravilio.ixreRio.WebService;
 using System.Net.NetworkInformation;
-using Bravilio.ixreRio.MessageSchema;
 using System.IO.Compression;
 using Bravilio.ixreRio.Service.ABE.ExplorerObjects;
-using Bravilio.ixreRio.Extensions;
 using System.Web.UI;
-using Bravilio.ixreRio.ESB.Common;
 
 namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 {

@@ -1,10 +1,6 @@
 using AZClientTools;
 using Bravilio.ixreRio.Service.ABE.Events;
-using Bravilio.ixreRio.Service.ABE.Helpers;
 using Bravilio.ixreRio.Service.ABE.ExplorerObjects;
-using Bravilio.ixreRio.Service.ABE.ProjectConfigurationService.ViewModel;
-using Bravilio.ixreRio.Messages;
-using Bravilio.ixreRio.Extensions;
 using Bravilio.ixreRio.ESBCommon;
 using Bravilio.ixreRio.ABE.Messaging;
 using log4net;

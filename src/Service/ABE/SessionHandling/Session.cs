@@ -26,7 +26,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using log4net.Core;
 using AZClientTools;
-using Bravilio.ixreRio.Message;
 using Bravilio.ixreRio.ABE.Messaging;
 using Bravilio.ixreRio.Service.ABE.Events;
 using Bravilio.ixreRio.Service.ABE.Permission;
@@ -34,7 +33,6 @@ using Bravilio.ixreRio.ESBCommon;
 
 using Bravilio.ixreRio.ABE.Resource.Utilities;
 using System.Net.Sockets;
-using Bravilio.MessageSchema.Service.ESBMessage;
 using Bravilio.ixreRio.Service.ABE;
 using System.ComponentModel.Design;
 using Newtonsoft.Json;
@@ -680,7 +678,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                                          string fQServername, string moniker)
         {
             // The return value of ConnWorkspaceMoniker is not used.
-            var returnVal = await System.Threading.Tasks.Task.Run(() => aZDBServer.ConnWorkspaceMoniker(application, userName, passWord,
+            var returnVal = await System.Threading.Tasks.Task.Run(() => aZDBServer.ConnectToWorkspace(application, userName, passWord,
                             fQServername, moniker));
         }
 
