@@ -54,7 +54,7 @@ namespace Bravilio.ixreRio.Service.ABE
         {
             BravilioMetadata meta = request.Metadata;
             WorkspaceCommands command = (WorkspaceCommands)Enum.Parse(typeof(WorkspaceCommands), meta.command);
-            MessageInformation info = request.Payload == null ? new MessageInformation() : request.Payload.ToObject<MessageInformation>();
+            MessageInformation info = request.Payload?.ToObject<MessageInformation>() ?? new MessageInformation();
             Session session;
             switch (command)
             {

@@ -562,6 +562,9 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
         #region Networks Health Check
         public void StartAsyncCheckSocketHealthThread()
             {
+            logger.Debug("Starting the socket health thread");
+            socketHealthThread = new Thread(CheckSocketHealth);
+            socketHealthThread.Start();
             }
 
         public void CheckSocketHealth()

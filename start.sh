@@ -1,0 +1,29 @@
+#!/usr/bin/env bash
+# Starts the service with what it needs: RabbitMQ (if not running), then ServiceAdapter.exe.
+#   ./start.sh            the service in MU mode (process name ServiceAdapter)
+#   ./start.sh solo       the same program run as ServiceAdapterSolo.exe, which is SOLO mode
+#   ./start.sh rabbitmq   only RabbitMQ
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+
+if ! rabbitmqctl -q status >/dev/null 2>&1; then
+    rabbitmq-server -detached
+    for i in $(seq 1 60); do
+        rabbitmqctl -q status >/dev/null 2>&1 && break
+        sleep 1
+    done
+    rabbitmqctl -q await_startup
+fi
+[ "${1:-}" = rabbitmq ] && exit 0
+
+bin=src/bin/Debug/net48
+[ -f "$bin/ServiceAdapter.exe" ] || dotnet build ServiceAdapter.slnx
+
+exe=ServiceAdapter
+if [ "${1:-}" = solo ]; then
+    exe=ServiceAdapterSolo
+    cp "$bin/ServiceAdapter.exe" "$bin/$exe.exe"
+    cp "$bin/ServiceAdapter.exe.config" "$bin/$exe.exe.config"
+fi
+exec mono "$bin/$exe.exe"
