@@ -155,6 +155,7 @@ namespace Bravilio.ixreRio.Service.ABE
 
         public static void ExportDSToExcel(this Session session, string strCommand, StringBuilder response)
         {
+            ExportExcelDocument(session, session.User, "AZDBDatasheetSvcs.Main", strCommand, response);
         }
 
         //example of launching and getting a datasheet

@@ -41,6 +41,10 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     case "ListPrintOptions":
                         this.ListPrintOptions(user, response);
                         break;
+                    case "SetViewOptions":
+                    case "SetPrintOptions":
+                        new DatasheetOptions(user).setDSOptions(messageObj, response);
+                        break;
                     case "AddFile":
                         if (!String.IsNullOrEmpty(command))
                         {
@@ -118,16 +122,16 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                         this.ListDimensionUnits(user, service, command, response);
                         break;
                     case "ChangeDimensionUnit":
-                        List<PrivilegeRight> lists = AccessControlHelper.InternalGetPrivilegeList(user, AccessControlHelper.accessControl);
-                        PrivilegeRight privilegeRight = lists.First(p => p.Name == "Globally Change Display Units");
+                        List<PrivilegeRight> lists = AccessControlHelper.InternalGetPrivilegeList(user, AccessControlHelper.Parse(GetAccessControl()));
+                        PrivilegeRight privilegeRight = lists.FirstOrDefault(p => p.Name == "Globally Change Display Units");
                         if (privilegeRight != null && privilegeRight.Granted == "2")
                         {
                             this.ChangeDimensionUnit(user, service, command, response);
                         }
                         break;
                     case "ChangeDimensionSet":
-                        List<PrivilegeRight> lists1 = AccessControlHelper.InternalGetPrivilegeList(user, AccessControlHelper.accessControl);
-                        PrivilegeRight privilegeRight1 = lists1.First(p => p.Name == "Globally Change Display Units");
+                        List<PrivilegeRight> lists1 = AccessControlHelper.InternalGetPrivilegeList(user, AccessControlHelper.Parse(GetAccessControl()));
+                        PrivilegeRight privilegeRight1 = lists1.FirstOrDefault(p => p.Name == "Globally Change Display Units");
                         if (privilegeRight1 != null && privilegeRight1.Granted == "2")
                         {
                             postRequest(service, serviceMethod, command, response);
