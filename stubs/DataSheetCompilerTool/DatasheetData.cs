@@ -1,0 +1,40 @@
+// Part of the stand-ins for the ABE installation's datasheet compiler and Excel exporter: reads the
+// datasheet data XML that the service writes (the workspace server's ExportDatasheets reply).
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+
+internal class DatasheetData
+{
+    public string Title;
+    public List<string[]> Fields = new List<string[]>();
+
+    // The datasheet is the first element with a Title attribute (the caller reads the first
+    // "Title="); its fields are the elements below it with a Name: Value attribute or text, Units.
+    public DatasheetData(string dataFile)
+    {
+        XElement datasheet = XDocument.Load(NativePath(dataFile)).Root.DescendantsAndSelf().First(e => e.Attribute("Title") != null);
+        Title = datasheet.Attribute("Title").Value;
+        foreach (XElement field in datasheet.Descendants().Where(e => e.Attribute("Name") != null))
+        {
+            string value = (string)field.Attribute("Value") ?? (field.HasElements ? "" : field.Value);
+            string units = (string)field.Attribute("Units");
+            Fields.Add(new[] { field.Attribute("Name").Value, string.IsNullOrEmpty(units) ? value : value + " " + units });
+        }
+    }
+
+    // The file name the caller looks for: the title plus extension without the characters it strips.
+    public string FileName(string extension, string stripped)
+    {
+        return Regex.Replace(Title + extension, stripped, string.Empty);
+    }
+
+    // The service builds paths with backslashes; on this side of the process boundary use the
+    // platform's separator so that Path methods see every folder.
+    public static string NativePath(string path)
+    {
+        return path.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
+    }
+}
