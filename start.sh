@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Starts the service with what it needs: RabbitMQ (if not running), then ServiceAdapter.exe.
+# Starts the service with what it needs: RabbitMQ (if not running), the ABE folders, then
+# ServiceAdapter.exe.
 #   ./start.sh            the service in MU mode (process name ServiceAdapter)
 #   ./start.sh solo       the same program run as ServiceAdapterSolo.exe, which is SOLO mode
 #   ./start.sh rabbitmq   only RabbitMQ
@@ -19,6 +20,7 @@ fi
 
 bin=src/bin/Debug/net48
 [ -f "$bin/ServiceAdapter.exe" ] || dotnet build ServiceAdapter.slnx
+stubs/prepare-folders.sh
 
 exe=ServiceAdapter
 if [ "${1:-}" = solo ]; then
