@@ -16,6 +16,7 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
     done
     rabbitmqctl -q await_startup
 fi
+rabbitmq-plugins -q enable rabbitmq_management >/dev/null
 [ "${1:-}" = rabbitmq ] && exit 0
 
 bin=src/bin/Debug/net48

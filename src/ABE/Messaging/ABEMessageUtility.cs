@@ -133,7 +133,8 @@ namespace Bravilio.ixreRio.ABE.Messaging
 
         public byte[] encodeBytes(BravilioMessage message)
         {
-            return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message, Newtonsoft.Json.Formatting.None));
+            return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message, Newtonsoft.Json.Formatting.None,
+                new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
         }
 
         private static JToken ParseOrText(string json)
