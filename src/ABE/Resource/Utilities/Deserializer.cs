@@ -92,7 +92,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
         {
             ReadTag(EDataType.eDataTypeAZWString);
             if (m_pos + 1 < m_len && m_buf[m_pos] == (byte)'0' && m_buf[m_pos + 1] == (byte)'0'
-                && (m_pos + 2 == m_len || m_buf[m_pos + 2] != arrDelim[0]))
+                && (m_pos + 2 == m_len || m_buf[m_pos + 2] < arrDelim[0]))
             {
                 m_pos += 2;
                 return null;
