@@ -44,9 +44,15 @@ namespace ServiceAdapter.Tests
         }
     }
 
-    public class BrokerTests : IClassFixture<BrokerFixture>
+    [CollectionDefinition("broker")]
+    public class BrokerCollection : ICollectionFixture<BrokerFixture>
     {
-        private const string User = "alice";
+    }
+
+    [Collection("broker")]
+    public class BrokerTests
+    {
+        public const string User = "alice";
         private const string Workspace = "Plant";
         private readonly BrokerFixture fixture;
 
