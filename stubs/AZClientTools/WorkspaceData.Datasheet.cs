@@ -295,7 +295,7 @@ namespace AZClientTools
                 sheet.Add(FieldXml(a, index));
             }
             Push(method, new[] { sheet });
-            return Text(new XElement(method, new XAttribute("DocumentId", (string)d.Attribute("OID")), new XAttribute("FieldId", fieldId), sheet.Elements()));
+            return Text(new XElement(method, new XAttribute("DocumentId", (string)d.Attribute("OID")), new XAttribute("FieldId", fieldId), sheet));
         }
 
         #endregion

@@ -41,9 +41,12 @@ namespace AZClientTools
 
         private IEnumerable<XElement> Objects { get { return ws.Elements("Object"); } }
 
+        /// <summary>
+        /// The object, or folder, with the OID; null when there is none.
+        /// </summary>
         private XElement FindObject(string oid)
         {
-            return Objects.FirstOrDefault(o => (string)o.Attribute("OID") == oid);
+            return Objects.Concat(ws.Descendants("Folder")).FirstOrDefault(o => (string)o.Attribute("OID") == oid);
         }
 
         private XElement Obj(string oid)
@@ -229,6 +232,17 @@ namespace AZClientTools
             XElement folder = IsRoot(oid) ? null : Folder(oid);
             if (folder == null)
                 throw new WorkspaceException("The root folder cannot be deleted");
+            int folders = folder.DescendantsAndSelf("Folder").Count();
+            int unfiled = RemoveFolder(folder);
+            return Text(new XElement("DeleteFolder", new XAttribute("FolderID", oid), new XAttribute("Folders", folders), new XAttribute("Unfiled", unfiled)));
+        }
+
+        /// <summary>
+        /// Removes the folder and its sub folders from the tree and from the objects filed there;
+        /// answers how many objects became unfiled.
+        /// </summary>
+        private int RemoveFolder(XElement folder)
+        {
             var gone = folder.DescendantsAndSelf("Folder").Select(f => (string)f.Attribute("OID")).ToList();
             folder.Remove();
             int unfiled = 0;
@@ -238,7 +252,7 @@ namespace AZClientTools
                 if (FiledIn(o).Count == 0)
                     unfiled++;
             }
-            return Text(new XElement("DeleteFolder", new XAttribute("FolderID", oid), new XAttribute("Folders", gone.Count), new XAttribute("Unfiled", unfiled)));
+            return unfiled;
         }
 
         /// <summary>
@@ -251,11 +265,9 @@ namespace AZClientTools
             string folderOid = Required(request, "FolderID");
             XElement folder = Folder(folderOid);
             List<string> oids = Oids(request).Where(o => o != folderOid).ToList();
-            if (oids.Count == 0)
-                throw new WorkspaceException("No objects given");
             foreach (string oid in oids)
             {
-                XElement subFolder = FindObject(oid) == null ? Folder(oid) : null;
+                XElement subFolder = Obj(oid).Name == "Folder" ? Obj(oid) : null;
                 if (subFolder != null)
                 {
                     if (remove || folder.AncestorsAndSelf().Contains(subFolder))
@@ -284,7 +296,7 @@ namespace AZClientTools
         /// <summary>
         /// Request (Attributes): OID, or MultipleOIDs for several objects; AllCases="1" for every
         /// case, else CaseName or the governing case; SpecificAttributes (comma separated) to
-        /// limit the attributes. One object answers &lt;Attributes OID Class ClassDisplayName
+        /// limit the attributes (ItemNumber always comes). One object answers &lt;Attributes OID Class ClassDisplayName
         /// Name&gt;&lt;Case Name [Governing="1"]&gt;&lt;Attribute Name DataType Multiplicity&gt;&lt;String|Real|...
         /// Data IsSet [Units UnitsType UnitsDisplay]/&gt;; MultipleOIDs answers them inside
         /// &lt;ObjectAttributes&gt;.
@@ -313,7 +325,7 @@ namespace AZClientTools
             foreach (string name in cases.Where(c => allCases || c == wanted))
             {
                 result.Add(new XElement("Case", new XAttribute("Name", name), name == governing ? new XAttribute("Governing", "1") : null,
-                    CaseAttributes(o, name).Where(a => specific.Length == 0 || specific.Contains((string)a.Attribute("Name")))));
+                    CaseAttributes(o, name).Where(a => specific.Length == 0 || specific.Contains((string)a.Attribute("Name")) || (string)a.Attribute("Name") == "ItemNumber")));
             }
             return result;
         }
@@ -465,6 +477,8 @@ namespace AZClientTools
         private string CopyObject(XElement request, bool clone)
         {
             XElement source = Obj(Required(request, "OID"));
+            if (source.Name == "Folder")
+                throw new WorkspaceException("A folder cannot be copied");
             string oid = NewOid();
             var copy = new XElement(source);
             copy.SetAttributeValue("OID", oid);
@@ -491,7 +505,7 @@ namespace AZClientTools
             if (oids.Count == 0)
                 throw new WorkspaceException("No objects given");
             List<XElement> found = oids.Select(Obj).ToList();
-            found.ForEach(o => o.Remove());
+            found.ForEach(o => { if (o.Name == "Folder") RemoveFolder(o); else o.Remove(); });
             return Text(new XElement("DeleteObjects", new XAttribute("Count", found.Count), found.Select(o => new XElement("Object", new XAttribute("OID", (string)o.Attribute("OID"))))));
         }
 

@@ -173,15 +173,15 @@ namespace AZClientTools
                 try
                 {
                     if (!methods.TryGetValue(name, out handler))
-                        throw new WorkspaceException("Unknown method " + service + "." + method);
+                        throw new WorkspaceException("Unknown method");
                     if (methodService.TryGetValue(name, out owner) && owner != service)
-                        throw new WorkspaceException("Method " + name + " is not a method of service " + service + " but of " + owner);
+                        throw new WorkspaceException("Not a method of this service but of " + owner);
                     XElement request = ParseRequest(command);
                     return new ServiceResult { Response = handler(request, command ?? ""), DSUpdate = dsUpdate };
                 }
                 catch (Exception e)
                 {
-                    string desc = name + ": " + e.Message;
+                    string desc = service + "." + method + ": " + e.Message;
                     return new ServiceResult { Response = Text(new XElement("AZError", new XAttribute("Desc", desc))), Error = desc };
                 }
             }
