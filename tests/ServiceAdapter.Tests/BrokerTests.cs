@@ -52,7 +52,7 @@ namespace ServiceAdapter.Tests
     [Collection("broker")]
     public class BrokerTests
     {
-        public const string User = "alice";
+        public const string User = @"PLANT\alice";
         private const string Workspace = "Plant";
         private readonly BrokerFixture fixture;
 
@@ -90,7 +90,7 @@ namespace ServiceAdapter.Tests
         public void RefusesAnUnknownUser()
         {
             uint error;
-            AsynchronousClient client = connect("mallory", out error);
+            AsynchronousClient client = connect(@"PLANT\mallory", out error);
             client.Close();
             Assert.NotEqual(0u, error);
             Assert.Null(client.ResponseText);

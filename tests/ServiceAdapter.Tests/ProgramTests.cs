@@ -63,10 +63,10 @@ namespace ServiceAdapter.Tests
                         }
                         throw new TimeoutException(request);
                     };
-                    string meta = "\"resourceID\":\"e2e\",\"correlationID\":\"c\",\"user\":\"" + BrokerTests.User + "\",\"workspace\":\"Plant\",\"origin\":\"web\",\"replyRoute\":\"client.e2e\"";
+                    string meta = "\"resourceID\":\"e2e\",\"correlationID\":\"c\",\"user\":\"" + BrokerTests.User.Replace("\\", "\\\\") + "\",\"workspace\":\"Plant\",\"origin\":\"web\",\"replyRoute\":\"client.e2e\"";
 
                     Assert.Equal("Successfully connected to workspace", (string)ask("{\"Metadata\":{\"command\":\"OpenWorkspace\"," + meta + "}}")["Payload"]["Message"]);
-                    JObject folders = ask("{\"Metadata\":{\"command\":\"ServerMessage\"," + meta + "},\"Payload\":{\"ServiceType\":\"ServerService\",\"ServiceMethod\":\"GetFolderContents\",\"Message\":\"<GetFolderContents OID=\\\"1\\\"/>\",\"CID\":\"f\"}}");
+                    JObject folders = ask("{\"Metadata\":{\"command\":\"ServerMessage\"," + meta + "},\"Payload\":{\"ServiceType\":\"ServerService\",\"ServiceMethod\":\"GetFolderContents\",\"Message\":\"<GetFolderContents OID=\\\"10\\\"/>\",\"CID\":\"f\"}}");
                     Assert.Contains("explorerTable", (string)folders["Payload"]["Result"]["htmlString"]);
                     Assert.Equal("CloseWorkspace", (string)ask("{\"Metadata\":{\"command\":\"CloseWorkspace\"," + meta + "}}")["Payload"]["Command"]);
                 }
