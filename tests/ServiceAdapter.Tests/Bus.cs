@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.Text;
 using System.Threading;
@@ -24,6 +26,8 @@ namespace ServiceAdapter.Tests
         private readonly IConnection connection;
         private readonly IModel channel;
         private readonly string queue;
+        private readonly List<JObject> backlog = new List<JObject>();
+        private readonly Dictionary<string, string> users = new Dictionary<string, string>();
 
         public Bus()
         {
@@ -72,17 +76,48 @@ namespace ServiceAdapter.Tests
         }
 
         /// <summary>
-        /// Skips replies until one whose payload has the command.
+        /// The first reply, in the order published, whose payload has the command (or, for an
+        /// access control answer, the action), for the resource when one is named. Replies passed
+        /// over are kept for later calls.
         /// </summary>
-        public JObject NextWith(string command, int seconds = 20)
+        public JObject NextWith(string command, string resource = null, int seconds = 20)
         {
+            Func<JObject, bool> fits = message =>
+            {
+                JObject payload = message["Payload"] as JObject;
+                return payload != null && (string)(payload["Command"] ?? payload["Action"]) == command
+                    && (resource == null || (string)message["Metadata"]["resourceID"] == resource);
+            };
             var watch = Stopwatch.StartNew();
             while (true)
             {
-                JObject message = Next(Math.Max(1, seconds - (int)watch.Elapsed.TotalSeconds)).Message;
-                if ((string)message["Payload"]["Command"] == command)
-                    return message;
+                JObject found = backlog.FirstOrDefault(fits);
+                if (found != null)
+                {
+                    backlog.Remove(found);
+                    return found;
+                }
+                backlog.Add(Next(Math.Max(1, seconds - (int)watch.Elapsed.TotalSeconds)).Message);
             }
+        }
+
+        /// <summary>
+        /// Opens the workspace for the resource and waits until it is open.
+        /// </summary>
+        public void Open(string resource, string user = @"PLANT\alice", string workspace = "Plant")
+        {
+            users[resource] = user;
+            Send(Request("OpenWorkspace", resource, user, workspace));
+            NextWith("OpenWorkspace", resource);
+        }
+
+        /// <summary>
+        /// Runs one ServerMessage on the resource's session and returns the reply's payload.
+        /// </summary>
+        public JObject Ask(string resource, string service, string method, string message, string view = "", object parameters = null)
+        {
+            Send(Request("ServerMessage", resource, users[resource], payload: new { ServiceType = service, ServiceMethod = method, Message = message, CID = "c-" + method, View = view, Parameters = parameters }));
+            return (JObject)NextWith(method, resource)["Payload"];
         }
 
         public void Dispose()

@@ -9,19 +9,14 @@ namespace ServiceAdapter.Tests
         {
             using (var bus = new Bus())
             {
-                bus.Send(Bus.Request("OpenWorkspace", "o1", user: @"PLANT\opt"));
-                bus.NextWith("OpenWorkspace");
-                bus.Send(Bus.Request("ServerMessage", "o1", user: @"PLANT\opt", payload: new { ServiceType = "ServerService", ServiceMethod = "SetViewOptions", Message = "", CID = "s", Parameters = new { Behavior = "10101010101010", Colors = "1, 2, 3" } }));
-                bus.NextWith("SetViewOptions");
-                bus.Send(Bus.Request("ServerMessage", "o1", user: @"PLANT\opt", payload: new { ServiceType = "ServerService", ServiceMethod = "SetPrintOptions", Message = "", CID = "p", Parameters = new { Behavior = "01010101010101", Colors = "4, 5, 6" } }));
-                bus.NextWith("SetPrintOptions");
+                bus.Open("o1", @"PLANT\carol");
+                bus.Ask("o1", "DatasheetService", "SetViewOptions", "", parameters: new { Behavior = "10101010101010", Colors = "1, 2, 3" });
+                bus.Ask("o1", "DatasheetService", "SetPrintOptions", "", parameters: new { Behavior = "01010101010101", Colors = "4, 5, 6" });
 
-                bus.Send(Bus.Request("ServerMessage", "o1", user: @"PLANT\opt", payload: new { ServiceType = "ServerService", ServiceMethod = "ListViewOptions", Message = "", CID = "l" }));
-                var view = bus.NextWith("ListViewOptions")["Payload"]["Result"]["DatasheetOptions"];
+                var view = bus.Ask("o1", "DatasheetService", "ListViewOptions", "")["Result"]["DatasheetOptions"];
                 Assert.Equal("10101010101010", (string)view["Behavior"]);
                 Assert.Equal("1, 2, 3", (string)view["Colors"]);
-                bus.Send(Bus.Request("ServerMessage", "o1", user: @"PLANT\opt", payload: new { ServiceType = "ServerService", ServiceMethod = "ListPrintOptions", Message = "", CID = "l" }));
-                var print = bus.NextWith("ListPrintOptions")["Payload"]["Result"]["DatasheetOptions"];
+                var print = bus.Ask("o1", "DatasheetService", "ListPrintOptions", "")["Result"]["DatasheetOptions"];
                 Assert.Equal("01010101010101", (string)print["Behavior"]);
             }
         }

@@ -53,21 +53,39 @@ namespace Bravilio.ixreRio.Service.ABE
 
         [XmlElement("DimensionUnit")]
         public List<DimensionUnit> DimensionUnit { get; set; } = new List<DimensionUnit>();
+
+        [XmlAnyAttribute]
+        public XmlAttribute[] OtherAttributes { get; set; }
     }
 
+    /// <summary>
+    /// A unit of a dimension: CurrentFormat names which of the format elements (Default, Decimal,
+    /// Scientific, Engineering) displays its values.
+    /// </summary>
     public class DimensionUnit
     {
         [XmlAttribute("UnitId")]
         public string UnitId { get; set; }
         [XmlAttribute("CurrentFormat")]
         public string CurrentFormat { get; set; }
-        [XmlAttribute("Default")]
-        public string Default { get; set; }
-        [XmlAttribute("Decimal")]
-        public string Decimal { get; set; }
-        [XmlAttribute("Scientific")]
-        public string Scientific { get; set; }
-        [XmlAttribute("Engineering")]
-        public string Engineering { get; set; }
+        [XmlElement("Default")]
+        public DimensionFormat Default { get; set; }
+        [XmlElement("Decimal")]
+        public DimensionFormat Decimal { get; set; }
+        [XmlElement("Scientific")]
+        public DimensionFormat Scientific { get; set; }
+        [XmlElement("Engineering")]
+        public DimensionFormat Engineering { get; set; }
+
+        [XmlAnyAttribute]
+        public XmlAttribute[] OtherAttributes { get; set; }
+    }
+
+    public class DimensionFormat
+    {
+        [XmlAttribute("Precision")]
+        public string Precision { get; set; }
+        [XmlAttribute("Exponent")]
+        public string Exponent { get; set; }
     }
 }
