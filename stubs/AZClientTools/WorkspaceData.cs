@@ -279,7 +279,8 @@ namespace AZClientTools
         }
 
         /// <summary>
-        /// XML text without declaration or indentation, line breaks kept as they are.
+        /// XML text without declaration or indentation, line breaks kept as they are. A
+        /// ShowSketchField ends right after its Value ("/&gt;), as the server writes it.
         /// </summary>
         private static string Text(XElement element)
         {
@@ -287,7 +288,7 @@ namespace AZClientTools
             var settings = new XmlWriterSettings { OmitXmlDeclaration = true, NewLineHandling = NewLineHandling.None };
             using (XmlWriter writer = XmlWriter.Create(builder, settings))
                 element.WriteTo(writer);
-            return builder.ToString();
+            return System.Text.RegularExpressions.Regex.Replace(builder.ToString(), "(<ShowSketchField [^>]*\") />", "$1/>");
         }
 
         private static string Number(double value)
