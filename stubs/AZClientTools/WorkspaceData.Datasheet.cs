@@ -17,8 +17,8 @@ namespace AZClientTools
             Register(Datasheet, "ListDatasheetsByObject", r => ListDatasheets("ListDatasheetsByObject", d => (string)d.Attribute("ObjectId") == ObjectIdOf(r)));
             Register(Datasheet, "ListDatasheetObjects", (r, c) => Text(new XElement("ListDatasheetObjects",
                 new XElement("Objects", new XElement("ObjectId", (string)Document(c.Trim(), "Datasheet").Attribute("ObjectId"))))));
-            Register(Datasheet, "OpenDocuments", r => Documents(r, "OpenDocuments", d => DatasheetXml(d, true)));
-            Register(Datasheet, "CloseDocuments", r => Documents(r, "CloseDocuments", d => DocumentEntry(d)));
+            Register(Datasheet, "OpenDocuments", r => Documents(r, "OpenDocuments", d => DatasheetXml(Opened(d, 1), true)));
+            Register(Datasheet, "CloseDocuments", r => Documents(r, "CloseDocuments", d => DocumentEntry(Opened(d, -1))));
             Register(Datasheet, "ExportDocuments", r => Documents(r, "ExportDocuments", d => DatasheetXml(d, true)));
             Register(Datasheet, "CreateDocuments", CreateDocuments);
             Register(Datasheet, "SubmitDocuments", r => ChangeDocuments(r, "SubmitDocuments"));
@@ -75,6 +75,16 @@ namespace AZClientTools
         private string ListDatasheets(string method, Func<XElement, bool> filter)
         {
             return Text(new XElement(method, new XElement("Documents", Datasheets.Where(filter).Select(DocumentEntry))));
+        }
+
+        /// <summary>
+        /// Counts the sessions that hold the datasheet open (attribute Open, absent when none).
+        /// </summary>
+        private static XElement Opened(XElement d, int change)
+        {
+            int open = Math.Max(0, ((int?)d.Attribute("Open") ?? 0) + change);
+            d.SetAttributeValue("Open", open == 0 ? null : (object)open);
+            return d;
         }
 
         private static XElement DocumentEntry(XElement d)
@@ -160,7 +170,7 @@ namespace AZClientTools
         /// <summary>
         /// Request: &lt;XMLMessage&gt;&lt;CreateDocuments CaseId= (or CaseName=)&gt;&lt;Datasheet ObjectId= TemplateId=
         /// [Title=]/&gt;... A missing case is the governing case. Each datasheet is filed where its
-        /// object is. Answers the new datasheets (DocumentId, Status, ...).
+        /// object is and opened for the caller. Answers the new datasheets (DocumentId, Status, ...).
         /// </summary>
         private string CreateDocuments(XElement request)
         {
@@ -178,7 +188,7 @@ namespace AZClientTools
                     new XAttribute("Name", title), new XAttribute("ObjectId", (string)target.Attribute("OID")), new XAttribute("Case", caseName),
                     new XAttribute("Title", title), new XAttribute("TemplateId", template), new XAttribute("Status", "1"), new XAttribute("Revision", "0"));
                 SetFiledIn(d, FiledIn(target));
-                ws.Add(d);
+                ws.Add(Opened(d, 1));
                 created.Add(d);
             }
             if (created.Count == 0)

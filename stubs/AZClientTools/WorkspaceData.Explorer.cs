@@ -361,6 +361,8 @@ namespace AZClientTools
                 yield return Value("DocumentName", "String", (string)o.Attribute("Title") ?? (string)o.Attribute("Name"));
                 yield return Value(cls == "Datasheet" ? "TemplateId" : "DiagramClass", "String", (string)o.Attribute(cls == "Datasheet" ? "TemplateId" : "DiagramClass"));
                 yield return Value("Revision", "Integer", (string)o.Attribute("Revision") ?? "0");
+                if (o.Attribute("Open") != null)
+                    yield return Value("Open", "Integer", (string)o.Attribute("Open"));
                 if (o.Attribute("LastIssuedDate") != null)
                 {
                     yield return Value("LastIssuedDate", "Date", (string)o.Attribute("LastIssuedDate"));

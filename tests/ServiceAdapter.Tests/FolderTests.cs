@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -38,6 +39,37 @@ namespace ServiceAdapter.Tests
                 Assert.Contains("id=\"id_" + oid + "\"", Html(reply));
                 JObject update = bus.NextWith("WorkspaceUpdate", "second");
                 Assert.Equal(oid, (string)update["Payload"]["Result"]["Classes"]["OIDS"]);
+            }
+        }
+            [Fact]
+        public void AFolderRenamedFilledEmptiedAndDeletedIsSeenByAnotherSession()
+        {
+            using (var bus = new Bus())
+            {
+                bus.Open("f3", workspace: "Sandbox");
+                bus.Open("f4", @"PLANT\carol", "Sandbox");
+                Func<string, string, JObject> ask = (method, message) => bus.Ask("f3", "ExplorerService", method, message);
+                Func<string, string[]> items = oid => ask("GetFolderContents", "<GetFolderContents OID=\"" + oid + "\"/>")["Result"]["FolderItems"].Select(i => (string)i["OID"]).ToArray();
+                string top = Updates.Text(ask("CreateFolder", "<CreateFolder ParentID=\"10\" Name=\"Top\"/>"));
+                string sub = Updates.Text(ask("CreateFolder", "<CreateFolder ParentID=\"" + top + "\" Name=\"Sub\"/>"));
+                string name = Updates.Unique("Renamed ");
+                ask("RenameFolder", "<RenameFolder FolderID=\"" + top + "\" Name=\"" + name + "\"/>");
+                Assert.Contains("<span>" + name + "</span>", Html(ask("GetFolderContents", "<GetFolderContents OID=\"10\"/>")));
+                Updates.Seen(bus, "f4", "Folder", top);
+
+                string own = Updates.Text(ask("CreateObject", "<CreateObject Class=\"Vessel\" Name=\"" + Updates.Unique("TV-") + "\" FolderID=\"" + top + "\"/>"));
+                string shared = Updates.Text(ask("CreateObject", "<CreateObject Class=\"Pump\" Name=\"" + Updates.Unique("TP-") + "\" FolderID=\"10\"/>"));
+                ask("AddFolderContent", "<AddFolderContent FolderID=\"" + top + "\"><Object OID=\"" + shared + "\"/></AddFolderContent>");
+                Assert.Equal(new[] { own, shared }, items(top));
+                ask("RemoveFolderContent", "<RemoveFolderContent FolderID=\"" + top + "\"><Object OID=\"" + shared + "\"/></RemoveFolderContent>");
+                Assert.Equal(new[] { own }, items(top));
+                ask("AddFolderContent", "<AddFolderContent FolderID=\"" + sub + "\"><Object OID=\"" + shared + "\"/></AddFolderContent>");
+
+                ask("DeleteFolder", "<DeleteFolder FolderID=\"" + top + "\"/>");
+                Updates.Seen(bus, "f4", "Folder", top);
+                Assert.DoesNotContain("id_" + top + "\"", Html(ask("GetFolderContents", "<GetFolderContents OID=\"10\"/>")));
+                Assert.Contains(shared, items("10"));
+                Assert.Contains(own, ask("GetUnfiledObjects", "")["Result"]["FolderItems"].Select(i => (string)i["OID"]));
             }
         }
     }
