@@ -7,11 +7,6 @@ namespace ServiceAdapter.Tests
 {
     public class FolderTests
     {
-        private static string Html(JObject reply)
-        {
-            return (string)reply["Result"]["htmlString"];
-        }
-
         [Fact]
         public void GetFolderContentsListsTheFolderItems()
         {
@@ -22,7 +17,7 @@ namespace ServiceAdapter.Tests
                 string[] names = reply["Result"]["FolderItems"].Select(i => (string)i["Name"]).ToArray();
                 Assert.Contains("P-101", names);
                 Assert.Contains("P-101 Datasheet", names);
-                Assert.Contains("table_11", Html(reply));
+                Assert.Contains("table_11", Updates.Html(reply));
             }
         }
 
@@ -36,9 +31,8 @@ namespace ServiceAdapter.Tests
                 JObject created = bus.Ask("first", "ExplorerService", "CreateFolder", "<CreateFolder ParentID=\"10\" Name=\"Heat Exchangers\"/>");
                 string oid = (string)created["Result"]["Text"];
                 JObject reply = bus.Ask("second", "ExplorerService", "GetFolderContents", "<GetFolderContents OID=\"10\"/>");
-                Assert.Contains("id=\"id_" + oid + "\"", Html(reply));
-                JObject update = bus.NextWith("WorkspaceUpdate", "second");
-                Assert.Equal(oid, (string)update["Payload"]["Result"]["Classes"]["OIDS"]);
+                Assert.Contains("id=\"id_" + oid + "\"", Updates.Html(reply));
+                Updates.Seen(bus, "second", "Folder", oid);
             }
         }
             [Fact]
@@ -54,7 +48,7 @@ namespace ServiceAdapter.Tests
                 string sub = Updates.Text(ask("CreateFolder", "<CreateFolder ParentID=\"" + top + "\" Name=\"Sub\"/>"));
                 string name = Updates.Unique("Renamed ");
                 ask("RenameFolder", "<RenameFolder FolderID=\"" + top + "\" Name=\"" + name + "\"/>");
-                Assert.Contains("<span>" + name + "</span>", Html(ask("GetFolderContents", "<GetFolderContents OID=\"10\"/>")));
+                Assert.Contains("<span>" + name + "</span>", Updates.Html(ask("GetFolderContents", "<GetFolderContents OID=\"10\"/>")));
                 Updates.Seen(bus, "f4", "Folder", top);
 
                 string own = Updates.Text(ask("CreateObject", "<CreateObject Class=\"Vessel\" Name=\"" + Updates.Unique("TV-") + "\" FolderID=\"" + top + "\"/>"));
@@ -67,7 +61,7 @@ namespace ServiceAdapter.Tests
 
                 ask("DeleteFolder", "<DeleteFolder FolderID=\"" + top + "\"/>");
                 Updates.Seen(bus, "f4", "Folder", top);
-                Assert.DoesNotContain("id_" + top + "\"", Html(ask("GetFolderContents", "<GetFolderContents OID=\"10\"/>")));
+                Assert.DoesNotContain("id_" + top + "\"", Updates.Html(ask("GetFolderContents", "<GetFolderContents OID=\"10\"/>")));
                 Assert.Contains(shared, items("10"));
                 Assert.Contains(own, ask("GetUnfiledObjects", "")["Result"]["FolderItems"].Select(i => (string)i["OID"]));
             }

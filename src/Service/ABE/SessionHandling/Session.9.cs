@@ -54,7 +54,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 { "1", "Current" },
                 { "2", "Current,Submitted" },
                 { "3", "Current,Checked" },
-                { "4", "Current" }
+                { "4", "Current,Issued" }
             };
             minifyReplacements = SessionExtention.minifyReplacements;
             specialCharacters = SessionExtention.specialCharacters;
