@@ -13,9 +13,13 @@ internal class DatasheetData
 
     // The datasheet is the first element with a Title attribute (the caller reads the first
     // "Title="); its fields are the elements below it with a Name: Value attribute or text, Units.
-    public DatasheetData(string dataFile)
+    public DatasheetData(string dataFile) : this(XDocument.Load(NativePath(dataFile)))
     {
-        XElement datasheet = XDocument.Load(NativePath(dataFile)).Root.DescendantsAndSelf().First(e => e.Attribute("Title") != null);
+    }
+
+    public DatasheetData(XDocument data)
+    {
+        XElement datasheet = data.Root.DescendantsAndSelf().First(e => e.Attribute("Title") != null);
         Title = datasheet.Attribute("Title").Value;
         foreach (XElement field in datasheet.Descendants().Where(e => e.Attribute("Name") != null))
         {
