@@ -252,12 +252,14 @@ namespace AZClientTools
 
         /// <summary>
         /// The datasheet update the server pushes: header "method DocumentId", body
-        /// &lt;DSUpdate&gt;&lt;Datasheet Title= TargetId=...&gt;changed fields&lt;/Datasheet&gt;&lt;/DSUpdate&gt;.
+        /// &lt;DSUpdate TargetId=&gt;&lt;Datasheet Title= TargetId=...&gt;changed fields&lt;/Datasheet&gt;&lt;/DSUpdate&gt;
+        /// (the root names the first datasheet's TargetId).
         /// </summary>
         private void Push(string method, IEnumerable<XElement> sheets)
         {
             List<XElement> list = sheets.ToList();
-            dsUpdate = new[] { method + " " + string.Join(",", list.Select(s => (string)s.Attribute("TargetId"))), Text(new XElement("DSUpdate", list)) };
+            dsUpdate = new[] { method + " " + string.Join(",", list.Select(s => (string)s.Attribute("TargetId"))),
+                Text(new XElement("DSUpdate", list.Take(1).Select(s => new XAttribute("TargetId", (string)s.Attribute("TargetId"))), list)) };
         }
 
         /// <summary>

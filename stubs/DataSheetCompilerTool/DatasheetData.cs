@@ -12,7 +12,8 @@ internal class DatasheetData
     public List<string[]> Fields = new List<string[]>();
 
     // The datasheet is the first element with a Title attribute (the caller reads the first
-    // "Title="); its fields are the elements below it with a Name: Value attribute or text, Units.
+    // "Title="); its fields are the Show...Field elements below it: the name is their
+    // Substitution, the value their Value, and a ShowUnit right after a field gives its units.
     public DatasheetData(string dataFile) : this(XDocument.Load(NativePath(dataFile)))
     {
     }
@@ -21,11 +22,12 @@ internal class DatasheetData
     {
         XElement datasheet = data.Root.DescendantsAndSelf().First(e => e.Attribute("Title") != null);
         Title = datasheet.Attribute("Title").Value;
-        foreach (XElement field in datasheet.Descendants().Where(e => e.Attribute("Name") != null))
+        foreach (XElement field in datasheet.Descendants().Where(e => e.Attribute("Substitution") != null))
         {
-            string value = (string)field.Attribute("Value") ?? (field.HasElements ? "" : field.Value);
-            string units = (string)field.Attribute("Units");
-            Fields.Add(new[] { field.Attribute("Name").Value, string.IsNullOrEmpty(units) ? value : value + " " + units });
+            string value = (string)field.Attribute("Value") ?? "";
+            XElement next = field.ElementsAfterSelf().FirstOrDefault();
+            string units = next != null && next.Name.LocalName == "ShowUnit" ? (string)next.Attribute("Value") : null;
+            Fields.Add(new[] { field.Attribute("Substitution").Value, string.IsNullOrEmpty(units) ? value : value + " " + units });
         }
     }
 
