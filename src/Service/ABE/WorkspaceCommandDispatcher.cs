@@ -46,7 +46,7 @@ namespace Bravilio.ixreRio.Service.ABE
             {
                 logger.Error("Request failed: " + e);
                 if (request != null && request.Metadata != null)
-                    reply(request.Metadata, abeMessageUtility.messageToJSON(e.Message, "ServerError", ""));
+                    reply(request.Metadata, abeMessageUtility.messageToJSON(e.GetBaseException().Message, "ServerError", ""));
             }
         }
 
