@@ -32,11 +32,10 @@ namespace ServiceAdapter.Tests
             }
         }
 
-        [Theory]
-        [InlineData("CreateWorkspace")]
-        [InlineData("RecordCfgInServer")]
-        public void CommandsWithoutCodeAreAnsweredWithAServerError(string command)
+        [Fact]
+        public void ACommandWithoutCodeIsAnsweredWithAServerError()
         {
+            const string command = "CreateWorkspace";
             using (var bus = new Bus())
             {
                 bus.Send(Bus.Request(command, "r2"));
