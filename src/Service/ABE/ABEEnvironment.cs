@@ -10,7 +10,10 @@ namespace Bravilio.ixreRio.Service.ABE
     /// </summary>
     public static class ABEEnvironment
     {
-        private static string Setting(string name, string fallback)
+        /// <summary>
+        /// A setting of the program, %VARIABLES% expanded; fallback when it is missing or empty.
+        /// </summary>
+        public static string Setting(string name, string fallback)
         {
             string value = ConfigurationManager.AppSettings[name];
             return string.IsNullOrEmpty(value) ? fallback : Environment.ExpandEnvironmentVariables(value);

@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Threading;
 using Bravilio.ixreRio.ESBCommon;
 using Bravilio.ixreRio.Service.ABE.Events;
@@ -16,12 +15,6 @@ namespace Bravilio.ixreRio.Service.ABE
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(ServiceAdapter));
 
-        public static string Setting(string name, string fallback)
-        {
-            string value = ConfigurationManager.AppSettings[name];
-            return string.IsNullOrEmpty(value) ? fallback : value;
-        }
-
         public static int Main(string[] args)
         {
             log4net.Config.XmlConfigurator.Configure();
@@ -29,17 +22,17 @@ namespace Bravilio.ixreRio.Service.ABE
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stopped.Set(); };
 
             ESBConnectionHandler handler = new ESBConnectionHandler(
-                Setting("ESBHost", "localhost"), int.Parse(Setting("ESBPort", "5672")),
-                Setting("ESBUser", "guest"), Setting("ESBPassword", "guest"), Setting("ESBVirtualHost", "/"));
-            handler.declareExchange(Setting("WebsocketExchange", "abe.websocket"), ExchangeType.Topic);
+                ABEEnvironment.Setting("ESBHost", "localhost"), int.Parse(ABEEnvironment.Setting("ESBPort", "5672")),
+                ABEEnvironment.Setting("ESBUser", "guest"), ABEEnvironment.Setting("ESBPassword", "guest"), ABEEnvironment.Setting("ESBVirtualHost", "/"));
+            handler.declareExchange(ABEEnvironment.Setting("WebsocketExchange", "abe.websocket"), ExchangeType.Topic);
 
             WorkspaceEventProcessor processor = new WorkspaceEventProcessor();
             processor.initialize();
             WorkspaceCommandDispatcher dispatcher = new WorkspaceCommandDispatcher(handler, processor);
 
-            handler.consume(Setting("RequestExchange", "abe.service"), Setting("RequestQueue", "abe.requests"),
-                Setting("RequestRoute", "abe.requests"), dispatcher.dispatch);
-            logger.Info("ServiceAdapter consuming " + Setting("RequestQueue", "abe.requests"));
+            handler.consume(ABEEnvironment.Setting("RequestExchange", "abe.service"), ABEEnvironment.Setting("RequestQueue", "abe.requests"),
+                ABEEnvironment.Setting("RequestRoute", "abe.requests"), dispatcher.dispatch);
+            logger.Info("ServiceAdapter consuming " + ABEEnvironment.Setting("RequestQueue", "abe.requests"));
             Console.WriteLine("ServiceAdapter started");
 
             stopped.WaitOne();

@@ -60,7 +60,7 @@ namespace Bravilio.ixreRio.Service.ABE
             {
                 case WorkspaceCommands.OpenWorkspace:
                     session = new Session(meta.user, meta.correlationID, meta.workspace, meta.resourceID,
-                        replyExchange(meta), meta.replyRoute, ServiceAdapter.Setting("WorkRoute", "abe.work"), processor);
+                        replyExchange(meta), meta.replyRoute, ABEEnvironment.Setting("WorkRoute", "abe.work"), processor);
                     session.setESBConnectionHandler(handler);
                     try
                     {
@@ -135,14 +135,14 @@ namespace Bravilio.ixreRio.Service.ABE
 
         private static string replyExchange(BravilioMetadata meta)
         {
-            return string.IsNullOrEmpty(meta.replyExchange) ? ServiceAdapter.Setting("WebsocketExchange", "abe.websocket") : meta.replyExchange;
+            return string.IsNullOrEmpty(meta.replyExchange) ? ABEEnvironment.Setting("WebsocketExchange", "abe.websocket") : meta.replyExchange;
         }
 
         private void reply(BravilioMetadata meta, string json)
         {
             BravilioMessage message = abeMessageUtility.convertResponseToWSMessage(json);
             message.Metadata.resourceID = meta.resourceID;
-            handler.publish(replyExchange(meta), meta.replyRoute, ServiceAdapter.Setting("WorkRoute", "abe.work"), meta.correlationID, null, abeMessageUtility.encodeBytes(message));
+            handler.publish(replyExchange(meta), meta.replyRoute, ABEEnvironment.Setting("WorkRoute", "abe.work"), meta.correlationID, null, abeMessageUtility.encodeBytes(message));
         }
     }
 }

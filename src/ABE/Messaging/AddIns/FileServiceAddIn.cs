@@ -13,7 +13,7 @@ namespace Bravilio.ixreRio.ABE.Messaging.AddIns
     {
         private const string DownloadURL = "/download/";
 
-        private static string WorkFolder
+        internal static string WorkFolder
         {
             get { return Path.Combine(ABEEnvironment.GetBasicEngineeringFolder(""), "WorkspaceLibraries", "webdownload"); }
         }

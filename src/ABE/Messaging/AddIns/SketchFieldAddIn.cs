@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net;
 using System.Threading;
-using Bravilio.ixreRio.Service.ABE;
 
 namespace Bravilio.ixreRio.ABE.Messaging.AddIns
 {
@@ -36,7 +35,7 @@ namespace Bravilio.ixreRio.ABE.Messaging.AddIns
         {
             if (string.IsNullOrEmpty(valueXML))
                 return "SketchUrl=\"\" ";
-            string folder = Path.Combine(ABEEnvironment.GetBasicEngineeringFolder(""), "WorkspaceLibraries", "webdownload");
+            string folder = FileServiceAddIn.WorkFolder;
             string fileName = "Sketch_" + targetId + "_" + fieldId + "_" + Interlocked.Increment(ref fileNumber) + ".xml";
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, fileName), WebUtility.HtmlDecode(valueXML));

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Threading;
 using AZClientTools;
 using Bravilio.ixreRio.ABE.Messaging;
@@ -71,7 +70,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
         private static int IntSetting(string name, int fallback)
         {
             int value;
-            return int.TryParse(ConfigurationManager.AppSettings[name], out value) ? value : fallback;
+            return int.TryParse(ABEEnvironment.Setting(name, ""), out value) ? value : fallback;
         }
 
         /// <summary>
