@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using AZClientTools;
 using Bravilio.ixreRio.ABE.Resource.Utilities;
@@ -105,6 +106,41 @@ namespace ServiceAdapter.Tests
             client.Close();
             Assert.Contains(Workspace, names.Cast<string>());
             Assert.Equal(WorkspaceData.WorkspacesOf(User), names.Cast<string>().ToArray());
+        }
+
+        /// <summary>
+        /// Queries one after another, as a session sends a client's requests: a reply that comes
+        /// back before the send has completed must still answer its own query. The pause lets the
+        /// receive thread (which sleeps 10 ms after each packet) wait for the reply first.
+        /// </summary>
+        [Fact]
+        public void AnswersEachOfManyQueriesInARow()
+        {
+            uint error;
+            AsynchronousClient client = connect(User, out error);
+            Assert.Equal(0u, error);
+            client.StartAsyncRcvThread();
+            string[][] queries =
+            {
+                new[] { WorkspaceData.Generic, "ListCases" },
+                new[] { WorkspaceData.FileService, "ListPackages" },
+                new[] { WorkspaceData.Datasheet, "GetAllDiagrams" },
+                new[] { WorkspaceData.Datasheet, "ListDiagrams" }
+            };
+            try
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    Thread.Sleep(20);
+                    string[] query = queries[i % queries.Length];
+                    Assert.Equal(0u, within(() => client.SendRequestToAZDBServer(query[0], query[1], "<Request/>", false)));
+                    Assert.Contains("<" + query[1], client.ResponseText);
+                }
+            }
+            finally
+            {
+                client.Disconnect();
+            }
         }
 
         [Fact]

@@ -867,12 +867,12 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             int totalLen = ser.GetBuffer().Count();
             ser.AppendLen(totalLen);
 
+            syncMsg = true;
+            syncRxDone.Reset();
             sendDone.Reset();
             Send(client, ser.GetBuffer());
             sendDone.WaitOne();
 
-            syncMsg = true;
-            syncRxDone.Reset();
             syncRxDone.WaitOne();
 
             if (num_of_attempts != 0)

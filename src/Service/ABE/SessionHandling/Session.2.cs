@@ -123,7 +123,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                         break;
                     case "ChangeDimensionUnit":
                         List<PrivilegeRight> lists = AccessControlHelper.InternalGetPrivilegeList(user, AccessControlHelper.Parse(GetAccessControl()));
-                        PrivilegeRight privilegeRight = lists.FirstOrDefault(p => p.Name == "Globally Change Display Units");
+                        PrivilegeRight privilegeRight = lists.First(p => p.Name == "Globally Change Display Units");
                         if (privilegeRight != null && privilegeRight.Granted == "2")
                         {
                             this.ChangeDimensionUnit(user, service, command, response);
@@ -131,7 +131,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                         break;
                     case "ChangeDimensionSet":
                         List<PrivilegeRight> lists1 = AccessControlHelper.InternalGetPrivilegeList(user, AccessControlHelper.Parse(GetAccessControl()));
-                        PrivilegeRight privilegeRight1 = lists1.FirstOrDefault(p => p.Name == "Globally Change Display Units");
+                        PrivilegeRight privilegeRight1 = lists1.First(p => p.Name == "Globally Change Display Units");
                         if (privilegeRight1 != null && privilegeRight1.Granted == "2")
                         {
                             postRequest(service, serviceMethod, command, response);
