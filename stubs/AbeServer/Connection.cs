@@ -12,8 +12,9 @@ namespace AbeServer
 {
     public class Connection
     {
-        // The client reads a reply's first 49 bytes (4 + a 45-byte header) before the rest and
-        // needs more than that, so query replies and messages are at least 50 bytes long.
+        // The client reads a packet's first 49 bytes (4 + a 45-byte header) before the rest. A
+        // query reply needs more than its 45-byte header, so it is at least 50 bytes long; a
+        // message (31-byte header) fills at least those 49 bytes and may end there.
         private const uint ResponseHeaderLength = 45;
         private const uint MessageHeaderLength = 31;
         private const int MinXmlBody = 50;
@@ -186,7 +187,7 @@ namespace AbeServer
         {
             try
             {
-                send(new PacketWriter(Jobs.Messages).DWord(MessageHeaderLength).DWord(0).Text(text).ToBytes(MinXmlBody));
+                send(new PacketWriter(Jobs.Messages).DWord(MessageHeaderLength).DWord(0).Text(text).ToBytes((int)ResponseHeaderLength));
             }
             catch (Exception e)
             {

@@ -1,4 +1,5 @@
 using System.Linq;
+using Bravilio.ixreRio.Service.ABE.Permission;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -7,7 +8,7 @@ namespace ServiceAdapter.Tests
     public class AccessTests
     {
         [Fact]
-        public void ThePrivilegeListIsTheUsersOrElseTheAdministrators()
+        public void ThePrivilegeListIsTheUsersOwn()
         {
             using (var bus = new Bus())
             {
@@ -16,10 +17,20 @@ namespace ServiceAdapter.Tests
                 JObject bob = bus.Ask("a1", "Admin", "AccessControl", "");
                 Assert.Equal("c-AccessControl", (string)bob["CID"]);
                 Assert.Equal("0", (string)bob["List"].First(p => (string)p["Name"] == "IssueDocument")["Granted"]);
-                // carol has no entry: she gets the rights of ZyqadAdministrators (role Lead).
+                // carol has no entry, so she has no right.
                 JObject carol = bus.Ask("a2", "Admin", "AccessControl", "");
-                Assert.Equal("2", (string)carol["List"].First(p => (string)p["Name"] == "IssueDocument")["Granted"]);
+                Assert.Empty(carol["List"]);
             }
+        }
+
+        [Fact]
+        public void ARoleThatIsNotDefinedGivesNoRight()
+        {
+            string accessList = "<AccessControl><Roles><Role Name=\"Lead\"><PrivilegeRight Name=\"IssueDocument\" Granted=\"2\" /></Role></Roles>"
+                + "<Users><User Name=\"dave\" Domain=\"PLANT\" IsGroup=\"false\"><RoleName>Retired</RoleName><RoleName>Lead</RoleName></User></Users></AccessControl>";
+            CheckPrivilegeResult list = AccessControlHelper.CheckPrivilege(@"PLANT\dave", "AccessControl", "c-1", () => accessList);
+            Assert.Equal("2", (string)JObject.Parse(list.Detail)["List"].Single(p => (string)p["Name"] == "IssueDocument")["Granted"]);
+            Assert.False(AccessControlHelper.CheckPrivilege(@"PLANT\dave", "IssueDocuments", "c-2", () => accessList).DeniedOrPrivilegeList);
         }
 
         [Fact]

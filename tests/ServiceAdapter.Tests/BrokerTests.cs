@@ -2,8 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using AbeServer;
 using AZClientTools;
 using Bravilio.ixreRio.ABE.Resource.Utilities;
 using Bravilio.ixreRio.Service.ABE.SessionHandling;
@@ -157,7 +160,8 @@ namespace ServiceAdapter.Tests
                 Assert.Contains("NoSuchMethod", client.ResponseText);
                 Assert.NotNull(client.CommandText);
 
-                fixture.Broker.StandardInput.WriteLine("status Plant saved");
+                // A short message fits whole in the client's first read.
+                fixture.Broker.StandardInput.WriteLine("status ok");
                 fixture.Broker.StandardInput.Flush();
                 string message = within(() =>
                 {
@@ -171,11 +175,115 @@ namespace ServiceAdapter.Tests
                             return text;
                     }
                 });
-                Assert.Equal("<Message>[Status: Plant saved]</Message>", message);
+                Assert.Equal("<Message>[Status: ok]</Message>", message);
             }
             finally
             {
                 client.Disconnect();
+            }
+        }
+
+        /// <summary>
+        /// The job's exception, or null when it ends without one.
+        /// </summary>
+        private static Exception failureOf(Action job)
+        {
+            Task task = Task.Run(job);
+            Assert.True(((IAsyncResult)task).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(20)), "no answer from the broker");
+            return task.Exception?.GetBaseException();
+        }
+
+        [Fact]
+        public void AConnectThatFailsReachesTheCaller()
+        {
+            Assert.IsType<SocketException>(failureOf(() => new AsynchronousClient().ConnecttoBusinessServer("nosuchhost.invalid")));
+            // Nothing listens on this loopback address.
+            var client = new AsynchronousClient();
+            Assert.NotNull(failureOf(() => { client.ConnecttoBusinessServer("127.0.0.3"); client.ListWorkspacesByUser(User); }));
+        }
+
+        /// <summary>
+        /// A broker on another loopback address that answers each request of one connection with
+        /// the packet its function gives, and closes the connection where that is null.
+        /// </summary>
+        private sealed class OtherBroker : IDisposable
+        {
+            public const string Address = "127.0.0.2";
+            private readonly TcpListener listener = new TcpListener(IPAddress.Parse(Address), 2231);
+
+            public OtherBroker(Func<byte[], byte[]> answer)
+            {
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                listener.Start();
+                Task.Run(() =>
+                {
+                    using (Socket socket = listener.AcceptSocket())
+                    {
+                        byte[] reply;
+                        while ((reply = answer(read(socket, (int)BitConverter.ToUInt32(read(socket, 4), 0)))) != null)
+                            socket.Send(reply);
+                    }
+                });
+            }
+
+            private static byte[] read(Socket socket, int count)
+            {
+                var data = new byte[count];
+                for (int done = 0; done < count;)
+                    done += socket.Receive(data, done, count - done, SocketFlags.None);
+                return data;
+            }
+
+            public void Dispose()
+            {
+                listener.Stop();
+            }
+        }
+
+        private static readonly byte[] connected = new PacketWriter(Jobs.Response).DWord(45).DWord(0).Byte(Jobs.ConnectToWorkspace).Text("ABS1").ToBytes();
+
+        [Fact]
+        public void AClosedConnectionOrAnOddReplyEndsTheWait()
+        {
+            // The broker closes the connection instead of answering.
+            using (new OtherBroker(request => null))
+            {
+                var client = new AsynchronousClient();
+                within(() => client.ConnecttoBusinessServer(OtherBroker.Address));
+                Assert.Null(within(() => client.ListWorkspacesByUser(User)));
+            }
+            // A connect answered by something other than a response is refused.
+            using (new OtherBroker(request => new PacketWriter(Jobs.Messages).DWord(31).DWord(0).Text("<Message/>").ToBytes()))
+            {
+                var client = new AsynchronousClient();
+                within(() => client.ConnecttoBusinessServer(OtherBroker.Address));
+                Assert.NotEqual(0u, within(() => client.ConnectToWorkspace("Tests", User, "00", Environment.MachineName, Workspace)));
+            }
+            // Bytes of 0x80 and more in a reply are read as they were sent.
+            using (new OtherBroker(request => new PacketWriter(Jobs.Response).DWord(45).DWord(0x80004005).Byte(Jobs.ConnectToWorkspace).Text("ABS1").ToBytes()))
+            {
+                var client = new AsynchronousClient();
+                within(() => client.ConnecttoBusinessServer(OtherBroker.Address));
+                Assert.Equal(0x80004005u, within(() => client.ConnectToWorkspace("Tests", User, "00", Environment.MachineName, Workspace)));
+            }
+            // A query answered by a response to another job gets an error code and no text.
+            using (new OtherBroker(request => request[0] == Jobs.SendQuery
+                ? new PacketWriter(Jobs.Response).DWord(45).DWord(0).Byte(Jobs.ListWorkspace).Text("<ListWorkspace/>").ToBytes(50)
+                : connected))
+            {
+                var client = new AsynchronousClient();
+                within(() => client.ConnecttoBusinessServer(OtherBroker.Address));
+                Assert.Equal(0u, within(() => client.ConnectToWorkspace("Tests", User, "00", Environment.MachineName, Workspace)));
+                client.StartAsyncRcvThread();
+                try
+                {
+                    Assert.NotEqual(0u, within(() => client.SendRequestToAZDBServer(WorkspaceData.Generic, "ListCases", "<Request/>", false)));
+                    Assert.Null(client.ResponseText);
+                }
+                finally
+                {
+                    client.Disconnect();
+                }
             }
         }
     }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -32,6 +33,20 @@ namespace ServiceAdapter.Tests
                 Assert.Equal("2", (string)bar["Decimal"]["@Precision"]);
                 JToken set = bus.Ask("d1", "DatasheetService", "ChangeDimensionSet", "<ChangeDimensionSet Name=\"SI\"/>")["Result"]["ChangeDimensionSet"];
                 Assert.Equal("kPa", (string)set["Dimension"].First(d => (string)d["@Name"] == "Pressure")["@UnitId"]);
+
+                // A Scientific format with a negative Exponent, then a Default one without Precision,
+                // of the unit the values are shown in (kPa), in the attribute and equipment views.
+                bus.Open("d3");
+                Func<string> views = () => Updates.Html(bus.Ask("d3", "ExplorerService", "GetObjectAttributes", "<Attributes OID=\"100\" AllCases=\"1\"/>", "attrTable"))
+                    + Updates.Html(bus.Ask("d3", "ExplorerService", "GetObjectAttributes", "<Attributes MultipleOIDs=\"100\" AllCases=\"1\" CaseName=\"\" SpecificAttributes=\"DischargePressure\"/>", "equipTable"));
+                bus.Ask("d1", "DatasheetService", "ChangeDimensionUnit", "<Dimensions><Dimension Name=\"Pressure\"><DimensionUnit UnitId=\"kPa\" CurrentFormat=\"Scientific\"><Scientific Exponent=\"-3\" Precision=\"2\"/></DimensionUnit></Dimension></Dimensions>");
+                string scientific = views();
+                Assert.Contains("title=\"850000.00e-3\"", scientific);
+                Assert.Contains("<td class=\"DischargePressure\">850000.00e-3</td>", scientific);
+                bus.Ask("d1", "DatasheetService", "ChangeDimensionUnit", "<Dimensions><Dimension Name=\"Pressure\"><DimensionUnit UnitId=\"kPa\" CurrentFormat=\"\"><Default/></DimensionUnit></Dimension></Dimensions>");
+                string plain = views();
+                Assert.Contains("title=\"850\"", plain);
+                Assert.Contains("<td class=\"DischargePressure\">850</td>", plain);
 
                 // bob lacks "Globally Change Display Units": nothing is changed.
                 Assert.False(bus.Ask("d2", "DatasheetService", "ChangeDimensionUnit", change)["Result"].HasValues);

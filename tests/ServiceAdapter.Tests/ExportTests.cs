@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using Bravilio.ixreRio.Service.ABE;
+using Bravilio.ixreRio.Service.ABE.ShowDatasheet;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -55,6 +56,16 @@ namespace ServiceAdapter.Tests
                     File.Delete(path);
                 }
             }
+        }
+
+        [Fact]
+        public void AMessageThatCannotBeParsedNeverAnswersWithAnEarlierDatasheet()
+        {
+            string datasheet = "<XMLMessage><ExportDocuments><Datasheet DocumentId=\"201\"><Page PageId=\"1\" Name=\"Data\"/>"
+                + "<ShowStringField PageId=\"1\" FieldId=\"1\" Value=\"V-101\"/></Datasheet></ExportDocuments></XMLMessage>";
+            Assert.Equal("201", DatasheetHelp.Parse(datasheet).DocumentId);
+            Assert.ThrowsAny<Exception>(() => DatasheetHelp.Parse("<XMLMessage><ExportDocuments>"));
+            Assert.ThrowsAny<Exception>(() => DatasheetHelp.Parse("<XMLMessage><ExportDocuments>"));
         }
     }
 }

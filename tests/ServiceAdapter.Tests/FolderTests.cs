@@ -18,6 +18,11 @@ namespace ServiceAdapter.Tests
                 Assert.Contains("P-101", names);
                 Assert.Contains("P-101 Datasheet", names);
                 Assert.Contains("table_11", Updates.Html(reply));
+
+                // Datasheets listed before a diagram keep their status and their copy mark.
+                string documents = Updates.Html(bus.Ask("f1", "ExplorerService", "GetFolderContents", "<GetFolderContents OID=\"20\"/>"));
+                Assert.Contains("<td class=\"Status\">Issued</td>", documents);
+                Assert.Contains("title=\"Reference\" src=\"ABEExplorer/images/Reference_item.svg\" />P-101 Datasheet", documents);
             }
         }
 

@@ -21,6 +21,8 @@ namespace ServiceAdapter.Tests
                 Assert.DoesNotContain("content_Service", equip);
                 string vessels = Updates.Html(ask("GetMultipleObjectAttributes", "<Attributes MultipleOIDs=\"100,110\" AllCases=\"1\" CaseName=\"\"/>", "equipTable"));
                 Assert.Contains("ClassName=\"Vessel\">Vertical Vessel</td>", vessels);
+                string spare = Updates.Text(ask("CreateObject", "<CreateObject Class=\"Pump\" Name=\"P-9 &lt;spare&gt;\" FolderID=\"11\"/>", ""));
+                Assert.Contains("<span>P-9 &lt;spare&gt;</span>", Updates.Html(ask("GetObjectAttributes", "<Attributes MultipleOIDs=\"" + spare + "\" AllCases=\"1\" CaseName=\"\"/>", "equipTable")));
 
                 string attrs = Updates.Html(ask("GetObjectAttributes", "<Attributes OID=\"100\" AllCases=\"1\"/>", "attrTable"));
                 Assert.Contains("<tbody id=\"attrTable_100\">", attrs);

@@ -41,6 +41,19 @@ namespace ServiceAdapter.Tests
         }
 
         [Fact]
+        public void TheHeaderPeekedFromTheBufferIsTheOneWritten()
+        {
+            var ser = new Serializer();
+            ser.pushback(new OhMessageHeader { jobType = OhMessageHeader.JobType.Job_AZSendQuery, seqNum = 300, compression = 1, elemsCount = 2 });
+            ser.Write((UInt32)7);
+            OhMessageHeader header = ser.PeekHeader(new OhMessageHeader());
+            Assert.Equal(OhMessageHeader.JobType.Job_AZSendQuery, header.jobType);
+            Assert.Equal(300u, header.seqNum);
+            Assert.Equal((UInt16)1, header.compression);
+            Assert.Equal((byte)2, header.elemsCount);
+        }
+
+        [Fact]
         public void ReadsAnArrayOfStringsAndRefusesAWrongTag()
         {
             var ser = new Serializer();

@@ -26,6 +26,11 @@ namespace ServiceAdapter.Tests
                 Assert.Contains(filed, o => (string)o["OID"] == "200" && (string)o["FolderPath"] == @"\Documents");
 
                 Assert.Contains(Found(bus, "docSort,Issued"), o => (string)o["OID"] == "201" && (string)o["KnownName"] == "[Issued] V-101 Datasheet");
+
+                // A name with a comma is found whole.
+                string name = Updates.Unique("P-7, spare ");
+                string oid = Updates.Text(bus.Ask("s1", "ExplorerService", "CreateObject", "<CreateObject Class=\"Pump\" Name=\"" + name + "\" FolderID=\"12\"/>"));
+                Assert.Contains(Found(bus, "folderSort," + name), o => (string)o["OID"] == oid && (string)o["KnownName"] == name);
             }
         }
 

@@ -50,6 +50,8 @@ namespace Bravilio.ixreRio.Service.ABE
         private static string DownloadURL = "/download/";
         private static string TempFolder = Path.Combine(BEFolder, @"WorkspaceLibraries\Templates");
 
+        // Each request thread fills and reads its own list, so concurrent searches do not mix.
+        [ThreadStatic]
         private static List<DatasheetAttribute> DSsAttributes = null;
 
         public static void ListAllMethod(this Session session, string strAZServiceType, string ServiceMethodName, string strCommand, StringBuilder response)
@@ -165,7 +167,7 @@ namespace Bravilio.ixreRio.Service.ABE
             string docId = elements.Elements().First().Attribute("DocumentId").Value;
             string version = elements.Elements().First().Attribute("Status").Value;
 
-            string sheetPath = Path.Combine(WorkFolder, docId + version + "Editor.xlsx");
+            string sheetPath = Path.Combine(WorkFolder, SanitizeFileName(docId + version + "Editor.xlsx"));
             string errorMessage = string.Empty;
             string fileName = "";
             try
@@ -239,7 +241,7 @@ namespace Bravilio.ixreRio.Service.ABE
             iEndIndex = responseStr.IndexOf('"', iIndex);
             string sheetName = responseStr.Substring(iIndex, iEndIndex - iIndex).Replace("&lt;", "").Replace("&gt;", "");
 
-            string tempDataSheet = System.IO.Path.Combine(TempFolder, "data" + docId + version + ".xml");
+            string tempDataSheet = System.IO.Path.Combine(TempFolder, SanitizeFileName("data" + docId + version + ".xml"));
             System.IO.StreamWriter writer = new System.IO.StreamWriter(tempDataSheet);
             writer.Write(response.ToString());
             writer.Close();
@@ -405,7 +407,7 @@ namespace Bravilio.ixreRio.Service.ABE
             // ( > // < ) in the newly created pdf file name. 
             sheetName = sheetName.Replace("&gt;", ">").Replace("\\\\", "\\").Replace("&lt;", "<");
 
-            string tempDataSheet = System.IO.Path.Combine(TempFolder, "data" + docId + version + ".xml");
+            string tempDataSheet = System.IO.Path.Combine(TempFolder, SanitizeFileName("data" + docId + version + ".xml"));
 
             if (System.IO.File.Exists(tempDataSheet))
             {
@@ -436,6 +438,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 outputFilePath = e.Message;
                 return outputFilePath;
             }
+            process.Close();
 
             string fileName = sheetName + ".pdf";
             fileName = System.Text.RegularExpressions.Regex.Replace(fileName, "\'|:|\\*|<|>|/|\"|\\?|\\\\", string.Empty);
@@ -531,13 +534,13 @@ namespace Bravilio.ixreRio.Service.ABE
             string filePath = GetDimensionsFilePath(userName);
             if (!File.Exists(filePath)) //Execute at the User's first launch
             {
-                ListDimensions(session, userName, AZServiceType, string.Empty, response);
+                ListDimensions(session, userName, AZServiceType, string.Empty, new StringBuilder());
             }
 
             XmlDocument doc = new XmlDocument();
             doc.Load(filePath);
             XmlNode dimensionUnits = FindDimensionNodeByName(doc, command);
-            if (dimensionUnits.ChildNodes == null || dimensionUnits.ChildNodes.Count == 0) //there's no dimensionUnits available
+            if (dimensionUnits == null || dimensionUnits.ChildNodes == null || dimensionUnits.ChildNodes.Count == 0) //there's no dimensionUnits available
             {
                 session.postRequest(AZServiceType, ((int)DatasheetServiceMessageType.MSG_DS_LISTDIMENSIONUNITS).ToString(), command, response);
                 AddDimensionUnits(session, doc, response.ToString().TrimStart(new[] { '{' }).TrimEnd(new[] { '}' }));
@@ -634,7 +637,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 foreach (DimensionUnit unit in dim.DimensionUnit)
                 {
                     string command2 = string.Format("<ChangeDimensionUnit Name=\"{0}\" UnitId=\"{1}\"/>", dim.Name, unit.UnitId);
-                    session.postRequest(AZServiceType, ((int)DatasheetServiceMessageType.MSG_DS_CHANGE_DIMENSION_UNIT).ToString(), command2, response);
+                    session.postRequest(AZServiceType, ((int)DatasheetServiceMessageType.MSG_DS_CHANGE_DIMENSION_UNIT).ToString(), command2, response.Clear());
 
                     DimensionUnit oldUnit = oldDim.DimensionUnit.Where(p => p.UnitId == unit.UnitId).FirstOrDefault();
                     if (oldUnit == null)
@@ -806,7 +809,8 @@ namespace Bravilio.ixreRio.Service.ABE
             List<ABEObj> fileLst = new List<ABEObj>();
             List<ABEObj> fileLstNoFil = new List<ABEObj>();
             string oidLst = "";
-            string fileLstStr = "";
+            // The names are kept in a list, not a comma-joined string, since a name may hold a comma.
+            List<string> fileLstNames = new List<string>();
 
             foreach (XElement kbElem in foldItems.Elements())
             {
@@ -819,7 +823,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 if (!filOIDsArr.Contains(oid))
                 {
                     oidLst += oid + ",";
-                    fileLstStr += name + ",";
+                    fileLstNames.Add(name);
                     continue;
                 }
                 ABEObj noFil = new ABEObj();
@@ -834,7 +838,7 @@ namespace Bravilio.ixreRio.Service.ABE
             if (oidLst != "")
             {
                 string[] oidsArr = oidLst.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-                string[] fileLstArr = fileLstStr.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+                string[] fileLstArr = fileLstNames.ToArray();
 
                 string folderAttributeValues = session.getObjectsStatusAndFolders(string.Join(",", oidsArr));
                 List<DatasheetAttribute> attributes = new List<DatasheetAttribute>();
@@ -1703,7 +1707,7 @@ namespace Bravilio.ixreRio.Service.ABE
 
                             tW.AddAttribute(HtmlTextWriterAttribute.Class, "Case_Name");
                             tW.RenderBeginTag(HtmlTextWriterTag.Td);
-                            tW.Write(detls.Case);
+                            tW.Write(session.escapeSpecialCharacters(detls.Case));
                             tW.RenderEndTag();
 
                             tW.AddAttribute(HtmlTextWriterAttribute.Class, "Status");
@@ -1746,7 +1750,7 @@ namespace Bravilio.ixreRio.Service.ABE
 
                             tW.AddAttribute(HtmlTextWriterAttribute.Class, "Case_Name");
                             tW.RenderBeginTag(HtmlTextWriterTag.Td);
-                            tW.Write(detls.Case);
+                            tW.Write(session.escapeSpecialCharacters(detls.Case));
                             tW.RenderEndTag();
 
                             tW.AddAttribute(HtmlTextWriterAttribute.Class, "Status");

@@ -231,9 +231,8 @@ namespace Bravilio.ixreRio.Service.ABE
             {
                 try
                 {
-                    RegistryKey key = baseKey.OpenSubKey(s_keypath, false);
-                    res = key.GetValue(valueName).ToString();
-                    key.Close();
+                    using (RegistryKey key = baseKey.OpenSubKey(s_keypath, false))
+                        res = key.GetValue(valueName).ToString();
                 }
                 catch { }
             }
@@ -319,12 +318,13 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
             {
                 lock (objLock)
                 {
-                    accessControlText = accessList;
-                    using (var reader = System.Xml.XmlReader.Create(new StringReader(accessControlText)))
+                    using (var reader = System.Xml.XmlReader.Create(new StringReader(accessList)))
                     {
                         var xs = new System.Xml.Serialization.XmlSerializer(typeof(AccessControl));
                         var rightForUser = (AccessControl)xs.Deserialize(reader);
                         accessControl = rightForUser;
+                        // The text is kept only with the access control parsed from it.
+                        accessControlText = accessList;
                     }
                 }
             }
@@ -366,13 +366,8 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
             if (string.IsNullOrEmpty(requiredRight))
             {
                 result.DeniedOrPrivilegeList = true;
+                // A user without any right gets an empty list.
                 List<PrivilegeRight> list = InternalGetPrivilegeList(userName, accessControl);
-                
-                if (list.Count == 0)
-                {   // give the ZyqadAdministrators rights if the user doesn't have any right.
-                    var adAdmin = accessControl.Users.First(i => i.Name == "ZyqadAdministrators");
-                    list = InternalGetPrivilegeList(adAdmin.Domain + "\\" + adAdmin.Name, accessControl); 
-                }   
                 var s = new { List = list, Action = action, CID = CID };
                 string content = Newtonsoft.Json.JsonConvert.SerializeObject(s);
                 result.Detail = content;
@@ -451,7 +446,8 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
                 foreach (var roleName in user.RoleName)
                 {
                     var role = accessControl.GetRole(roleName);
-                    list = list.Union(role.PrivilegeRight);
+                    if (role != null)
+                        list = list.Union(role.PrivilegeRight);
                 }
             }
             return list;

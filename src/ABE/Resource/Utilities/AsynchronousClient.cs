@@ -54,7 +54,8 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
         private bool sendEventsToWorkspace;
         private string responseText;
         private bool receivedOnSock;
-        public System.Text.Encoding enc;
+        // Latin-1 maps each byte to one char and back, so binary fields survive the round trip.
+        public System.Text.Encoding enc = Encoding.GetEncoding(28591);
 
         private string dataServiceCall = null;
         private string serviceName = null;
@@ -195,6 +196,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             catch (Exception e)
                 {
                 Console.WriteLine(e.ToString());
+                throw;
                 }
             }
 
@@ -219,6 +221,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             catch (Exception e)
                 {
                 Console.WriteLine(e.ToString());
+                connectDone.Set();
                 }
             }
 
@@ -241,6 +244,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             catch (Exception e)
                 {
                 Console.WriteLine(e.ToString());
+                throw;
                 }
             }
 
@@ -260,7 +264,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
                         {
                         state.pktLen = (BitConverter.ToUInt32(state.buffer, 0));
                         if (bytesRead > 4 && globalSb.Length < state.pktLen)
-                            globalSb.Append(Encoding.ASCII.GetString(state.buffer, 4, bytesRead - 4));
+                            globalSb.Append(enc.GetString(state.buffer, 4, bytesRead - 4));
                         }
                     else
                         {
@@ -268,16 +272,25 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
                             {
                             if (globalSb.Length + bytesRead <= state.pktLen)
                                 {
-                                globalSb.Append(Encoding.ASCII.GetString(state.buffer, 0, bytesRead));
+                                globalSb.Append(enc.GetString(state.buffer, 0, bytesRead));
                                 }
                             else
                                 {
                                 UInt32 len = state.pktLen - (UInt32)globalSb.Length;
-                                globalSb.Append(Encoding.ASCII.GetString(state.buffer, 0, (int)len));
+                                globalSb.Append(enc.GetString(state.buffer, 0, (int)len));
 
                                 }
                             }
                         }
+                    }
+                else
+                    {
+                    // The server closed the connection: nothing more comes, so the caller gets an
+                    // empty response, and a further receive on the closed socket fails.
+                    response = String.Empty;
+                    clientSock.Close();
+                    receiveDone.Set();
+                    return;
                     }
 
 
@@ -314,6 +327,8 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             catch (Exception e)
                 {
                 Console.WriteLine(e.ToString());
+                response = String.Empty;
+                receiveDone.Set();
                 }
             }
 
@@ -363,17 +378,17 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
                         global_index = 0;
                         state.pktLen = (BitConverter.ToUInt32(state.buffer, 0));
 
-                        if (bytesRead >= (RespHdrLen + 4) && (UInt32)bytesRead < state.pktLen)
+                        if (bytesRead >= (RespHdrLen + 4) && (UInt32)bytesRead <= state.pktLen + 4)
                             {
                             if (state.buffer[4] == 0x3c)
                                 {
-                                hdr.Append(Encoding.ASCII.GetString(state.buffer, 4, MsgHdrLen));
+                                hdr.Append(enc.GetString(state.buffer, 4, MsgHdrLen));
                                 hdr_len = MsgHdrLen;
                                 payload_len = bytesRead - (hdr_len + 4);
                                 }
                             else if (state.buffer[4] == 0x46)
                                 {
-                                hdr.Append(Encoding.ASCII.GetString(state.buffer, 4, RespHdrLen));
+                                hdr.Append(enc.GetString(state.buffer, 4, RespHdrLen));
                                 hdr_len = RespHdrLen;
                                 payload_len = bytesRead - (hdr_len + 4);
                                 }
@@ -385,7 +400,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
 
                             //Remove 0x08 
                             actual_data_len = state.pktLen - (UInt64)hdr.Length;
-                            if ((global_index == 0) && (actual_data_len > 0))
+                            if (global_index == 0)
                                 {
                                 global_data = new byte[actual_data_len];
                                 Array.Clear(global_data, 0, (int)actual_data_len);
@@ -477,6 +492,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             catch (Exception e)
                 {
                 Console.WriteLine(e.ToString());
+                sendDone.Set();
                 }
             }
 
@@ -546,6 +562,13 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
 
                             logger.Debug("Received with no error job type:" + waitOnJobType + " and msg type :" + syncMsg);
                             Thread.Sleep(10);
+                            }
+                        else if (syncMsg == true && waitOnJobType != OhMessageHeader.JobType.Job_AZMessages)
+                            {
+                            // The query failed: its sender gets the error code and no reply text.
+                            ResponseText = null;
+                            syncMsg = false;
+                            syncRxDone.Set();
                             }
 
                         }
@@ -644,7 +667,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             receiveDone.WaitOne();
             actLen = (UInt32)response.Length;
             byte[] data_response = new byte[actLen];
-            data_response = Encoding.ASCII.GetBytes(response);
+            data_response = enc.GetBytes(response);
             ExpSeqNum = 0;
             while (ExpSeqNum < actLen)
                 {
@@ -721,7 +744,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             receiveDone.WaitOne();
 
             actLen = (UInt32)response.Length;
-            byte[] data_response = Encoding.ASCII.GetBytes(response);
+            byte[] data_response = enc.GetBytes(response);
             String userToken = null;
             ExpSeqNum = 0;
             while (ExpSeqNum < actLen)
@@ -803,7 +826,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
 
             actLen = (UInt32)response.Length;
 
-            byte[] data_response = Encoding.ASCII.GetBytes(response);
+            byte[] data_response = enc.GetBytes(response);
             ExpSeqNum = 0;
 
             while (ExpSeqNum < actLen)
@@ -829,7 +852,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             Byte first = data[0];
             Deserializer deser = new Deserializer();
             UInt32 headerLength;
-            UInt32 Error=0;
+            UInt32 Error=1;
             Byte status=0;
             OhMessageHeader.JobType jobType = Deserializer.PeekJobType(&first, data_len);
             if (jobType == OhMessageHeader.JobType.Job_AZResponse)
@@ -893,7 +916,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             UInt32 pkt_Len = (UInt32)response_data.Length;
             UInt32 hdr_Len = (UInt32)respHdr.Length;
             byte[] data_response = new byte[hdr_Len];
-            data_response = Encoding.ASCII.GetBytes(respHdr);
+            data_response = enc.GetBytes(respHdr);
 
             if (pkt_Len != 0)
                 {

@@ -1,10 +1,13 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace Bravilio.ixreRio.ABE.Resource.Utilities
     {
     /// <summary>
-    /// Header structure for BusinessServerNetwork Messages 
+    /// Header structure for BusinessServerNetwork Messages, laid out byte for byte as pushback
+    /// writes it.
     /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct OhMessageHeader
         {
         public JobType jobType;

@@ -59,14 +59,19 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             m_buf.Add(*(ptr + 1));
         }
 
-        public unsafe void PeekHeader(OhMessageHeader ohMessageHeader)
+        /// <summary>
+        /// The header that pushback wrote at the front of the buffer, before AppendLen.
+        /// </summary>
+        public unsafe OhMessageHeader PeekHeader(OhMessageHeader ohMessageHeader)
         {
             byte* ptr = (byte*)&ohMessageHeader;
             int iCounter = 0;
             if (m_buf.Count() > sizeof(OhMessageHeader))
             {
-                *(ptr + iCounter) = m_buf[iCounter];
+                for (iCounter = 0; iCounter < sizeof(OhMessageHeader); iCounter++)
+                    *(ptr + iCounter) = m_buf[iCounter];
             }
+            return ohMessageHeader;
         }
 
         public List<byte> GetBuffer()

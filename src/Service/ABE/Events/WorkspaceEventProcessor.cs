@@ -287,22 +287,26 @@ namespace Bravilio.ixreRio.Service.ABE.Events
             if (!disposedValue) {
                 if (disposing) {
                     // Stops the timer first so propagateEvents cannot touch the collections after
-                    // they are nulled.
+                    // they are nulled, and clears them under eventLock so a pass already running
+                    // finishes first.
                     terminate();
-                    if (events != null)
+                    lock (eventLock)
                     {
-                        foreach (WorkspaceUpdateEventArgs args in events.Values)
+                        if (events != null)
                         {
-                            if (args.Targets != null) args.Targets.Clear();
+                            foreach (WorkspaceUpdateEventArgs args in events.Values)
+                            {
+                                if (args.Targets != null) args.Targets.Clear();
+                            }
+                            events.Clear();
+                            events = null;
                         }
-                        events.Clear();
-                        events = null;
-                    }
 
-                    if (lastEvent != null)
-                    {
-                        lastEvent.Clear();
-                        lastEvent = null;
+                        if (lastEvent != null)
+                        {
+                            lastEvent.Clear();
+                            lastEvent = null;
+                        }
                     }
                 }
 

@@ -58,8 +58,9 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
             if (!string.IsNullOrEmpty(account))
             {
                 var userPrinapal = QueryUserPrincipal(account);
-                // A null principal from a failed lookup reaches this constructor, so an unknown
-                // account surfaces here rather than as an empty result.
+                // An account the lookup cannot resolve belongs to no group.
+                if (userPrinapal == null)
+                    yield break;
                 using (var wi = new WindowsIdentity(userPrinapal))
                 {
                     var windowsPrincipal = new WindowsPrincipal(wi);

@@ -248,27 +248,29 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             try
             {
                 logger.Debug(dataServiceCall.CommandText);
-                // Exceptions are logged and swallowed here, so a failed call still completes the
-                // task and postRequest returns true with whatever ResponseText holds.
+                // Exceptions are logged and passed on, so a failed call fails the task and
+                // postRequest returns false with the error.
                 await dataServiceCall.ExecuteAsyncCall();
 
             }
             catch (Exception e)
             {
                 logger.Debug(e.ToString());
+                throw;
             }
         }
         private async Task DataServiceExecuteCallTCP(string strAZServiceType, string ServiceMethodName, string strCommand, bool cmdFlag)
         {
             try
             {
-                // Errors are swallowed here as well, so the caller sees a completed task and reads
-                // aZDBServer.ResponseText, which may hold the reply of an earlier request.
+                // Errors are passed on as well, so the caller sees a failed task instead of
+                // reading aZDBServer.ResponseText, which may hold the reply of an earlier request.
                 await this.AsyncSendAbeAzDbRequest(strAZServiceType, ServiceMethodName, strCommand, cmdFlag);
             }
             catch (Exception e)
             {
                 logger.Debug(e.ToString());
+                throw;
             }
         }
         public bool postRequestTCP(string strAZServiceType, string ServiceMethodName, string strCommand, StringBuilder response)
@@ -523,17 +525,16 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     continue;
                 }
 
-                XmlNode goveringCaseNode = null;
+                XmlNode goveringCaseNode = caseNodeList[0];
                 foreach (XmlNode caseNode in caseNodeList)
                 {
-                    if (caseNode.Attributes["Governing"] != null)
+                    if (caseNode.Attributes["Governing"] != null && caseNode.Attributes["Governing"].Value == "1")
                     {
                         goveringCaseNode = caseNode;
                         break;
                     }
                 }
-                // Assumes a case marked Governing exists; if none is found goveringCaseNode stays
-                // null and this throws.
+                // Without a case marked Governing, the first case is used.
                 XmlNodeList attributesSubList = goveringCaseNode.SelectNodes("Attribute");
 
                 foreach (XmlNode attributeSub in attributesSubList)

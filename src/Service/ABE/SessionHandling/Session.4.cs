@@ -369,7 +369,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     if (first)
                     {
                         OIDs = n.Attributes["OID"].Value;
-                        allOIDs = n.Attributes["OID"].Value;
+                        allOIDs = first2 ? n.Attributes["OID"].Value : allOIDs + "," + n.Attributes["OID"].Value;
                         first2 = false;
                         first = false;
                     }
@@ -576,7 +576,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                     governingCaseName = nameValue;
                                 }
                                 if ((!string.IsNullOrEmpty(specifiedCaseName) && !specifiedCaseName.Equals(nameValue, StringComparison.OrdinalIgnoreCase))
-                                    || (string.IsNullOrEmpty(specifiedCaseName) && Item.Attributes["Governing"] == null)
+                                    || (string.IsNullOrEmpty(specifiedCaseName) && (Item.Attributes["Governing"] == null || Item.Attributes["Governing"].Value != "1"))
                                     || displayedCases.Contains(nameValue))
                                 {
                                     continue;
@@ -599,7 +599,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                             if (Item2.FirstChild.Attributes != null && Item2.FirstChild.Attributes["Data"] != null)
                                             {
                                                 //Retrieve the the item number value
-                                                ItemNumber = Item2.FirstChild.Attributes["Data"].Value;
+                                                ItemNumber = escapeSpecialCharacters(Item2.FirstChild.Attributes["Data"].Value);
                                             }
                                         }//Check if this is one of the requested attributes
                                         else if (attributeNameToValueMap != null && attributeNameToValueMap.ContainsKey(unitValue))
@@ -657,8 +657,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                                                         {
                                                                             pow += "0";
                                                                         }
-                                                                        //Dividing an exponent format number by a power of 10 only needs to update the Exponent within the value
-                                                                        num = num / Convert.ToInt32(pow);
+                                                                        //Dividing an exponent format number by a power of 10 (multiplying for a negative Exponent) only needs to update the Exponent within the value
+                                                                        num = Convert.ToInt32(decMove) < 0 ? num * Convert.ToDouble(pow) : num / Convert.ToDouble(pow);
                                                                         //Apply the format
                                                                         if (node.Attributes["Precision"] != null && !string.IsNullOrEmpty(node.Attributes["Precision"].Value) && node.Attributes["Precision"].Value != "0" && int.TryParse(node.Attributes["Precision"].Value, out output))
                                                                         {
@@ -679,7 +679,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                                                 {
                                                                     XmlNode node = unitNode.SelectSingleNode("Default");
                                                                     //Apply the default formatting for this units, usually a precision
-                                                                    if (node != null && !string.IsNullOrEmpty(node.Attributes["Precision"].Value) && node.Attributes["Precision"].Value != "0")
+                                                                    if (node != null && node.Attributes["Precision"] != null && !string.IsNullOrEmpty(node.Attributes["Precision"].Value) && node.Attributes["Precision"].Value != "0")
                                                                     {
                                                                         attributeNameToValueMap[unitValue].Data = ReformatValue(clientLanguage, num.ToString("F" + node.Attributes["Precision"].Value));
                                                                     }

@@ -122,9 +122,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 					// with the server locale. A Name attribute is required on every Attribute
 					// node, otherwise the comparison throws.
 					theattributes.Sort((a, b) => string.Compare(a.Attributes["Name"].Value, b.Attributes["Name"].Value));
-					// A case with no Attribute children adds no row dictionary, yet its name is
-					// still in casesNames. In that case the header has more case columns than the
-					// scalar rows have cells.
+					// A case with no Attribute children still adds its row dictionary, so every
+					// case column in the header gets a cell.
 					if (theattributes.Count != 0)
 					{
 						foreach (XmlNode xnattributes in theattributes)
@@ -262,9 +261,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 			                                                string exponent = displayFormat.Attributes["Exponent"].Value;
 			                                                // Builds 10^|Exponent| as a digit string. Example:
 			                                                // Exponent 6 gives "1000000", so 1346500 becomes
-			                                                // 1.3465 before formatting. A negative exponent also
-			                                                // divides, because only its magnitude is used. Ten
-			                                                // or more zeros overflow Convert.ToInt32 and throw.
+			                                                // 1.3465 before formatting; a negative exponent
+			                                                // multiplies by it instead.
 			                                                string divisor = "1";
 			                                                int numberOfZeros = Math.Abs(Convert.ToInt32(exponent));
 			                                                for (int i = 0; i < numberOfZeros; i++)
@@ -273,7 +271,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 			                                                }
 			                                                // The division is done in double because value is a
 			                                                // double, so no integer truncation happens.
-			                                                value = value / Convert.ToInt32(divisor);
+			                                                value = Convert.ToInt32(exponent) < 0 ? value * Convert.ToDouble(divisor) : value / Convert.ToDouble(divisor);
 			                                                if (displayFormat.Attributes["Precision"] != null &&
 																!string.IsNullOrEmpty(displayFormat.Attributes["Precision"].Value) &&
 																displayFormat.Attributes["Precision"].Value != "0" &&
@@ -295,10 +293,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 	                                                else // we have no current format; use Default
 	                                                {
 		                                                var displayFormat = dimensionUnit.SelectSingleNode("Default");
-		                                                // Precision is read without a null check on the
-		                                                // attribute, so a Default element that lacks
-		                                                // Precision throws here.
-		                                                if (displayFormat != null && !string.IsNullOrEmpty(displayFormat.Attributes["Precision"].Value) && displayFormat.Attributes["Precision"].Value != "0")
+		                                                if (displayFormat != null && displayFormat.Attributes["Precision"] != null && !string.IsNullOrEmpty(displayFormat.Attributes["Precision"].Value) && displayFormat.Attributes["Precision"].Value != "0")
 														{
 															var decimalPlaces = displayFormat.Attributes["Precision"].Value;
 															attributeObject.Add(curAttribute.Attributes["Name"].Value, ReformatValue(clientLanguage, value.ToString("F" + decimalPlaces)));
@@ -350,9 +345,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 								}
 							}
 						}
-
-						rows.Add(attributeObject);
 					}
+					rows.Add(attributeObject);
 				}
 			}
 			
@@ -581,6 +575,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 						{
 							subAttributeClass = theObject.AttibuteClass;
 							subOID = theObject.OID;
+							subName = theObject.Name;
 							attributeClassView = theObject.AttributeClassView;
 						}
 						htmlOutPut.AddAttribute(HtmlTextWriterAttribute.Class, "attributeRow");
@@ -628,8 +623,6 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 						htmlOutPut.AddAttribute(HtmlTextWriterAttribute.Class, "attrUnits" + " notClick subAttr");
 						htmlOutPut.RenderBeginTag(HtmlTextWriterTag.Td);
 						htmlOutPut.RenderEndTag();
-						// subName stays empty because it is never taken from theObject, so Object
-						// cells render empty in every case.
 						string workingValue = escapeSpecialCharacters(subName);
 						foreach (string caseName in casesNames)
 						{
@@ -704,9 +697,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 						{
 							string caseName = "";
 							string workingValue = "";
-							// Rows come only from cases that have attributes, and each cell's
-							// class and caseName come from that row's c_Name rather than from
-							// casesNames.
+							// There is one row per case, and each cell's class and caseName
+							// come from that row's c_Name.
 							attr.TryGetValue("c_Name", out caseName);
 							attr.TryGetValue(attbName, out workingValue);
 							if (modViewAttrPrivilege == "False")

@@ -167,12 +167,12 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
                 if (Cases.Count != 0)
                 {
-                    // The governing case is the first Case that carries a Governing attribute at
-                    // all; its value is not checked.
-                    XmlNode governCase = null;
+                    // The governing case is the first Case whose Governing attribute is "1".
+                    // Without one, the first Case is used.
+                    XmlNode governCase = Cases[0];
                     foreach (XmlNode governingCase in Cases)
                     {
-                        if (governingCase.Attributes["Governing"] != null)
+                        if (governingCase.Attributes["Governing"] != null && governingCase.Attributes["Governing"].Value == "1")
                         {
                             governCase = governingCase;
                             break;
@@ -201,11 +201,11 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                             {
                                 status = childNode.FirstChild.Attributes["Data"].Value;
                             }
-                            else if (Name == "SubmittedSchematic" && childNode.FirstChild.Attributes["Name"] != null)
+                            else if (Name == "SubmittedSchematic" && childNode.HasChildNodes && childNode.FirstChild.Attributes["Name"] != null)
                             {
                                 submittedDiagram = true;
                             }
-                            else if (Name == "CheckedSchematic" && childNode.FirstChild.Attributes["Name"] != null)
+                            else if (Name == "CheckedSchematic" && childNode.HasChildNodes && childNode.FirstChild.Attributes["Name"] != null)
                             {
                                 checkedDiagram = true;
                             }
@@ -325,10 +325,12 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
         /// <summary>
         /// Turns a day count into a date counted from 1899-12-30. TimeSpan.Parse reads a bare
         /// integer as days, so "2" gives 1900-01-01. The output format follows the current
-        /// culture's short date pattern.
+        /// culture's short date pattern; an empty value stays empty.
         /// </summary>
         private string FormatDate(String days)
         {
+            if (days == "")
+                return days;
             DateTime firstLookupDateTime = new DateTime(1899, 12, 30);
             TimeSpan TS = TimeSpan.Parse(days);
             return (firstLookupDateTime+TS).ToShortDateString();
@@ -494,18 +496,18 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                             break;
                                         case "LastIssuedDate":
                                             // LastIssuedDate is converted through FormatDate, so
-                                            // its Data value must be a string TimeSpan.Parse
-                                            // accepts.
+                                            // its Data value must be empty or a string
+                                            // TimeSpan.Parse accepts.
                                             issuedDate = FormatDate(GetAttributeDataValue(childNode));
                                             break;
                                         case "Status":
                                             status = GetAttributeDataValue(childNode);
                                             break;
                                         case "SubmittedSchematic":
-                                            submittedFlag = childNode.FirstChild.Attributes["Name"] != null;
+                                            submittedFlag = childNode.HasChildNodes && childNode.FirstChild.Attributes["Name"] != null;
                                             break;
                                         case "CheckedSchematic":
-                                            isCheckedDiagram = childNode.FirstChild.Attributes["Name"] != null;
+                                            isCheckedDiagram = childNode.HasChildNodes && childNode.FirstChild.Attributes["Name"] != null;
                                             break;
                                     }
                                 }

@@ -326,9 +326,9 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                         LastIssueDate = FormatDate(GetAttributeDataValue(attr));
                                     } else if (Last_Issued == "Status" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] != null) {
                                         Status = GetAttributeDataValue(attr);
-                                    } else if (Last_Issued == "SubmittedSchematic" && attr.FirstChild.Attributes["Name"] !=null) {
+                                    } else if (Last_Issued == "SubmittedSchematic" && attr.HasChildNodes && attr.FirstChild.Attributes["Name"] !=null) {
                                         isSubmitted = true;
-                                    } else if (Last_Issued == "CheckedSchematic" && attr.FirstChild.Attributes["Name"] != null) {
+                                    } else if (Last_Issued == "CheckedSchematic" && attr.HasChildNodes && attr.FirstChild.Attributes["Name"] != null) {
                                         isChecked = true;
                                     }
                                 }
@@ -408,15 +408,14 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                             writer.RenderEndTag();
                             writer.AddAttribute(HtmlTextWriterAttribute.Class, "IssuedDate");
                             writer.RenderBeginTag(HtmlTextWriterTag.Td);
-                            // The date and reason are written only when "Issued" occurs after the
-                            // first character of the whole Status string, not of statusvalue.
-                            // Every row split from one entry therefore shows the same date and
-                            // reason, and a status that begins with "Issued" shows neither.
-                            writer.Write(Status.IndexOf("Issued") > 0 ? LastIssueDate : String.Empty );
+                            // The date and reason are written when "Issued" occurs anywhere in the
+                            // whole Status string, not in statusvalue. Every row split from one
+                            // entry therefore shows the same date and reason.
+                            writer.Write(Status.IndexOf("Issued") >= 0 ? LastIssueDate : String.Empty );
                             writer.RenderEndTag();
                             writer.AddAttribute(HtmlTextWriterAttribute.Class, "IssuedReason");
                             writer.RenderBeginTag(HtmlTextWriterTag.Td);
-                            writer.Write(Status.IndexOf("Issued") > 0 ? Reason : String.Empty);
+                            writer.Write(Status.IndexOf("Issued") >= 0 ? Reason : String.Empty);
                             writer.RenderEndTag();
                             writer.RenderEndTag();
                         }

@@ -38,6 +38,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             // 0.
             if (encpw.Length != 0)
                 num = aZDBServer.ConnectToWorkspace(application, userName, encpw, fQServername, moniker);
+            if (num != 0)
+                throw new InvalidOperationException("Cannot connect " + userName + " to workspace " + moniker + ": error " + num);
         }
 
         async Task ConnectToWorkspace(AZClientTools.Globals globals, AZClientTools.AZWorkspace workspace,

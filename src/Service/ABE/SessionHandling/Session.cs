@@ -641,6 +641,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 }
                 catch (Exception)
                 {
+                    // A packet that cannot be read is dropped, and receiving goes on.
+                    aZDBServer.SetRcvOutOfBandData();
                 }
             }
         }

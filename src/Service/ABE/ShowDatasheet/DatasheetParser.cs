@@ -35,9 +35,10 @@ namespace Bravilio.ixreRio.Service.ABE.ShowDatasheet
                 }
                 else
                 {
-                    // The text is stored before deserializing. If deserializing throws, document
-                    // still holds the previous datasheet while the text is already new.
+                    // The text is stored before deserializing and the document dropped, so if
+                    // deserializing throws, no datasheet is cached for the new text.
                     accessControlText = accessList;
+                    document = null;
                     using (var reader = XmlReader.Create(new StringReader(accessControlText)))
                     {
                         XmlSerializer deserializer = new XmlSerializer(typeof(XMLMessage));
