@@ -314,21 +314,22 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
         /// <returns></returns>
         public static AccessControl Parse(string accessList)
         {
-            if (accessControl == null || !string.Equals(accessControlText, accessList, StringComparison.Ordinal))
+            // The check, the parse and the result are taken under one lock, and the text is kept
+            // only with the access control parsed from it.
+            lock (objLock)
             {
-                lock (objLock)
+                if (accessControl == null || !string.Equals(accessControlText, accessList, StringComparison.Ordinal))
                 {
                     using (var reader = System.Xml.XmlReader.Create(new StringReader(accessList)))
                     {
                         var xs = new System.Xml.Serialization.XmlSerializer(typeof(AccessControl));
                         var rightForUser = (AccessControl)xs.Deserialize(reader);
                         accessControl = rightForUser;
-                        // The text is kept only with the access control parsed from it.
                         accessControlText = accessList;
                     }
                 }
+                return accessControl;
             }
-            return accessControl;
         }
 
         internal static AccessControl accessControl = null;
