@@ -204,14 +204,15 @@ namespace ServiceAdapter.Tests
 
         /// <summary>
         /// A broker on another loopback address that answers each request of one connection with
-        /// the packet its function gives, and closes the connection where that is null.
+        /// the packet its function gives, and closes the connection where that is null or the
+        /// client has gone.
         /// </summary>
         private sealed class OtherBroker : IDisposable
         {
             public const string Address = "127.0.0.2";
             private readonly TcpListener listener = new TcpListener(IPAddress.Parse(Address), 2231);
 
-            public OtherBroker(Func<byte[], byte[]> answer)
+            public OtherBroker(Func<PacketReader, byte[]> answer)
             {
                 listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
@@ -219,19 +220,12 @@ namespace ServiceAdapter.Tests
                 {
                     using (Socket socket = listener.AcceptSocket())
                     {
+                        PacketReader request;
                         byte[] reply;
-                        while ((reply = answer(read(socket, (int)BitConverter.ToUInt32(read(socket, 4), 0)))) != null)
+                        while ((request = PacketReader.Receive(socket)) != null && (reply = answer(request)) != null)
                             socket.Send(reply);
                     }
                 });
-            }
-
-            private static byte[] read(Socket socket, int count)
-            {
-                var data = new byte[count];
-                for (int done = 0; done < count;)
-                    done += socket.Receive(data, done, count - done, SocketFlags.None);
-                return data;
             }
 
             public void Dispose()
@@ -267,7 +261,7 @@ namespace ServiceAdapter.Tests
                 Assert.Equal(0x80004005u, within(() => client.ConnectToWorkspace("Tests", User, "00", Environment.MachineName, Workspace)));
             }
             // A query answered by a response to another job gets an error code and no text.
-            using (new OtherBroker(request => request[0] == Jobs.SendQuery
+            using (new OtherBroker(request => request.JobType == Jobs.SendQuery
                 ? new PacketWriter(Jobs.Response).DWord(45).DWord(0).Byte(Jobs.ListWorkspace).Text("<ListWorkspace/>").ToBytes(50)
                 : connected))
             {
