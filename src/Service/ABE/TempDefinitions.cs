@@ -31,9 +31,9 @@ namespace Bravilio.ixreRio.Service.ABE
 
         public ABECase(XElement elem)
         {
-            Name = elem.Attribute("Name").Value.ToString();
+            Name = elem.Attribute("Name").Value;
             try
-            { Governing = elem.Attribute("Governing").Value.ToString(); }
+            { Governing = elem.Attribute("Governing").Value; }
             catch(Exception) { }
         }
     }
@@ -85,8 +85,7 @@ namespace Bravilio.ixreRio.Service.ABE
         public JObject JAttributes()
         {
             string s = "{AllCases: '1',OID: " + OID + ",AllAttributes: '0',IncludeAssociations: '0',IncludeSystem:'0',IncludeDeprecated: '1',ForceAttributeView: '0',UnitSet: 'DefaultUnits',ClassView: '',CaseName: ''}";
-            JObject oRes = JObject.Parse(s);
-            return oRes;
+            return JObject.Parse(s);
         }
 
         public ABECase[] Cases
@@ -188,7 +187,6 @@ namespace Bravilio.ixreRio.Service.ABE
 
         public void ListViewOptions()
         {
-            string s_GetOptions = string.Empty; string s_SetOptions = string.Empty;
             string s_keyPath = getKeyPathofName(_userName);
 
             Behavior = getDatasFromKey(s_keyPath, DatasheetOptions.ViewBehavior_Key);
@@ -198,7 +196,6 @@ namespace Bravilio.ixreRio.Service.ABE
 
         public void ListPrintOptions()
         {
-            string s_GetOptions = string.Empty; string s_SetOptions = string.Empty;
             string s_keyPath = getKeyPathofName(_userName);
 
             Behavior = getDatasFromKey(s_keyPath, DatasheetOptions.PrintBehavior_Key);
@@ -212,15 +209,15 @@ namespace Bravilio.ixreRio.Service.ABE
             if (userName == null)
                 return s_result;
 
-            string s = userName;
-            int i = userName.IndexOf(@"\");
+            string accountName = userName;
+            int slashIndex = userName.IndexOf(@"\");
 
-            if (userName.IndexOf(@"\") > 0)
+            if (slashIndex > 0)
             {
-                s = userName.Substring(i + 1);
+                accountName = userName.Substring(slashIndex + 1);
             }
 
-            return registryPath() + s;
+            return registryPath() + accountName;
         }
         private string getDatasFromKey(string s_keypath, string valueName)
         {
@@ -257,11 +254,11 @@ namespace Bravilio.ixreRio.Service.ABE
             }
         }
 
-        public void setDSOptions(MessageInformation obj, StringBuilder response)
+        public void setDSOptions(MessageInformation message, StringBuilder response)
         {
-            JObject psss = obj.Parameters;
-            string s_jsonCommand = obj.ServiceMethod;
-            string Username = obj.Username;
+            JObject parameters = message.Parameters;
+            string s_jsonCommand = message.ServiceMethod;
+            string userName = message.Username;
 
             string s_behaviorKey = string.Empty;
             string s_colorKey = string.Empty;
@@ -271,23 +268,23 @@ namespace Bravilio.ixreRio.Service.ABE
             { s_behaviorKey = DatasheetOptions.ViewBehavior_Key; s_colorKey = DatasheetOptions.ViewColor_Key; }
             else
             { s_behaviorKey = DatasheetOptions.PrintBehavior_Key; s_colorKey = DatasheetOptions.PrintColor_Key; }
-            string subKpath = getKeyPathofName(Username);
+            string keyPath = getKeyPathofName(userName);
 
-            foreach (JProperty json in psss.Properties())
+            foreach (JProperty property in parameters.Properties())
             {
-                if (json.Name == "Behavior")
+                if (property.Name == "Behavior")
                 {
-                    s_behavior = json.Value.ToString();
+                    s_behavior = property.Value.ToString();
                 }
-                if (json.Name == "Colors")
+                if (property.Name == "Colors")
                 {
-                    s_colors = json.Value.ToString();
+                    s_colors = property.Value.ToString();
                 }
 
             }
 
-            setDatasUnderKey(subKpath, s_behaviorKey, s_behavior, response);
-            setDatasUnderKey(subKpath, s_colorKey, s_colors, response);
+            setDatasUnderKey(keyPath, s_behaviorKey, s_behavior, response);
+            setDatasUnderKey(keyPath, s_colorKey, s_colors, response);
              
         }
         public override string ToString()
@@ -323,8 +320,7 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
                     using (var reader = System.Xml.XmlReader.Create(new StringReader(accessList)))
                     {
                         var xs = new System.Xml.Serialization.XmlSerializer(typeof(AccessControl));
-                        var rightForUser = (AccessControl)xs.Deserialize(reader);
-                        accessControl = rightForUser;
+                        accessControl = (AccessControl)xs.Deserialize(reader);
                         accessControlText = accessList;
                     }
                 }
@@ -369,14 +365,12 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
                 result.DeniedOrPrivilegeList = true;
                 // A user without any right gets an empty list.
                 List<PrivilegeRight> list = InternalGetPrivilegeList(userName, accessControl);
-                var s = new { List = list, Action = action, CID = CID };
-                string content = Newtonsoft.Json.JsonConvert.SerializeObject(s);
-                result.Detail = content;
+                var privilegeList = new { List = list, Action = action, CID = CID };
+                result.Detail = Newtonsoft.Json.JsonConvert.SerializeObject(privilegeList);
             }
             else
             {
-                bool flag = InternalCheckPrivilege(userName, requiredRight, accessControl);
-                if (flag)
+                if (InternalCheckPrivilege(userName, requiredRight, accessControl))
                 {
                     result.DeniedOrPrivilegeList = false;
                     return result;
@@ -393,8 +387,8 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
             {
                 return true;
             }
-            Process CurProcess = Process.GetCurrentProcess();
-            if (CurProcess.ProcessName == "ServiceAdapter" || CurProcess.ProcessName == "ResourceAdapter")
+            Process currentProcess = Process.GetCurrentProcess();
+            if (currentProcess.ProcessName == "ServiceAdapter" || currentProcess.ProcessName == "ResourceAdapter")
             {
                 foreach (var group in LDAPUtility.ContainMember(accessControl.Users, userName))
                 {
@@ -416,8 +410,8 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
         {
             var user = accessControl.GetUser(userName);
             var list = user.GetPrivilege();
-            Process CurProcess = Process.GetCurrentProcess();
-            if (CurProcess.ProcessName == "ServiceAdapter" || CurProcess.ProcessName == "ResourceAdapter")
+            Process currentProcess = Process.GetCurrentProcess();
+            if (currentProcess.ProcessName == "ServiceAdapter" || currentProcess.ProcessName == "ResourceAdapter")
             {
                 if (!LDAPUtility.CheckUserPrincipal(userName))
                 {
@@ -502,11 +496,11 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
         {
             if (string.IsNullOrEmpty(roleName))
                 return null;
-            foreach (var r in control.Roles)
+            foreach (var role in control.Roles)
             {
-                if (r.Name == roleName)
+                if (role.Name == roleName)
                 {
-                    return r;
+                    return role;
                 }
             }
 
