@@ -12,7 +12,7 @@ namespace Bravilio.ixreRio.Service.ABE.ShowDatasheet
     /// </summary>
     public static class DatasheetHelp
     {
-        private static string accessControlText = string.Empty;
+        private static string datasheetText = string.Empty;
         private static ShowDatasheet document = null;
         private static object objLock = new object();
         
@@ -20,7 +20,7 @@ namespace Bravilio.ixreRio.Service.ABE.ShowDatasheet
         /// Deserializes an XMLMessage string and returns its datasheet with fields grouped by page.
         /// Only the most recent datasheet is cached.
         /// </summary>
-        public static ShowDatasheet Parse(string accessList)
+        public static ShowDatasheet Parse(string messageText)
         {
             // The cached text and document are static and shared by all callers. The lock keeps a
             // check and a replace from interleaving between threads.
@@ -29,7 +29,7 @@ namespace Bravilio.ixreRio.Service.ABE.ShowDatasheet
                 // The cache key is the exact XML text, compared ordinally. Any difference, even
                 // whitespace or case, forces a full deserialize. A hit returns the same shared
                 // instance, so changes a caller makes to it are seen by later callers.
-                if (document != null && string.Equals(accessControlText, accessList, StringComparison.Ordinal))  //When the same datasheet , no need to deseriaze and generating ShowDatasheet 
+                if (document != null && string.Equals(datasheetText, messageText, StringComparison.Ordinal))  //When the same datasheet , no need to deseriaze and generating ShowDatasheet 
                 {                                                                                               // datasheet again   
                     return document;                                                                            
                 }
@@ -37,9 +37,9 @@ namespace Bravilio.ixreRio.Service.ABE.ShowDatasheet
                 {
                     // The text is stored before deserializing and the document dropped, so if
                     // deserializing throws, no datasheet is cached for the new text.
-                    accessControlText = accessList;
+                    datasheetText = messageText;
                     document = null;
-                    using (var reader = XmlReader.Create(new StringReader(accessControlText)))
+                    using (var reader = XmlReader.Create(new StringReader(datasheetText)))
                     {
                         XmlSerializer deserializer = new XmlSerializer(typeof(XMLMessage));
                         XMLMessage xmlMessage = (XMLMessage)deserializer.Deserialize(reader);
@@ -66,8 +66,7 @@ namespace Bravilio.ixreRio.Service.ABE.ShowDatasheet
             serializer.Serialize(sw, xmlMessage);
             // StringWriter encodes as UTF-16, so the XML declaration says utf-16 whatever encoding
             // the string is later sent in.
-            string messageString = sw.GetStringBuilder().ToString();
-            return messageString;
+            return sw.GetStringBuilder().ToString();
         }
     }
 
