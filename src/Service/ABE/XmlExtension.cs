@@ -14,8 +14,6 @@ namespace Bravilio.ixreRio.Service.ABE
         /// </summary>
         public static string ToXml(this XMLMessage msg)
         {
-            string XMLString = null;
-
             if (msg != null)
             {
                 var serializer = new XmlSerializer(typeof(XMLMessage));
@@ -23,7 +21,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 serializer.Serialize(writer, msg);
                 return writer.GetStringBuilder().ToString();
             }
-            return XMLString;
+            return null;
         }
 
         /// <summary>
@@ -32,8 +30,6 @@ namespace Bravilio.ixreRio.Service.ABE
         /// </summary>
         public static string ToXml<T>(this object msg)
         {
-            string XMLString = null;
-
             if (msg != null)
             {
                 var serializer = new XmlSerializer(typeof(T));
@@ -41,7 +37,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 serializer.Serialize(writer, msg);
                 return writer.GetStringBuilder().ToString();
             }
-            return XMLString;
+            return null;
         }
 
         /// <summary>
@@ -53,12 +49,12 @@ namespace Bravilio.ixreRio.Service.ABE
             // Replacements run in the dictionary's enumeration order, and each one sees the output
             // of the earlier ones. With keys "\r\n" then "\n", a CRLF is handled whole, but the
             // reverse order would leave a bare "\r".
-            var temp = input;
+            var result = input;
             foreach (var key in replace.Keys)
             {
-                temp = temp.Replace(key, replace[key]);
+                result = result.Replace(key, replace[key]);
             }
-            return input = temp;
+            return result;
         }
 
         /// <summary>
