@@ -61,9 +61,9 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
                 // An account the lookup cannot resolve belongs to no group.
                 if (userPrinapal == null)
                     yield break;
-                using (var wi = new WindowsIdentity(userPrinapal))
+                using (var windowsIdentity = new WindowsIdentity(userPrinapal))
                 {
-                    var windowsPrincipal = new WindowsPrincipal(wi);
+                    var windowsPrincipal = new WindowsPrincipal(windowsIdentity);
 
                     foreach (var group in groups)
                     {
@@ -91,11 +91,11 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
             {
                 try
                 {
-                    var result = searcher.FindOne();
-                    var convertResult = Convert(result);
-                    if (convertResult != null)
+                    var searchResult = searcher.FindOne();
+                    var principalName = Convert(searchResult);
+                    if (principalName != null)
                     {
-                        return convertResult;
+                        return principalName;
                     }
                 }
                 catch (Exception)
@@ -159,12 +159,12 @@ namespace Bravilio.ixreRio.Service.ABE.Permission
             // "corporate.example.com"; a name with no dot, such as a single-label domain, never
             // matches.
             domainName += ".";
-            var result = domains.FirstOrDefault(item => item.StartsWith(domainName, StringComparison.InvariantCultureIgnoreCase));
-            if (result != null) return result;
+            var knownDomain = domains.FirstOrDefault(domain => domain.StartsWith(domainName, StringComparison.InvariantCultureIgnoreCase));
+            if (knownDomain != null) return knownDomain;
             // On a cache miss the whole list is rebuilt from the current domain and its trusts,
             // then searched once more.
             domains = GetDomains().ToList();
-            return domains.FirstOrDefault(item => item.StartsWith(domainName, StringComparison.InvariantCultureIgnoreCase));
+            return domains.FirstOrDefault(domain => domain.StartsWith(domainName, StringComparison.InvariantCultureIgnoreCase));
         }
         private static string Convert(SearchResult result)
         {
