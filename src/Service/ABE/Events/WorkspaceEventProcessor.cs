@@ -131,7 +131,6 @@ namespace Bravilio.ixreRio.Service.ABE.Events
                 {
                     string _workspace = workspace.Trim();
                     string _source = source.Trim();
-                    string _oid = oid.Trim();
 
                     ISet<string> targets = new HashSet<string>();
                     targets.Add(oid);
@@ -251,11 +250,11 @@ namespace Bravilio.ixreRio.Service.ABE.Events
                 {
                     if (events[workspace].Targets != null)
                     {
-                        foreach (string classes in events[workspace].Targets.Keys)
+                        foreach (string className in events[workspace].Targets.Keys)
                         {
                             // These sets are cleared after the handler returns, so a handler must
                             // copy any Targets data it wants to keep beyond the call.
-                            events[workspace].Targets[classes].Clear();
+                            events[workspace].Targets[className].Clear();
                         }
                     }
                     events[workspace].Targets.Clear();
