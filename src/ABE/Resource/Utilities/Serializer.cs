@@ -87,12 +87,11 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
         {
             int i = 0;
 
-            byte* pBuf1 = (byte*)&len;
-            byte fourByteArr1 = 4;
+            byte* pLen = (byte*)&len;
 
-            for (i = 0; i < fourByteArr1; i++)
+            for (i = 0; i < StateObject.SizeOfDataLen; i++)
             {
-                m_buf.Insert(i, pBuf1[i]);
+                m_buf.Insert(i, pLen[i]);
             }
         }
 
@@ -111,8 +110,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
         /// </summary>
         public void pushback(OhMessageHeader header)
         {
-            byte temp = (byte)header.jobType;
-            m_buf.Add(temp);
+            m_buf.Add((byte)header.jobType);
             push_back(header.seqNum);
             push_back(header.compression);
             m_buf.Add(header.elemsCount);
@@ -145,12 +143,12 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             m_buf.Add((byte)EDataType.eDataTypeByteArray);
             if (pWideCharData != null)
             {
-                byte[] array = Encoding.ASCII.GetBytes(pWideCharData);
-                int length = array.Length;
+                byte[] asciiBytes = Encoding.ASCII.GetBytes(pWideCharData);
+                int length = asciiBytes.Length;
 
                 for (int i = 0; i < length; i++)
                 {
-                    m_buf.Add(array[i]);
+                    m_buf.Add(asciiBytes[i]);
                 }
             }
             else
@@ -166,11 +164,11 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
 
             // A null pointer writes a zero length whatever dwSize says, so the length prefix
             // always matches the bytes that follow.
-            uint tDwSize = (pData == null ? 0 : dwSize);
-            push_back(tDwSize);
+            uint sizeToWrite = (pData == null ? 0 : dwSize);
+            push_back(sizeToWrite);
             if (pData != null && dwSize > 0)
             {
-                for (int i = 0; i < tDwSize; i++)
+                for (int i = 0; i < sizeToWrite; i++)
                     m_buf.Add(*(pData + i));
             }
         }
@@ -180,18 +178,18 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             m_buf.Add((byte)EDataType.eDataTypeAZWString);
             if (pWideCharData != null)
             {
-                byte[] array = Encoding.ASCII.GetBytes(pWideCharData);
-                int length = array.Length;
+                byte[] asciiBytes = Encoding.ASCII.GetBytes(pWideCharData);
+                int length = asciiBytes.Length;
 
                 for (int i = 0; i < length; i++)
                 {
-                    m_buf.Add(array[i]);
+                    m_buf.Add(asciiBytes[i]);
                 }
 
                 // Two bytes of 8 end the string, matching arrDelim, so the text itself must not
                 // contain that character.
-                m_buf.Add((byte)8);
-                m_buf.Add((byte)8);
+                m_buf.Add((byte)arrDelim[0]);
+                m_buf.Add((byte)arrDelim[0]);
             }
             else
             {
