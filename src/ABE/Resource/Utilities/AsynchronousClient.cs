@@ -14,8 +14,8 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
         #region Constants
         private const UInt32 MajorVersion = 380;
         private const UInt32 MinorVersion = 0;
-        private const Int32 RespHdrLen = (11 * sizeof(UInt32) + sizeof(Byte));          // 21
-        private const Int32 MsgHdrLen = (7 * sizeof(UInt32) + 3);                       // 19
+        private const Int32 RespHdrLen = (11 * sizeof(UInt32) + sizeof(Byte));          // 45
+        private const Int32 MsgHdrLen = (7 * sizeof(UInt32) + 3);                       // 31
 
         private const Int32 port = 2231;
 
@@ -238,7 +238,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
 
                 state.pktLen = 0;
                 // Begin receiving the data from the remote device.
-                clientSock.BeginReceive(state.buffer, 0, 4, 0,
+                clientSock.BeginReceive(state.buffer, 0, StateObject.SizeOfDataLen, 0,
                     new AsyncCallback(ReceiveCallback), state);
                 }
             catch (Exception e)
@@ -263,8 +263,8 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
                     if (state.pktLen == 0)
                         {
                         state.pktLen = (BitConverter.ToUInt32(state.buffer, 0));
-                        if (bytesRead > 4 && globalSb.Length < state.pktLen)
-                            globalSb.Append(enc.GetString(state.buffer, 4, bytesRead - 4));
+                        if (bytesRead > StateObject.SizeOfDataLen && globalSb.Length < state.pktLen)
+                            globalSb.Append(enc.GetString(state.buffer, StateObject.SizeOfDataLen, bytesRead - StateObject.SizeOfDataLen));
                         }
                     else
                         {
@@ -299,7 +299,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
                     // Continue reading if we didn't receive it all
                     bytesToRead = (state.pktLen - globalSb.Length);
                     Array.Clear(state.buffer, 0, StateObject.BufferSize);
-                    if (bytesToRead <= 8192)
+                    if (bytesToRead <= StateObject.BufferSize)
                         {
                         clientSock.BeginReceive(state.buffer, 0, (int)bytesToRead, 0,
                                     new AsyncCallback(ReceiveCallback), state);
@@ -347,7 +347,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
                 state.pktLen = 0;
                 state.lastbytesread = 0;
                 // Begin receiving the data from the remote device.
-                clientSock.BeginReceive(state.buffer, 0, RespHdrLen + 4, 0,
+                clientSock.BeginReceive(state.buffer, 0, RespHdrLen + StateObject.SizeOfDataLen, 0,
                     new AsyncCallback(ReceiveCallbackXML), state);
                 }
             catch (Exception e)
@@ -378,23 +378,23 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
                         global_index = 0;
                         state.pktLen = (BitConverter.ToUInt32(state.buffer, 0));
 
-                        if (bytesRead >= (RespHdrLen + 4) && (UInt32)bytesRead <= state.pktLen + 4)
+                        if (bytesRead >= (RespHdrLen + StateObject.SizeOfDataLen) && (UInt32)bytesRead <= state.pktLen + StateObject.SizeOfDataLen)
                             {
-                            if (state.buffer[4] == 0x3c)
+                            if (state.buffer[StateObject.SizeOfDataLen] == (byte)OhMessageHeader.JobType.Job_AZMessages)
                                 {
-                                hdr.Append(enc.GetString(state.buffer, 4, MsgHdrLen));
+                                hdr.Append(enc.GetString(state.buffer, StateObject.SizeOfDataLen, MsgHdrLen));
                                 hdr_len = MsgHdrLen;
-                                payload_len = bytesRead - (hdr_len + 4);
+                                payload_len = bytesRead - (hdr_len + StateObject.SizeOfDataLen);
                                 }
-                            else if (state.buffer[4] == 0x46)
+                            else if (state.buffer[StateObject.SizeOfDataLen] == (byte)OhMessageHeader.JobType.Job_AZResponse)
                                 {
-                                hdr.Append(enc.GetString(state.buffer, 4, RespHdrLen));
+                                hdr.Append(enc.GetString(state.buffer, StateObject.SizeOfDataLen, RespHdrLen));
                                 hdr_len = RespHdrLen;
-                                payload_len = bytesRead - (hdr_len + 4);
+                                payload_len = bytesRead - (hdr_len + StateObject.SizeOfDataLen);
                                 }
                             else
                                 {
-                                bytesToRead = (int)(state.pktLen + 4) - bytesRead;
+                                bytesToRead = (int)(state.pktLen + StateObject.SizeOfDataLen) - bytesRead;
                                 }
 
 
@@ -407,12 +407,12 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
                                 }
                             if ((payload_len > 0) && (global_index + hdr.Length <= state.pktLen - payload_len))
                                 {
-                                Array.ConstrainedCopy(state.buffer, 4 + hdr.Length, global_data, global_index, payload_len);
+                                Array.ConstrainedCopy(state.buffer, StateObject.SizeOfDataLen + hdr.Length, global_data, global_index, payload_len);
 
                                 global_index = global_index + payload_len;
                                 }
 
-                            bytesToRead = (int)(state.pktLen + 4) - bytesRead;
+                            bytesToRead = (int)(state.pktLen + StateObject.SizeOfDataLen) - bytesRead;
                             }
                         }
                     else
@@ -433,7 +433,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
                         // Continue reading if we didn't receive it all
                         Array.Clear(state.buffer, 0, StateObject.BufferSize);
 
-                        if (bytesToRead <= 8192)
+                        if (bytesToRead <= StateObject.BufferSize)
                             {
                             clientSock.BeginReceive(state.buffer, 0, bytesToRead, 0,
                                         new AsyncCallback(ReceiveCallbackXML), state);
@@ -601,8 +601,8 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
                         {
                         if (client.Poll(0, SelectMode.SelectWrite) && !client.Poll(0, SelectMode.SelectError))
                             {
-                            byte[] tObject = new byte[1];
-                            if (client.Receive(tObject, SocketFlags.Peek) == 0)
+                            byte[] peekBuffer = new byte[1];
+                            if (client.Receive(peekBuffer, SocketFlags.Peek) == 0)
                                 {
                                 SetSocketError();
                                 Thread.Sleep(30 * 1000);
@@ -660,23 +660,22 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             sendDone.WaitOne();
 
             UInt32 size;
-            UInt32 ExpSeqNum = 0;
+            UInt32 offset = 0;
             UInt32 actLen;
             receiveDone.Reset();
             Receive(client, false);
             receiveDone.WaitOne();
             actLen = (UInt32)response.Length;
-            byte[] data_response = new byte[actLen];
-            data_response = enc.GetBytes(response);
-            ExpSeqNum = 0;
-            while (ExpSeqNum < actLen)
+            byte[] data_response = enc.GetBytes(response);
+            offset = 0;
+            while (offset < actLen)
                 {
                 size = actLen;
                 var data_mesg = new Byte[size];
 
-                Array.ConstrainedCopy(data_response, (int)ExpSeqNum, data_mesg, 0, (int)size);
+                Array.ConstrainedCopy(data_response, (int)offset, data_mesg, 0, (int)size);
                 wsList = ProcessResponseForListWorkspace(data_mesg, size);
-                ExpSeqNum += size;
+                offset += size;
                 }
 
             globalSb.Clear();
@@ -736,7 +735,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             sendDone.WaitOne();
 
             UInt32 size;
-            UInt32 ExpSeqNum = 0;
+            UInt32 offset = 0;
             UInt32 actLen;
             response = String.Empty;
             receiveDone.Reset();
@@ -746,15 +745,15 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             actLen = (UInt32)response.Length;
             byte[] data_response = enc.GetBytes(response);
             String userToken = null;
-            ExpSeqNum = 0;
-            while (ExpSeqNum < actLen)
+            offset = 0;
+            while (offset < actLen)
                 {
                 size = actLen;
                 var data_mesg = new Byte[size];
 
-                Array.ConstrainedCopy(data_response, (int)ExpSeqNum, data_mesg, 0, (int)size);
+                Array.ConstrainedCopy(data_response, (int)offset, data_mesg, 0, (int)size);
                 userToken = ProcessResponseForUserToken(data_mesg, size);
-                ExpSeqNum += size;
+                offset += size;
                 }
 
             globalSb.Clear();
@@ -812,7 +811,7 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             sendDone.WaitOne();
 
             UInt32 size;
-            UInt32 ExpSeqNum = 0;
+            UInt32 offset = 0;
             UInt32 actLen;
             response = String.Empty;
 
@@ -827,17 +826,17 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             actLen = (UInt32)response.Length;
 
             byte[] data_response = enc.GetBytes(response);
-            ExpSeqNum = 0;
+            offset = 0;
 
-            while (ExpSeqNum < actLen)
+            while (offset < actLen)
                 {
                 size = actLen;
                 var data_mesg = new Byte[size];
 
-                Array.ConstrainedCopy(data_response, (int)ExpSeqNum, data_mesg, 0, (int)size);
+                Array.ConstrainedCopy(data_response, (int)offset, data_mesg, 0, (int)size);
                 errCode = ProcessResponseForConnectToWorkspace(data_mesg, size);
 
-                ExpSeqNum += size;
+                offset += size;
                 }
 
             globalSb.Clear();
@@ -911,12 +910,11 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             {
             OhMessageHeader.JobType waitOnJobType = OhMessageHeader.JobType.Job_AZSendQuery;
             UInt32 actLen = 0;
-            UInt32 ExpSeqNum = 0;
+            UInt32 offset = 0;
             UInt32 errCode = 0;
             UInt32 pkt_Len = (UInt32)response_data.Length;
             UInt32 hdr_Len = (UInt32)respHdr.Length;
-            byte[] data_response = new byte[hdr_Len];
-            data_response = enc.GetBytes(respHdr);
+            byte[] data_response = enc.GetBytes(respHdr);
 
             if (pkt_Len != 0)
                 {
@@ -934,15 +932,15 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
                 }
 
             UInt32 size;
-            ExpSeqNum = 0;
-            while (ExpSeqNum < (pkt_Len + hdr_Len))
+            offset = 0;
+            while (offset < (pkt_Len + hdr_Len))
                 {
                 actLen = pkt_Len + hdr_Len;
                 var data_mesg = new Byte[actLen];
-                Array.ConstrainedCopy(data_response, (int)ExpSeqNum, data_mesg, 0, (int)hdr_Len);
-                Array.ConstrainedCopy(response_data, (int)ExpSeqNum, data_mesg, (int)hdr_Len, (int)pkt_Len);
+                Array.ConstrainedCopy(data_response, (int)offset, data_mesg, 0, (int)hdr_Len);
+                Array.ConstrainedCopy(response_data, (int)offset, data_mesg, (int)hdr_Len, (int)pkt_Len);
                 errCode = ProcessResponseFromAZDBServer(data_mesg, actLen, &waitOnJobType);
-                ExpSeqNum += actLen;
+                offset += actLen;
                 }
 
             *jobType = waitOnJobType;
@@ -959,7 +957,6 @@ namespace Bravilio.ixreRio.ABE.Resource.Utilities
             Deserializer deser = new Deserializer();
             OhMessageHeader.JobType jobtype = Deserializer.PeekJobType(&first, data_len);
             *jType = jobtype;
-            String respText = String.Empty;
             String cmdText = String.Empty;
 
             if (jobtype == OhMessageHeader.JobType.Job_AZMessages)
