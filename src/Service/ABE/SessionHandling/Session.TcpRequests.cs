@@ -18,7 +18,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
         public async Task OpenSessionAsync(AZClientTools.Globals globals, AZClientTools.AZWorkspace workspace,
             string application, string userName, string passWord, string fQServername, string moniker)
         {
-            uint num = 0;
+            uint connectResult = 0;
             aZDBServer.ConnecttoBusinessServer(Environment.MachineName);
 
             // The negotiated key must come from this same broker session, because the password is
@@ -34,12 +34,12 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             // password is encrypted the same way.
             encpw = Encryption.AbeStrEncrypt(negoK, pw);
 
-            // If encryption yields an empty string, no workspace connect is tried, and num stays
+            // If encryption yields an empty string, no workspace connect is tried, and connectResult stays
             // 0.
             if (encpw.Length != 0)
-                num = aZDBServer.ConnectToWorkspace(application, userName, encpw, fQServername, moniker);
-            if (num != 0)
-                throw new InvalidOperationException("Cannot connect " + userName + " to workspace " + moniker + ": error " + num);
+                connectResult = aZDBServer.ConnectToWorkspace(application, userName, encpw, fQServername, moniker);
+            if (connectResult != 0)
+                throw new InvalidOperationException("Cannot connect " + userName + " to workspace " + moniker + ": error " + connectResult);
         }
 
         async Task ConnectToWorkspace(AZClientTools.Globals globals, AZClientTools.AZWorkspace workspace,
@@ -84,14 +84,14 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 aZDBServer.SendRequestToAZDBServer(strAZServiceType, ServiceMethodName, strCommand, cmdFlag);
 
                 aZDBServer.UpdateNumOfAttempts();
-                int num = aZDBServer.GetNumOfAttempts();
+                int attempts = aZDBServer.GetNumOfAttempts();
                 // The loop stops on the first send that leaves both ResponseText and CommandText
                 // set, or after the third attempt, so the server gets at most three sends per
                 // call. A third failed send leaves the last response in place without any error.
-                if ((aZDBServer.ResponseText != null && aZDBServer.CommandText != null) || num >= 3)
+                if ((aZDBServer.ResponseText != null && aZDBServer.CommandText != null) || attempts >= 3)
                     break;
                 // Logged only when another attempt follows, so the value is 1 or 2.
-                logger.Debug("invalid response try again " + num);
+                logger.Debug("invalid response try again " + attempts);
             }
 
             // Reset again afterwards so the next request starts its count at zero.
