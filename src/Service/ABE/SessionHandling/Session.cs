@@ -218,7 +218,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     string sValue = "(" + correlationID + ") Header: " + pHeader + " Body: " + pBody;
                     logger.Debug(sValue);
                     eventType = "DatasheetUpdate";
-                    var xmlString = pBody.ToString();
+                    var xmlString = pBody;
                     // IndexOf(...) > 0 means a match at position 0 is not counted. Only a tag that
                     // appears after some leading text triggers the sketch-field rewrite.
                     if (xmlString.IndexOf("<ShowSketchField") > 0)
@@ -253,7 +253,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
                     // The body is converted from XML to JSON first. Only then is it wrapped with
                     // the header and the event type "DatasheetUpdate".
-                    sResult = abeMessageUtility.convertXMLtoJSON(pBody.ToString());
+                    sResult = abeMessageUtility.convertXMLtoJSON(pBody);
                     sResult = abeMessageUtility.DSUpdateMessageToJSON(pHeader, sResult, eventType);
 
                     sendWebsocketMessage(sResult);
@@ -381,9 +381,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                 {
                                     ds.Append("[");
 
-                                    foreach (string ioid in oids)
+                                    foreach (string oid in oids)
                                     {
-                                        var oid = ioid;
                                         ds.Append("\"");
                                         ds.Append(oid);
                                         ds.Append("\",");
@@ -421,9 +420,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                             {
                                 ds.Append("[");
 
-                                foreach (string ioid in oids)
+                                foreach (string oid in oids)
                                 {
-                                    var oid = ioid;
                                     ds.Append("\"");
                                     ds.Append(oid);
                                     ds.Append("\",");
@@ -536,14 +534,12 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 try
                 {
                     string rcvdString = "";
-                    string otherString = "";
                     // The out-of-band flag is reset before waiting, so only data that arrives
                     // after this point releases the wait.
                     aZDBServer.ResetOutOfBandData();
                     //************** Data Service Message Outband Receivess ********//
                     aZDBServer.WaitOnOutOfBandData();
-                    otherString = aZDBServer.CommandText;
-                    rcvdString = otherString;
+                    rcvdString = aZDBServer.CommandText;
                     if (rcvdString != null)
                     {
                         string sHeader = "";
@@ -574,8 +570,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                             {
                                 XmlNode headNode = headNodes[i];
                                 XmlNode bodyNode = bodyNodes[i];
-                                sHeader = headNode.InnerText.ToString();
-                                sBody = bodyNode.InnerText.ToString();
+                                sHeader = headNode.InnerText;
+                                sBody = bodyNode.InnerText;
                                 // Each pair goes through the same path as a COM datasheet update.
                                 // That path logs, converts and forwards it, and ignores it once
                                 // closing is set.
@@ -866,9 +862,9 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                         // within web socket it's filtered out earlier itself.
                         // b) The Request and Service method has correct and consistent info. If it's not the web socket handler already
                         // sends the error report back to the web client.
-                        StringBuilder result = this.handleRequest(messageObj);
+                        StringBuilder response = this.handleRequest(messageObj);
 
-                        output = handleResponse(messageObj, result, clientLanguage);
+                        output = handleResponse(messageObj, response, clientLanguage);
                     }
                 }
 
