@@ -122,17 +122,17 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                         this.ListDimensionUnits(user, service, command, response);
                         break;
                     case "ChangeDimensionUnit":
-                        List<PrivilegeRight> lists = AccessControlHelper.InternalGetPrivilegeList(user, AccessControlHelper.Parse(GetAccessControl()));
-                        PrivilegeRight privilegeRight = lists.First(p => p.Name == "Globally Change Display Units");
-                        if (privilegeRight != null && privilegeRight.Granted == "2")
+                        List<PrivilegeRight> unitPrivileges = AccessControlHelper.InternalGetPrivilegeList(user, AccessControlHelper.Parse(GetAccessControl()));
+                        PrivilegeRight changeUnitsRight = unitPrivileges.First(p => p.Name == "Globally Change Display Units");
+                        if (changeUnitsRight != null && changeUnitsRight.Granted == "2")
                         {
                             this.ChangeDimensionUnit(user, service, command, response);
                         }
                         break;
                     case "ChangeDimensionSet":
-                        List<PrivilegeRight> lists1 = AccessControlHelper.InternalGetPrivilegeList(user, AccessControlHelper.Parse(GetAccessControl()));
-                        PrivilegeRight privilegeRight1 = lists1.First(p => p.Name == "Globally Change Display Units");
-                        if (privilegeRight1 != null && privilegeRight1.Granted == "2")
+                        List<PrivilegeRight> setPrivileges = AccessControlHelper.InternalGetPrivilegeList(user, AccessControlHelper.Parse(GetAccessControl()));
+                        PrivilegeRight changeSetRight = setPrivileges.First(p => p.Name == "Globally Change Display Units");
+                        if (changeSetRight != null && changeSetRight.Granted == "2")
                         {
                             postRequest(service, serviceMethod, command, response);
                         }
@@ -421,8 +421,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     responseText = this.aZDBServer.CommandText;
                     if (responseText != null)
                     {
-                        string parentName = "";
-                        string parentValue = "";
+                        string header = "";
+                        string body = "";
                         XmlDocument xmlDoc = new XmlDocument();
                         xmlDoc.LoadXml(responseText);
                         XmlNodeList headList = xmlDoc.GetElementsByTagName("Head");
@@ -442,9 +442,9 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
                             for (int i = 0; i < headCount; i++)
                             {
-                                parentName = headList[i].InnerText.ToString();
-                                parentValue = bodyList[i].InnerText.ToString();
-                                DSUpdateEventEventHandler(parentName, parentValue);
+                                header = headList[i].InnerText;
+                                body = bodyList[i].InnerText;
+                                DSUpdateEventEventHandler(header, body);
 
                             }
                         }
@@ -475,17 +475,17 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
             postRequest(service, deleteFolderMethod, command, response);
 
-            String singleVal = getSingleAttributeValue(cmd, "FolderID");
-            if (!String.IsNullOrWhiteSpace(singleVal))
+            String deletedFolderId = getSingleAttributeValue(cmd, "FolderID");
+            if (!String.IsNullOrWhiteSpace(deletedFolderId))
             {
                 string deploymentType = getDeploymentType();
                 if (deploymentType == "ABEFEEDMU")
                 {
-                    workspaceEventProcessor.addWorkspaceEvent(this.SessionID, this.workspaceName, "Folder", singleVal);
+                    workspaceEventProcessor.addWorkspaceEvent(this.SessionID, this.workspaceName, "Folder", deletedFolderId);
                 }
                 else
                 {
-                    workspaceEventProcessor.addWorkspaceEvent(this.workspace.SessionID, this.workspaceName, "Folder", singleVal);
+                    workspaceEventProcessor.addWorkspaceEvent(this.workspace.SessionID, this.workspaceName, "Folder", deletedFolderId);
                 }
             }
         }
@@ -500,10 +500,10 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 XAttribute attr = parsed.Attribute(attrName);
                 if (attr != null)
                 {
-                    String val = attr.Value.ToString();
+                    String val = attr.Value;
                     if (val != null)
                     {
-                        ret = val.ToString();
+                        ret = val;
                     }
                 }
             }
@@ -551,7 +551,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 {
                     foreach (XElement e in elements)
                     {
-                        String targetId = e.Attribute(attrName).Value.ToString();
+                        String targetId = e.Attribute(attrName).Value;
                         String targetClass = "Deleted";
                         if (!ret.ContainsKey(targetClass))
                         {
@@ -608,14 +608,12 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             IDictionary<string, string> dictionary = new Dictionary<string, string>();
             dictionary.Add("1", "DisplayName");
             dictionary.Add("2", "Class");
-            string command = ExplorerServiceMessageCreator.createGetFolderContentsMessage(oid, dictionary);
-            return command;
+            return ExplorerServiceMessageCreator.createGetFolderContentsMessage(oid, dictionary);
         }
 
         private string createRemoveFolderContentCommand(string folderOID, ISet<String> oids)
         {
-            string command = ExplorerServiceMessageCreator.createRemoveFolderContentMessage(folderOID, oids);
-            return command;
+            return ExplorerServiceMessageCreator.createRemoveFolderContentMessage(folderOID, oids);
         }
 
         private XmlElement getRootNode(String serverResponse)
@@ -632,43 +630,43 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
         {
             string message = messageObj.Message;
             string serviceMethod = messageObj.ServiceMethod;
-            string command = messageObj.CID;
+            string cid = messageObj.CID;
             String extCmd = String.Empty;
-            String rslt = response.ToString();
-            if (rslt.IndexOf("<ShowSketchField") > 0) updateSketchFieldInResponse(response);
+            String responseText = response.ToString();
+            if (responseText.IndexOf("<ShowSketchField") > 0) updateSketchFieldInResponse(response);
             switch (serviceMethod)
             {
                 case "GetFile":
-                    if (rslt.Contains("\r"))
+                    if (responseText.Contains("\r"))
                     {
                         response.Remove(0, response.Length);
-                        response.Append(FileServiceAddIn.AnalizeResponse(rslt));
+                        response.Append(FileServiceAddIn.AnalizeResponse(responseText));
                     }
                     extCmd = abeMessageUtility.convertXMLtoJSON(response.ToString());
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     break;
                 case "CheckoutFile":
-                    if (rslt.Contains("\r"))
+                    if (responseText.Contains("\r"))
                     {
                         response.Remove(0, response.Length);
-                        response.Append(FileServiceAddIn.AnalizeResponse(rslt));
+                        response.Append(FileServiceAddIn.AnalizeResponse(responseText));
                     }
                     extCmd = abeMessageUtility.convertXMLtoJSON(response.ToString());
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     break;
                 case "GetLatestVersion":
-                    if (rslt.Contains("\r"))
+                    if (responseText.Contains("\r"))
                     {
                         response.Remove(0, response.Length);
-                        response.Append(FileServiceAddIn.AnalizeResponse(rslt));
+                        response.Append(FileServiceAddIn.AnalizeResponse(responseText));
                     }
                     extCmd = abeMessageUtility.convertXMLtoJSON(response.ToString());
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     break;
                 case "OpenDocuments":
                     setDocIdAndStatus(message);
                     extCmd = abeMessageUtility.convertXMLtoJSON(response.ToString());
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     logger.Debug("(" + this.correlationID + ") Document: " + this.activeDocId + " has status: " + this.activeDocStatus + " after open.");
                     break;
                 case "CreateDocuments":
@@ -683,19 +681,19 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                         logger.Debug("(" + this.correlationID + ") Document id and status cleared on create.");
                     }
                     extCmd = abeMessageUtility.convertXMLtoJSON(response.ToString());
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     break;
                 case "ListPackages":
                     FileServiceAddIn.CopyPackages();
                     extCmd = abeMessageUtility.convertXMLtoJSON(response.ToString());
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     break;
                 case "ExportPackage":
-                    string rslt1 = message.Substring(message.IndexOf("FileName=\""));
-                    string fileName = rslt1.Split('"')[1];
-                    FileServiceAddIn.WritePackage(fileName, rslt);
+                    string fromFileName = message.Substring(message.IndexOf("FileName=\""));
+                    string fileName = fromFileName.Split('"')[1];
+                    FileServiceAddIn.WritePackage(fileName, responseText);
                     extCmd = abeMessageUtility.convertXMLtoJSON(response.ToString());
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     break;
                 case "GetFolderContents":
                     var parsed = XElement.Parse(response.ToString());
@@ -704,7 +702,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     string subContents = getFolderContentsList(response.ToString(), subFolders);
                     extCmd = constructGetFolderContentsResponse(response.ToString());
                     extCmd = constructJSONFromHTML(extCmd, subContents);
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     break;
                 case "GetObjectAttributes":
                 case "GetMultipleObjectAttributes":
@@ -718,49 +716,49 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                             {
                                 extCmd = constructEquipmentViewTable(Common.Refine(response.ToString()), null, messageObj.OIDtoNameMap, cases, clientLanguage);
                                 extCmd = prepMessageForOptimization(extCmd, viewType);
-                                extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                                extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                             }
                             else
                             {
                                 extCmd = constructEquipmentViewTable(Common.Refine(response.ToString()), attrsList, messageObj.OIDtoNameMap, cases, clientLanguage);
                                 extCmd = prepMessageForOptimization(extCmd, viewType);
-                                extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                                extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                             }
                             break;
                         case "attrTable":
                             extCmd = constructAttributesTable(Common.Refine(response.ToString()), clientLanguage);
                             extCmd = prepMessageForOptimization(extCmd, viewType);
-                            extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                            extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                             break;
                         case "docTable":
                             extCmd = constructDocumentViewResponse(Common.Refine(response.ToString()), messageObj.OIDtoNameMap);
                             extCmd = prepMessageForOptimization(extCmd, viewType);
-                            extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                            extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                             break;
                         case "":
                             extCmd = SerializeSubAttributeNodes( Common.Refine( response.ToString()));
                             extCmd = abeMessageUtility.convertXMLtoJSON(extCmd);
-                            extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                            extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                             break;
                     }
                     break;
                 case "GetUnfiledObjects":
                     extCmd = response.ToString();                    
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     break;
                 case "GetObjectsDSaDiagram":
                     extCmd = response.ToString();
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     break;
                 case "RunMethod":
                 case "RunRule":
                     extCmd = constructScriptResponse(response.ToString());
                     extCmd = abeMessageUtility.convertXMLtoJSON(extCmd);
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     break;
                 default:
                     extCmd = abeMessageUtility.convertXMLtoJSON(response.ToString());
-                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, command);
+                    extCmd = abeMessageUtility.addCommand(extCmd, serviceMethod, cid);
                     break;
             }
             return extCmd;
@@ -807,8 +805,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 }
                 SketchFieldAddIn.ShowSketchFieldCount--;
             }
-            StringBuilder stringBuilder = response.Clear();
-            stringBuilder.Append(strMessage);
+            response.Clear().Append(strMessage);
         }
     }
 }
