@@ -215,8 +215,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 {
                     string sResult = "";
                     string eventType = "";
-                    string sValue = "(" + correlationID + ") Header: " + pHeader + " Body: " + pBody;
-                    logger.Debug(sValue);
+                    logger.Debug("(" + correlationID + ") Header: " + pHeader + " Body: " + pBody);
                     eventType = "DatasheetUpdate";
                     var xmlString = pBody;
                     // IndexOf(...) > 0 means a match at position 0 is not counted. Only a tag that
@@ -675,7 +674,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
         private async Task ConnectToWorkspaceUsingMonikerTCP(string application, string userName, string passWord,
                                                          string fQServername, string moniker)
         {
-            // The return value of ConnWorkspaceMoniker is not used.
+            // The return value of ConnectToWorkspace is not used.
             var returnVal = await System.Threading.Tasks.Task.Run(() => aZDBServer.ConnectToWorkspace(application, userName, passWord,
                             fQServername, moniker));
         }
