@@ -578,16 +578,16 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             
             if (objectNodes.Count != 0)
             {
-                XmlNode objectNodeZero = objectNodes.Item(0);
-                XmlNodeList objectNode = objectNodeZero.SelectNodes("Object");
-                fillOIDandAllOIDLists(objectNode, out objList, out allObjList);
+                XmlNode objectsNode = objectNodes.Item(0);
+                XmlNodeList objects = objectsNode.SelectNodes("Object");
+                fillOIDandAllOIDLists(objects, out objList, out allObjList);
                 if (allObjList != "")
                 {
-                    String resp = getObjectsStatusAndFolders(allObjList);
-                    populateCopyReferencesDictionary(resp, parentFolders);
+                    String statusAndFolders = getObjectsStatusAndFolders(allObjList);
+                    populateCopyReferencesDictionary(statusAndFolders, parentFolders);
 
                     HashSet<String> OIDsToBeRemovedFromFolder = new HashSet<String>();
-                    foreach (XmlNode child in objectNode)
+                    foreach (XmlNode child in objects)
                     {
                         String oid = child.Attributes["OID"].Value;
                         if (parentFolders.ContainsKey(oid) && parentFolders[oid].Contains(folderOID))
@@ -621,9 +621,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             string xmlResponse = serverResponse.Trim();
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(xmlResponse);
-            XmlElement root = xmlDoc.DocumentElement;
 
-            return root;
+            return xmlDoc.DocumentElement;
         }
 
         private String handleResponse(MessageInformation messageObj, StringBuilder response, String clientLanguage = "")
