@@ -203,7 +203,7 @@ namespace AbeServer
 
         private static string[] workspacesOf(string name)
         {
-            return WorkspaceData.WorkspacesOf(name) ?? new string[0];
+            return WorkspaceData.WorkspacesOf(name);
         }
 
         private static string newKey()
