@@ -1,5 +1,5 @@
 // Part of the stand-ins for the ABE installation's datasheet compiler and Excel exporter: reads the
-// datasheet data XML that the service writes (the workspace server's ExportDatasheets reply).
+// datasheet data XML that the service writes (the workspace server's ExportDocuments reply).
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
