@@ -28,34 +28,34 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
         {
             string docid = "";
             string statusVal = "";
-            int docidstr = message.IndexOf("DocumentId=");
-            if (docidstr != -1)
+            int docIdIndex = message.IndexOf("DocumentId=");
+            if (docIdIndex != -1)
             {
                 // Cuts the message at the first DocumentId so the later Status lookup cannot match
                 // a Status attribute that comes earlier, such as the one on the envelope element.
-                message = message.Substring(docidstr);
-                 docidstr = message.IndexOf("DocumentId=");
-                int statusstr = message.IndexOf("Status=");
-                logger.Debug("(" + correlationID + ") SetDocIdAndStatus references: (" + docidstr + ", " + statusstr + ").");
-                if (docidstr != -1 && statusstr != -1)
+                message = message.Substring(docIdIndex);
+                docIdIndex = message.IndexOf("DocumentId=");
+                int statusIndex = message.IndexOf("Status=");
+                logger.Debug("(" + correlationID + ") SetDocIdAndStatus references: (" + docIdIndex + ", " + statusIndex + ").");
+                if (docIdIndex != -1 && statusIndex != -1)
                 {
-                    // Skips the 12 characters of `DocumentId="`, so docidstr now points at the
+                    // Skips the 12 characters of `DocumentId="`, so docIdIndex now points at the
                     // first character of the id value.
-                    docidstr += 12;
+                    docIdIndex += 12;
                     // Takes everything up to `Status=` minus 2 characters for the closing quote
                     // and separating space. With `DocumentId="ABC" Status="1"` the id starts at
                     // 12, Status is at 17, so the length is 17 - 12 - 2 = 3. A Status that comes
                     // before DocumentId gives a negative length and Substring throws.
-                    int docidLeng = statusstr - docidstr - 2;
-                    docid = message.Substring(docidstr, docidLeng);
+                    int docIdLength = statusIndex - docIdIndex - 2;
+                    docid = message.Substring(docIdIndex, docIdLength);
                     logger.Debug("(" + correlationID + ") SetDocIdAndStatus raw docid: (" + docid + ").");
                     docid = docid.Replace("\"", "");
                     docid = docid.Replace(" ", "");
                     activeDocId = docid;
                     // Skips the 8 characters of `Status="`, so only a single-character status
                     // value is read; a longer status is cut to its first character.
-                    statusstr += 8;
-                    statusVal = message.Substring(statusstr, 1);
+                    statusIndex += 8;
+                    statusVal = message.Substring(statusIndex, 1);
                     logger.Debug("(" + correlationID + ") SetDocIdAndStatus raw status: (" + statusVal + ").");
                     activeDocStatus = statusVal;
                 }
@@ -85,7 +85,6 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             string theMsg = "<?xml version=\"1.0\" encoding=\"utf-16\"?><XMLMessage xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" TargetId=\"App\" Status=\"\" xmlns=\"http://tempuri.org/ABEDatasheetServiceMessage.xsd\"><CloseDocuments><Datasheet DocumentId=\"" + activeDocId + "\" Status=\"" + activeDocStatus + "\"/></CloseDocuments></XMLMessage>";
             // The close reply, and whether the call succeeded, are not checked.
             postRequest(serviceType, methodName, theMsg, resposeBuilder);
-            string result = resposeBuilder.ToString();
         }
         private Dictionary<string, string> getsubFolders(string oid)
         {
@@ -107,9 +106,9 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             XElement serverResponse = XElement.Parse(resposeBuilder.ToString());
 
             //Collect every folder returned by the service
-            foreach (XElement className in serverResponse.Elements())
+            foreach (XElement folderElement in serverResponse.Elements())
             {
-                UpdateFolderDict(subfolders, className);
+                UpdateFolderDict(subfolders, folderElement);
            }
             return subfolders;
         }
@@ -139,7 +138,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 foreach (XmlNode objectNode in objNodeList)
                 {
                     //See if the subfolders has the current projectOid if so then we don't want to add it
-                    if (objectNode.Attributes["OID"] != null && !subFolders.ContainsKey(objectNode.Attributes["OID"].Value.ToString()))
+                    if (objectNode.Attributes["OID"] != null && !subFolders.ContainsKey(objectNode.Attributes["OID"].Value))
                     {
                         FolderObject fo = new FolderObject();
                         fo.Class = extractStringValue(objectNode, "Class");
@@ -396,8 +395,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     oCase.Attributes.Append(governing);
                 }
             }
-            string result = doc.InnerXml;
-            return result;
+            return doc.InnerXml;
         }
 
         public string GetAccessControl()
