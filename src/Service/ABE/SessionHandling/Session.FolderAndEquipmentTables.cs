@@ -47,8 +47,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
             if (folder.Count != 0)          //Check where the file was retrieved properly
             {
-                XmlNode item = folder.Item(0);     //Get the first folder
-                XmlNodeList objects = item.SelectNodes("Object");   //Empty list of objects to be appended to this folder file entry in the explorer table
+                XmlNode folderNode = folder.Item(0);     //Get the first folder
+                XmlNodeList objects = folderNode.SelectNodes("Object");   //Empty list of objects to be appended to this folder file entry in the explorer table
 
                 //Build the list of OIDs contained in this folder and sub folders for querying the file statuses
                 //The status has been requested, parse the new string array of OIDs
@@ -133,8 +133,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 //Check to make sure there was a valid file for this folder
                 if (folder.Count != 0)          //Check where the file was retrieved properly
                 {
-                    XmlNode item = folder.Item(0);     //Get the first folder
-                    XmlNodeList objects = item.SelectNodes("Object");   //Empty list of objects to be appended to this folder file entry in the explorer table
+                    XmlNode folderNode = folder.Item(0);     //Get the first folder
+                    XmlNodeList objects = folderNode.SelectNodes("Object");   //Empty list of objects to be appended to this folder file entry in the explorer table
 
                     //Iterate through all of the objects in this given folder 
                     foreach (XmlNode n in objects)
@@ -343,8 +343,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 //Close the table
                 writer.RenderEndTag();
             }
-            string response2 = stringWriter.ToString();
-            return XmlExtension.MinifyXml(response2, minifyReplacements);
+            return XmlExtension.MinifyXml(stringWriter.ToString(), minifyReplacements);
         }
 
         /// <summary>
@@ -359,19 +358,19 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             OIDs = "";
             allOIDs = "";
 
-            bool first = true;
-            bool first2 = true;
+            bool firstStatusOID = true;
+            bool firstOID = true;
             //Create the big string  for all the OIDs
             foreach (XmlNode n in objects)      //This is a XmlNodeList from up above
             {
                 if (ClassWithStatus.Contains(n.Attributes["Class"].Value) && n.Attributes["Class"].Value != "Datasheet" && n.Attributes["Class"].Value != "PFD" && n.Attributes["Class"].Value != "PPID" && n.Attributes["Class"].Value != "Sim" && n.Attributes["Class"].Value != "UFD" && n.Attributes["Class"].Value != "PlotPlan")  //Check if we need Status data
                 {
-                    if (first)
+                    if (firstStatusOID)
                     {
                         OIDs = n.Attributes["OID"].Value;
-                        allOIDs = first2 ? n.Attributes["OID"].Value : allOIDs + "," + n.Attributes["OID"].Value;
-                        first2 = false;
-                        first = false;
+                        allOIDs = firstOID ? n.Attributes["OID"].Value : allOIDs + "," + n.Attributes["OID"].Value;
+                        firstOID = false;
+                        firstStatusOID = false;
                     }
                     else
                     {
@@ -381,11 +380,11 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 }
                 else
                 {
-                    if (first2)
+                    if (firstOID)
                     {
                         allOIDs = n.Attributes["OID"].Value;
 
-                        first2 = false;
+                        firstOID = false;
                     }
                     else
                     {
@@ -455,8 +454,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             {
                 foreach (string attribute in specificAttributes)
                 {
-                    string headerAttr = attribute;
-                    additionalHeaders.Add(headerAttr);
+                    additionalHeaders.Add(attribute);
                 }
 
             }
@@ -493,9 +491,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
                 //Add the additional possibly customized columns, this will always contain the first three also: DisplayName, Class, and Case_Name
                 string columnName = "";
-                foreach (string s in additionalHeaders)
+                foreach (string attributeName in additionalHeaders)
                 {
-                    string attributeName = s;
                     writer.AddAttribute(HtmlTextWriterAttribute.Id, "content_" + attributeName);//"id=\"content_DisplayName\""
                     writer.RenderBeginTag(HtmlTextWriterTag.Th);
 
@@ -518,8 +515,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
                     foreach (string attribute in specificAttributes)
                     {
-                        string attributeName = attribute;
-                        attributeNameToValueMap.Add(attributeName, new AttributeObject());
+                        attributeNameToValueMap.Add(attribute, new AttributeObject());
                     }
 
                 }
@@ -531,7 +527,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 string ItemNumber = "";
                 string nameValue = "";
                 string governingCaseName = "";
-                string unitValue = "";
+                string caseAttributeName = "";
                 List<string> displayedCases = new List<string>();
 
                 //Whether the units row has still to be added to the equipment table
@@ -542,17 +538,17 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 if (equipmentViewObjects.Count > 0)
                 {
                     //Iterate through all of the objects in this given folder 
-                    foreach (XmlNode Attributes in equipmentViewObjects)
+                    foreach (XmlNode attributesNode in equipmentViewObjects)
                     {
                         //At the root we can now grab the object's OID
-                        OID = Attributes.Attributes["OID"].Value;
+                        OID = attributesNode.Attributes["OID"].Value;
 
                         //Retrieve the Type and Class attributes
-                        typeName = Attributes.Attributes["ClassDisplayName"].Value;
-                        className = Attributes.Attributes["Class"].Value;
+                        typeName = attributesNode.Attributes["ClassDisplayName"].Value;
+                        className = attributesNode.Attributes["Class"].Value;
 
                         //Grab all of the different cases
-                        XmlNodeList cases = Attributes.SelectNodes("Case");
+                        XmlNodeList cases = attributesNode.SelectNodes("Case");
 
                         //If there are no cases we will not get the ItemNumber, which will create an issue. so only iterate through attributes if we have them
                         if (cases.Count > 0)
@@ -567,66 +563,66 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                             }
 
                             //Iterate through the different cases to find retrieve the information we need
-                            foreach (XmlNode Item in cases)
+                            foreach (XmlNode caseNode in cases)
                             {
-                                nameValue = Item.Attributes["Name"].Value;
+                                nameValue = caseNode.Attributes["Name"].Value;
 
-                                if (Item.Attributes["Governing"] != null && Item.Attributes["Governing"].Value == "1")
+                                if (caseNode.Attributes["Governing"] != null && caseNode.Attributes["Governing"].Value == "1")
                                 {
                                     governingCaseName = nameValue;
                                 }
                                 if ((!string.IsNullOrEmpty(specifiedCaseName) && !specifiedCaseName.Equals(nameValue, StringComparison.OrdinalIgnoreCase))
-                                    || (string.IsNullOrEmpty(specifiedCaseName) && (Item.Attributes["Governing"] == null || Item.Attributes["Governing"].Value != "1"))
+                                    || (string.IsNullOrEmpty(specifiedCaseName) && (caseNode.Attributes["Governing"] == null || caseNode.Attributes["Governing"].Value != "1"))
                                     || displayedCases.Contains(nameValue))
                                 {
                                     continue;
                                 }
                                 displayedCases.Add(nameValue);
-                                XmlNodeList caseAttributes = Item.SelectNodes("Attribute");
+                                XmlNodeList caseAttributes = caseNode.SelectNodes("Attribute");
 
                                 //Check to make sure there were attributes retrieved for this case
                                 if (caseAttributes.Count > 0)
                                 {
                                     //Iterate through this case's attributes
-                                    foreach (XmlNode Item2 in caseAttributes)
+                                    foreach (XmlNode attributeNode in caseAttributes)
                                     {
                                         //Grab attribute name
-                                        unitValue = Item2.Attributes["Name"].Value;
+                                        caseAttributeName = attributeNode.Attributes["Name"].Value;
 
                                         //Check if this attribute is the ItemNumber
-                                        if (unitValue == "ItemNumber")
+                                        if (caseAttributeName == "ItemNumber")
                                         {
-                                            if (Item2.FirstChild.Attributes != null && Item2.FirstChild.Attributes["Data"] != null)
+                                            if (attributeNode.FirstChild.Attributes != null && attributeNode.FirstChild.Attributes["Data"] != null)
                                             {
                                                 //Retrieve the the item number value
-                                                ItemNumber = escapeSpecialCharacters(Item2.FirstChild.Attributes["Data"].Value);
+                                                ItemNumber = escapeSpecialCharacters(attributeNode.FirstChild.Attributes["Data"].Value);
                                             }
                                         }//Check if this is one of the requested attributes
-                                        else if (attributeNameToValueMap != null && attributeNameToValueMap.ContainsKey(unitValue))
+                                        else if (attributeNameToValueMap != null && attributeNameToValueMap.ContainsKey(caseAttributeName))
                                         {
-                                            attributeNameToValueMap[unitValue].UnitsDisplay = Item2.FirstChild.Attributes["UnitsDisplay"] != null ? Item2.FirstChild.Attributes["UnitsDisplay"].Value : "";
-                                            if (!string.IsNullOrEmpty(attributeNameToValueMap[unitValue].UnitsDisplay))
+                                            attributeNameToValueMap[caseAttributeName].UnitsDisplay = attributeNode.FirstChild.Attributes["UnitsDisplay"] != null ? attributeNode.FirstChild.Attributes["UnitsDisplay"].Value : "";
+                                            if (!string.IsNullOrEmpty(attributeNameToValueMap[caseAttributeName].UnitsDisplay))
                                             {
                                                 displayUnits = true;
                                             }
-                                            attributeNameToValueMap[unitValue].Data = Item2.FirstChild.Attributes["Data"] != null ? Item2.FirstChild.Attributes["Data"].Value : "";
-                                            XmlAttribute isSetAttribute = Item2.FirstChild.Attributes["IsSet"]; //Need to check is set first
+                                            attributeNameToValueMap[caseAttributeName].Data = attributeNode.FirstChild.Attributes["Data"] != null ? attributeNode.FirstChild.Attributes["Data"].Value : "";
+                                            XmlAttribute isSetAttribute = attributeNode.FirstChild.Attributes["IsSet"]; //Need to check is set first
                                             if (isSetAttribute != null && isSetAttribute.Value == "1")
                                             {
                                                 //Check if the datatype is Real
-                                                if (Item2.Attributes["DataType"].Value == "Real")
+                                                if (attributeNode.Attributes["DataType"].Value == "Real")
                                                 {
                                                     //Grab the Data value and convert it to a double so we can treat it like a number
-                                                    if (double.TryParse(Item2.FirstChild.Attributes["Data"].Value, out double num) && dimensionsDoc.InnerXml.Length > 0)
+                                                    if (double.TryParse(attributeNode.FirstChild.Attributes["Data"].Value, out double realValue) && dimensionsDoc.InnerXml.Length > 0)
                                                     {
-                                                        //Find the Dimension to convert from, create an Xpath string for the Dimension with name that matches Units value on Item2
-                                                        XmlNode dimensionTypeNode = dimensionsDoc.SelectSingleNode(string.Format("XMLMessage//Dimensions//Dimension[@Name=\"{0}\"]", Item2.FirstChild.Attributes["UnitsType"].Value));
+                                                        //Find the Dimension to convert from, create an Xpath string for the Dimension with name that matches Units value on attributeNode
+                                                        XmlNode dimensionTypeNode = dimensionsDoc.SelectSingleNode(string.Format("XMLMessage//Dimensions//Dimension[@Name=\"{0}\"]", attributeNode.FirstChild.Attributes["UnitsType"].Value));
 
                                                         if (dimensionTypeNode != null && dimensionTypeNode.ChildNodes.Count > 0)
                                                         {
                                                             //Find the appropriate conversion factor for the Units 
-                                                            //Create an Xpath string for the DimensionUnit with unitId that matches Units value on Item2
-                                                            XmlNode unitNode = dimensionTypeNode.SelectSingleNode(string.Format("DimensionUnit[@UnitId=\"{0}\"]", Item2.FirstChild.Attributes["Units"].Value));
+                                                            //Create an Xpath string for the DimensionUnit with unitId that matches Units value on attributeNode
+                                                            XmlNode unitNode = dimensionTypeNode.SelectSingleNode(string.Format("DimensionUnit[@UnitId=\"{0}\"]", attributeNode.FirstChild.Attributes["Units"].Value));
 
                                                             if (unitNode != null && unitNode.ChildNodes.Count > 0)
                                                             {
@@ -643,14 +639,14 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                                                     //If it is Default Scientific or Floating
                                                                     if (currentFormat != "Scientific" && node.Attributes["Precision"] != null && !string.IsNullOrEmpty(node.Attributes["Precision"].Value) && node.Attributes["Precision"].Value != "0" && int.TryParse(node.Attributes["Precision"].Value, out int output))
                                                                     {
-                                                                        attributeNameToValueMap[unitValue].Data = ReformatValue(clientLanguage, num.ToString("F" + node.Attributes["Precision"].Value));
+                                                                        attributeNameToValueMap[caseAttributeName].Data = ReformatValue(clientLanguage, realValue.ToString("F" + node.Attributes["Precision"].Value));
                                                                     }
                                                                     else if (node.Attributes["Exponent"] != null && !string.IsNullOrEmpty(node.Attributes["Exponent"].Value) && node.Attributes["Exponent"].Value != "0" && int.TryParse(node.Attributes["Exponent"].Value, out output))
                                                                     {
                                                                         // number of decimal to move
                                                                         String decMove = node.Attributes["Exponent"].Value;
 
-                                                                        //Calculate the power to apply to num given Exponent
+                                                                        //Calculate the power to apply to realValue given Exponent
                                                                         string pow = "1";
                                                                         int preLoop = Math.Abs(Convert.ToInt32(decMove));
                                                                         for (int i = 0; i < preLoop; i++)
@@ -658,16 +654,16 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                                                             pow += "0";
                                                                         }
                                                                         //Dividing an exponent format number by a power of 10 (multiplying for a negative Exponent) only needs to update the Exponent within the value
-                                                                        num = Convert.ToInt32(decMove) < 0 ? num * Convert.ToDouble(pow) : num / Convert.ToDouble(pow);
+                                                                        realValue = Convert.ToInt32(decMove) < 0 ? realValue * Convert.ToDouble(pow) : realValue / Convert.ToDouble(pow);
                                                                         //Apply the format
                                                                         if (node.Attributes["Precision"] != null && !string.IsNullOrEmpty(node.Attributes["Precision"].Value) && node.Attributes["Precision"].Value != "0" && int.TryParse(node.Attributes["Precision"].Value, out output))
                                                                         {
                                                                             string precision = node.Attributes["Precision"].Value;
-                                                                            attributeNameToValueMap[unitValue].Data = ReformatValue(clientLanguage, num.ToString("F" + precision) + "e" + decMove);
+                                                                            attributeNameToValueMap[caseAttributeName].Data = ReformatValue(clientLanguage, realValue.ToString("F" + precision) + "e" + decMove);
                                                                         }
                                                                         else //Don't use a precision and format the number with only the exponent
                                                                         {
-                                                                            attributeNameToValueMap[unitValue].Data = ReformatValue(clientLanguage, num.ToString() + "e" + decMove);
+                                                                            attributeNameToValueMap[caseAttributeName].Data = ReformatValue(clientLanguage, realValue.ToString() + "e" + decMove);
                                                                         }
                                                                     }
                                                                     else
@@ -681,7 +677,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                                                     //Apply the default formatting for this units, usually a precision
                                                                     if (node != null && node.Attributes["Precision"] != null && !string.IsNullOrEmpty(node.Attributes["Precision"].Value) && node.Attributes["Precision"].Value != "0")
                                                                     {
-                                                                        attributeNameToValueMap[unitValue].Data = ReformatValue(clientLanguage, num.ToString("F" + node.Attributes["Precision"].Value));
+                                                                        attributeNameToValueMap[caseAttributeName].Data = ReformatValue(clientLanguage, realValue.ToString("F" + node.Attributes["Precision"].Value));
                                                                     }
                                                                     else
                                                                     {
@@ -705,21 +701,21 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                                                     }
 
                                                 }
-                                                else if (Item2.Attributes["DataType"].Value == "Boolean")
+                                                else if (attributeNode.Attributes["DataType"].Value == "Boolean")
                                                 {
-                                                    string booleanValue = attributeNameToValueMap[unitValue].Data;
+                                                    string booleanValue = attributeNameToValueMap[caseAttributeName].Data;
                                                     
                                                     if (booleanValue.Equals("0"))
                                                     {
-                                                        attributeNameToValueMap[unitValue].Data = "False";
+                                                        attributeNameToValueMap[caseAttributeName].Data = "False";
                                                     }
                                                     else if (booleanValue.Equals("1"))
                                                     {
-                                                        attributeNameToValueMap[unitValue].Data = "True";
+                                                        attributeNameToValueMap[caseAttributeName].Data = "True";
                                                     }
                                                     else
                                                     {
-                                                        attributeNameToValueMap[unitValue].Data = "";
+                                                        attributeNameToValueMap[caseAttributeName].Data = "";
                                                     }
                                                 }
                                             }
@@ -770,9 +766,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                             AttributeObject attributeObject = null;
 
                             //If it exists as one of the additional headers, add its units to the row
-                            foreach (string requestedAttribute in additionalHeaders)
+                            foreach (string attributeName in additionalHeaders)
                             {
-                                string attributeName = requestedAttribute;
                                 writer.AddAttribute(HtmlTextWriterAttribute.Id, "content_units");//"id=\"content_units\"
                                 writer.RenderBeginTag(HtmlTextWriterTag.Td);
 
@@ -863,7 +858,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                         nameValue = "";
                         governingCaseName = "";
                         ItemNumber = "";
-                        unitValue = "";
+                        caseAttributeName = "";
                         displayedCases.Clear();
 
                     }
@@ -875,8 +870,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 writer.RenderEndTag();
 
             }
-            string response2 = stringWriter.ToString();
-            return XmlExtension.MinifyXml(response2, minifyReplacements);
+            return XmlExtension.MinifyXml(stringWriter.ToString(), minifyReplacements);
         }
     }
 }
