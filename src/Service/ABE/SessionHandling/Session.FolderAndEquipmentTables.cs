@@ -115,12 +115,12 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
                 //Add the additional columns
                 string columnName = "";
-                foreach (string s in addedHeaders)
+                foreach (string header in addedHeaders)
                 {
-                    writer.AddAttribute(HtmlTextWriterAttribute.Id, "content_" + s);//"id=\"content_DisplayName\""
+                    writer.AddAttribute(HtmlTextWriterAttribute.Id, "content_" + header);//"id=\"content_DisplayName\""
                     writer.RenderBeginTag(HtmlTextWriterTag.Th);
 
-                    columnName = s.Replace("_", " ");
+                    columnName = header.Replace("_", " ");
                     writer.Write(columnName);
                     writer.RenderEndTag();
                 }
@@ -137,14 +137,14 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     XmlNodeList objects = folderNode.SelectNodes("Object");   //Empty list of objects to be appended to this folder file entry in the explorer table
 
                     //Iterate through all of the objects in this given folder 
-                    foreach (XmlNode n in objects)
+                    foreach (XmlNode objectNode in objects)
                     {
                         //Store the needed information including OID, ClassName, DisplayName, and Datasheet status if included
                         var xmlObj = new
                         {
-                            OID = n.Attributes["OID"].Value,
-                            ClassName = n.Attributes["Class"].Value,
-                            DisplayName = n.Attributes["Name"].Value,
+                            OID = objectNode.Attributes["OID"].Value,
+                            ClassName = objectNode.Attributes["Class"].Value,
+                            DisplayName = objectNode.Attributes["Name"].Value,
                         };
                         DatasheetAttribute ds = dsAttr.FirstOrDefault(d => d.OID == xmlObj.OID);
 
@@ -302,7 +302,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                             string objectType;
                             try
                             {
-                                objectType = n["Columns"].ChildNodes[1].Attributes["Data"].Value;
+                                objectType = objectNode["Columns"].ChildNodes[1].Attributes["Data"].Value;
                                 if (string.IsNullOrEmpty(objectType))
                                 {
                                     objectType = xmlObj.ClassName;
