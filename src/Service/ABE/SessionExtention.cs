@@ -81,14 +81,14 @@ namespace Bravilio.ixreRio.Service.ABE
                     kb.Objects.Add(objMod);
                 }
             }
-           response = response.Clear().Append(XmlExtension.ToXml<List<KB>>(KBs));
+           response.Clear().Append(XmlExtension.ToXml<List<KB>>(KBs));
         }
 
         public static void ListViewOptions(this Session session, string userName, StringBuilder response)
         {
             DatasheetOptions options = new DatasheetOptions(userName);
             options.ListViewOptions();
-            response = response.Clear().Append(XmlExtension.ToXml<DatasheetOptions>(options));
+            response.Clear().Append(XmlExtension.ToXml<DatasheetOptions>(options));
         }
 
         public static void ListPrintOptions(this Session session, string userName, StringBuilder response)
@@ -96,7 +96,7 @@ namespace Bravilio.ixreRio.Service.ABE
             DatasheetOptions options = new DatasheetOptions(userName);
             options.ListPrintOptions();
 
-            response = response.Clear().Append(XmlExtension.ToXml<DatasheetOptions>(options));
+            response.Clear().Append(XmlExtension.ToXml<DatasheetOptions>(options));
 
         }
 
@@ -106,15 +106,13 @@ namespace Bravilio.ixreRio.Service.ABE
             session.postRequest(strAZServiceType, ((int)ExplorerServiceMessageType.MSG_EXPLORER_GET_FOLDER_CONTENTS).ToString(), strCommand, response);
 
             XElement objects = null;
-            string result = string.Empty;
             try
             {
                 objects = XElement.Parse(response.ToString()).Element("Objects");
             }
             catch (Exception exc)
             {
-                result = "<AZError Desc=\"" + exc.Message + "\" />";
-                response.Clear().Append(result);
+                response.Clear().Append("<AZError Desc=\"" + exc.Message + "\" />");
                 return;
             }
 
@@ -198,7 +196,6 @@ namespace Bravilio.ixreRio.Service.ABE
 
         private static string ExecuteExportExcel(Session session, string userName, string AZServiceType, string command, StringBuilder response)
         {
-            string outputFilePath = "";
             // Fetch document ID
             int iIndex = command.IndexOf(@"DocumentId=") + (@"DocumentId=".Length + 1);
             int iEndIndex = command.IndexOf('"', iIndex);
@@ -281,8 +278,7 @@ namespace Bravilio.ixreRio.Service.ABE
             }
             catch (Exception e)
             {
-                outputFilePath = "Error: " + e.Message;
-                return outputFilePath;
+                return "Error: " + e.Message;
             }
             process.Close();
 
@@ -304,9 +300,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 //do nothing
             }
 
-            outputFilePath = excelName.Replace(WorkFolder + "\\", "/download/");
-
-            return outputFilePath;
+            return excelName.Replace(WorkFolder + "\\", "/download/");
         }
         private static string AnalyzeZTFTemplate(Session session, string AZServiceType, string xmlContent)
         {
@@ -359,7 +353,7 @@ namespace Bravilio.ixreRio.Service.ABE
         public static void ExportPDFDocument(this Session session, string userName, string strAZServiceType, string strCommand, StringBuilder response)
         {
             string strResult = ExecuteExportPDF(session, userName, strAZServiceType, strCommand, response);
-            response = response.Clear().Append(strResult);
+            response.Clear().Append(strResult);
         }
 
         private static string ExecuteExportPDF(Session session, string userName, string strAZServiceType, string strCommand, StringBuilder response)
@@ -423,7 +417,6 @@ namespace Bravilio.ixreRio.Service.ABE
             string printOptions = options.ToString();
 
             Process process = new Process();
-            string outputFilePath = string.Empty;
             try
             {
                 process.StartInfo.FileName = CompilerTool;
@@ -435,8 +428,7 @@ namespace Bravilio.ixreRio.Service.ABE
             }
             catch (Exception e)
             {
-                outputFilePath = e.Message;
-                return outputFilePath;
+                return e.Message;
             }
             process.Close();
 
@@ -454,9 +446,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 File.Delete(docFile);
             }
             File.Copy(tempFile, docFile);
-            outputFilePath = docFile.Replace(WorkFolder + "\\", "/download/");
-
-            return outputFilePath;
+            return docFile.Replace(WorkFolder + "\\", "/download/");
         }
 
         private static string Find(string text, string responseStr)
@@ -479,8 +469,7 @@ namespace Bravilio.ixreRio.Service.ABE
         public static string GetDimensionsFilePath(string userName)
         {
             string dimensionsFileName = userName.Replace(@"\", "") + "_Dimensions.xml";
-            string filePath = Path.Combine(AdditionalFilesFolder, dimensionsFileName);
-            return filePath;
+            return Path.Combine(AdditionalFilesFolder, dimensionsFileName);
         }
 
         public static void ListDimensionsAndUnits(this Session session, string userName, string AZServiceType, string command, StringBuilder response, bool withUnits = false)
@@ -739,7 +728,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 }
             }
 
-            response = response.Clear().Append(XmlExtension.ToXml<List<ABEObj>>(folderEqps));
+            response.Clear().Append(XmlExtension.ToXml<List<ABEObj>>(folderEqps));
         }
         #endregion
 
@@ -841,18 +830,17 @@ namespace Bravilio.ixreRio.Service.ABE
                 string[] fileLstArr = fileLstNames.ToArray();
 
                 string folderAttributeValues = session.getObjectsStatusAndFolders(string.Join(",", oidsArr));
-                List<DatasheetAttribute> attributes = new List<DatasheetAttribute>();
-                attributes = session.constructDatasheetAttrDictionary(folderAttributeValues);
+                List<DatasheetAttribute> attributes = session.constructDatasheetAttrDictionary(folderAttributeValues);
                 var folderContent = XElement.Parse(folderAttributeValues).Elements("Attributes");
 
                 int i = 0;
                 foreach (var file in folderContent)
                 {
-                    string cls = file.Attribute("Class").Value.ToString();
-                    string OID = file.Attribute("OID").Value.ToString();
+                    string cls = file.Attribute("Class").Value;
+                    string OID = file.Attribute("OID").Value;
                     i = Array.IndexOf(oidsArr, OID);
 
-                    var caseElem = file.Element("Case").Elements("Attribute").FirstOrDefault(a => a.Attribute("Name").Value.ToString() == "Folders");
+                    var caseElem = file.Element("Case").Elements("Attribute").FirstOrDefault(a => a.Attribute("Name").Value == "Folders");
                     if (caseElem != null)
                     {
                         foreach (var folder in caseElem.Element("Vector").Elements("Object"))
@@ -908,7 +896,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 }
             }
             var resultList = fileLst.Concat(fileLstNoFil).ToList();
-            response = response.Clear().Append(XmlExtension.ToXml<List<ABEObj>>(resultList));
+            response.Clear().Append(XmlExtension.ToXml<List<ABEObj>>(resultList));
         }
 
 
@@ -1079,8 +1067,7 @@ namespace Bravilio.ixreRio.Service.ABE
             {
                 string folderAttributeValues = session.getObjectsStatusAndFolders(foundOids);
                 string[] oidsArr = foundOids.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-                List<DatasheetAttribute> attributes = new List<DatasheetAttribute>();
-                attributes = session.constructDatasheetAttrDictionary(folderAttributeValues);
+                List<DatasheetAttribute> attributes = session.constructDatasheetAttrDictionary(folderAttributeValues);
 
                 foreach (var doc in elements.Descendants("Document"))
                 {
@@ -1159,7 +1146,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 lstObjects.Add(nObj);
             }
 
-            response = response.Clear().Append(XmlExtension.ToXml<List<ABEObj>>(lstObjects));
+            response.Clear().Append(XmlExtension.ToXml<List<ABEObj>>(lstObjects));
         }
         #endregion
 
@@ -1195,9 +1182,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 htmlString = constructGetUnfiledObjectsResponse(session, response.ToString());
             }
 
-            string returnObj = constructJSONFromHTML(htmlString, returnString);
-
-            response.Clear().Append(returnObj);
+            response.Clear().Append(constructJSONFromHTML(htmlString, returnString));
         }
 
         private static string getUnfiledFileOIDs(Session session)
@@ -1427,13 +1412,13 @@ namespace Bravilio.ixreRio.Service.ABE
 
             foreach (var diagram in xres.Descendants("Diagram").Where(d => d.Attribute("Status").Value != "0"))
             {
-                string docOid = diagram.Attribute("DocumentId").Value.ToString();
+                string docOid = diagram.Attribute("DocumentId").Value;
 
                 if (!docs.Contains(docOid))
                 {
                     docs.Add(docOid);
                 }
-                var stat = diagram.Attribute("Status").Value.ToString();
+                var stat = diagram.Attribute("Status").Value;
                 if (stat == "1")
                 {
                     stat = "Current";
@@ -1450,8 +1435,8 @@ namespace Bravilio.ixreRio.Service.ABE
                 {
                     stat = "Issued";
                 }
-                var cas = diagram.Attribute("Case").Value.ToString();
-                var cls = diagram.Attribute("DiagramClass").Value.ToString();
+                var cas = diagram.Attribute("Case").Value;
+                var cls = diagram.Attribute("DiagramClass").Value;
 
                 var duplDoc = documents.FirstOrDefault(d => d.OID == docOid);
                 if (duplDoc == null)
@@ -1591,8 +1576,7 @@ namespace Bravilio.ixreRio.Service.ABE
             }
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string returnString = serializer.Serialize(values);
-            return returnString;
+            return serializer.Serialize(values);
         }
 
         private static string constructGetUnfiledObjectsResponse(Session session, string serverResponse)
@@ -1811,11 +1795,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 tW.RenderEndTag(); // </TBody>
                 tW.RenderEndTag(); // </Table>
             }
-            String html = sW.ToString();
-
-            String strTemp = XmlExtension.MinifyXml(html, minifyReplacements);
-
-            return strTemp;
+            return XmlExtension.MinifyXml(sW.ToString(), minifyReplacements);
         }
 
 
