@@ -166,8 +166,8 @@ namespace Bravilio.ixreRio.Service.ABE
             string version = elements.Elements().First().Attribute("Status").Value;
 
             string sheetPath = Path.Combine(WorkFolder, SanitizeFileName(docId + version + "Editor.xlsx"));
-            string errorMessage = string.Empty;
-            string fileName = "";
+            string reply = string.Empty;
+            string workspaceMoniker = "";
             try
             {
                 if (File.Exists(sheetPath))
@@ -175,16 +175,16 @@ namespace Bravilio.ixreRio.Service.ABE
                     File.Delete(sheetPath);
                 }
 
-                fileName = session.WorkspaceMoniker;
-                ExcelAddin.GenerateExcel(fileName, docId, version, sheetPath);
+                workspaceMoniker = session.WorkspaceMoniker;
+                ExcelAddin.GenerateExcel(workspaceMoniker, docId, version, sheetPath);
 
-                errorMessage = sheetPath.Replace(WorkFolder + "\\", DownloadURL);
+                reply = sheetPath.Replace(WorkFolder + "\\", DownloadURL);
             }
             catch (Exception e)
             {
-                errorMessage = "<AZError Desc=\"" + e.Message + "\" />";
+                reply = "<AZError Desc=\"" + e.Message + "\" />";
             }
-            response.Clear().Append(errorMessage);
+            response.Clear().Append(reply);
         }
 
         public static void ExportExcelDocument(this Session session, string userName, string AZServiceType, string command, StringBuilder response)
@@ -220,16 +220,16 @@ namespace Bravilio.ixreRio.Service.ABE
             if (iIndex < 0)
                 return "Error: Cannot get document data from ABE server.";
 
-            string attributeId = Find("TemplateId=", responseStr);
-            if (string.IsNullOrEmpty(attributeId) || !System.IO.File.Exists(System.IO.Path.Combine(TempFolder, attributeId + ".ztf")))
+            string templateId = Find("TemplateId=", responseStr);
+            if (string.IsNullOrEmpty(templateId) || !System.IO.File.Exists(System.IO.Path.Combine(TempFolder, templateId + ".ztf")))
             {
-                attributeId = Find("Name=", responseStr);
+                templateId = Find("Name=", responseStr);
             }
 
-            if (string.IsNullOrEmpty(attributeId))
+            if (string.IsNullOrEmpty(templateId))
                 return "Error: Cannot get document data from ABE server.";
 
-            string sheetPath = System.IO.Path.Combine(TempFolder, attributeId + ".ztf");
+            string sheetPath = System.IO.Path.Combine(TempFolder, templateId + ".ztf");
             if (!System.IO.File.Exists(sheetPath))
                 return "Error: Cannot find datasheet template file in workspace.";
 
@@ -249,7 +249,7 @@ namespace Bravilio.ixreRio.Service.ABE
             reader.Close();
             reader.Dispose();
 
-            string tempSchema = System.IO.Path.Combine(TempFolder, attributeId + ".ztx");
+            string tempSchema = System.IO.Path.Combine(TempFolder, templateId + ".ztx");
             if (!System.IO.File.Exists(tempSchema))
             {
                 return "Error: Cannot find datasheet template file in workspace.";
@@ -306,9 +306,9 @@ namespace Bravilio.ixreRio.Service.ABE
         {
             List<string> arrBitmaps = new List<string>();
 
-            XmlDocument reader = new XmlDocument();
-            reader.LoadXml(xmlContent);
-            XmlElement root = reader.DocumentElement;
+            XmlDocument template = new XmlDocument();
+            template.LoadXml(xmlContent);
+            XmlElement root = template.DocumentElement;
 
             string pageTitle = session.escapeSpecialCharacters(root.Attributes["Title"].Value);
             string tempPathFolder = Path.Combine(TempFolder, pageTitle);
@@ -323,27 +323,27 @@ namespace Bravilio.ixreRio.Service.ABE
                 XmlNodeList bmList = page.SelectSingleNode("Primitives").SelectNodes("Bitmap");
                 foreach (XmlNode bm in bmList)
                 {
-                    string attrName = session.escapeSpecialCharacters(bm.Attributes["FileName"].Value);
-                    string tempFile = Path.Combine(tempPathFolder, attrName);
-                    string bitmapFile = Path.Combine(TempFolder, attrName);
+                    string bitmapName = session.escapeSpecialCharacters(bm.Attributes["FileName"].Value);
+                    string tempFile = Path.Combine(tempPathFolder, bitmapName);
+                    string bitmapFile = Path.Combine(TempFolder, bitmapName);
                     if (File.Exists(bitmapFile))
                     {
                         if (!File.Exists(tempFile))
                         {
                             File.Copy(bitmapFile, tempFile, true);
                         }
-                        arrBitmaps.Add(attrName);
+                        arrBitmaps.Add(bitmapName);
                         continue;
                     }
-                    else if (!arrBitmaps.Contains(attrName))
+                    else if (!arrBitmaps.Contains(bitmapName))
                     {
                         StringBuilder response = new StringBuilder();
-                        session.postRequest(AZServiceType, ((int)DatasheetServiceMessageType.MSG_DS_TRANSLATEBITMAPS).ToString(), attrName, response);
+                        session.postRequest(AZServiceType, ((int)DatasheetServiceMessageType.MSG_DS_TRANSLATEBITMAPS).ToString(), bitmapName, response);
 
                         string responseStr = response.ToString();
                         DecoderClass decoder = new DecoderClass();
                         decoder.DecodeToFile(responseStr, tempFile, 1);
-                        arrBitmaps.Add(attrName);
+                        arrBitmaps.Add(bitmapName);
                     }
                 }
             }
@@ -378,17 +378,17 @@ namespace Bravilio.ixreRio.Service.ABE
             if (string.IsNullOrEmpty(responseStr))
                 return "Error: Cannot get document data from ABE server.";
 
-            string attributeId = Find("TemplateId=", responseStr);
-            if (string.IsNullOrEmpty(attributeId) || !System.IO.File.Exists(System.IO.Path.Combine(TempFolder, attributeId + ".ztf")))
+            string templateId = Find("TemplateId=", responseStr);
+            if (string.IsNullOrEmpty(templateId) || !System.IO.File.Exists(System.IO.Path.Combine(TempFolder, templateId + ".ztf")))
             {
-                attributeId = Find("Name=", responseStr);
+                templateId = Find("Name=", responseStr);
             }
 
-            if (string.IsNullOrEmpty(attributeId))
+            if (string.IsNullOrEmpty(templateId))
                 return "Error: Cannot get document data from ABE server.";
 
 
-            string sheetPath = System.IO.Path.Combine(TempFolder, attributeId + ".ztf");
+            string sheetPath = System.IO.Path.Combine(TempFolder, templateId + ".ztf");
             if (!System.IO.File.Exists(sheetPath))
                 return "Error: Cannot find datasheet template file in workspace.";
 
@@ -609,14 +609,14 @@ namespace Bravilio.ixreRio.Service.ABE
             sr.Dispose();
 
             Dimensions Dimensions = DimensionsHelp.Parse(strDimensions);
-            Dimensions NewDimensions = DimensionsHelp.Parse(strDimension);
+            Dimensions newDimensions = DimensionsHelp.Parse(strDimension);
 
-            if (Dimensions == null || NewDimensions == null)
+            if (Dimensions == null || newDimensions == null)
             {
                 return;
             }
 
-            foreach (Dimension dim in NewDimensions.Dimension)
+            foreach (Dimension dim in newDimensions.Dimension)
             {
                 Dimension oldDim = Dimensions.Dimension.Where(p => p.Name == dim.Name).FirstOrDefault();
                 if (oldDim == null)
@@ -625,8 +625,8 @@ namespace Bravilio.ixreRio.Service.ABE
                 }
                 foreach (DimensionUnit unit in dim.DimensionUnit)
                 {
-                    string command2 = string.Format("<ChangeDimensionUnit Name=\"{0}\" UnitId=\"{1}\"/>", dim.Name, unit.UnitId);
-                    session.postRequest(AZServiceType, ((int)DatasheetServiceMessageType.MSG_DS_CHANGE_DIMENSION_UNIT).ToString(), command2, response.Clear());
+                    string changeCommand = string.Format("<ChangeDimensionUnit Name=\"{0}\" UnitId=\"{1}\"/>", dim.Name, unit.UnitId);
+                    session.postRequest(AZServiceType, ((int)DatasheetServiceMessageType.MSG_DS_CHANGE_DIMENSION_UNIT).ToString(), changeCommand, response.Clear());
 
                     DimensionUnit oldUnit = oldDim.DimensionUnit.Where(p => p.UnitId == unit.UnitId).FirstOrDefault();
                     if (oldUnit == null)
@@ -689,21 +689,21 @@ namespace Bravilio.ixreRio.Service.ABE
 
             List<ABEObj> folderEqps = new List<ABEObj>();
             String name;
-            foreach (XElement kbElem in foldItems.Elements())
+            foreach (XElement folderItem in foldItems.Elements())
             {
-                name = kbElem.Attribute("KnownName").Value;
+                name = folderItem.Attribute("KnownName").Value;
                 if (name.ToLower().IndexOf(strCommand.ToLower()) < 0)
                 {
                     continue;
                 }
-                string xx = kbElem.Attribute("OID").Value;
-                var oids = allObjs.Where(e => e.Attribute("OID").Value == xx);
+                string oid = folderItem.Attribute("OID").Value;
+                var oids = allObjs.Where(e => e.Attribute("OID").Value == oid);
                 int levelPath = 0;
                 foreach (XElement elem in oids)
                 {
                     ABEObj nObj = new ABEObj();
                     nObj.KnownName = name;
-                    nObj.OID = xx;
+                    nObj.OID = oid;
                     string folderPath = "";
                     string folderLine = "";
                     int currDepth = 0;
@@ -717,13 +717,13 @@ namespace Bravilio.ixreRio.Service.ABE
                         currDepth++;
                     }
                     nObj.FolderPath = "All Equipment" + folderPath;
-                    nObj.FolderOIDs = folderLine + "," + xx;
+                    nObj.FolderOIDs = folderLine + "," + oid;
 
                     if (currDepth < levelPath)
                         continue;
 
                     levelPath = currDepth;
-                    folderEqps.Remove(folderEqps.Where(p => p.OID == xx).FirstOrDefault());
+                    folderEqps.Remove(folderEqps.Where(p => p.OID == oid).FirstOrDefault());
                     folderEqps.Add(nObj);
                 }
             }
@@ -837,8 +837,8 @@ namespace Bravilio.ixreRio.Service.ABE
                 foreach (var file in folderContent)
                 {
                     string cls = file.Attribute("Class").Value;
-                    string OID = file.Attribute("OID").Value;
-                    i = Array.IndexOf(oidsArr, OID);
+                    string fileOid = file.Attribute("OID").Value;
+                    i = Array.IndexOf(oidsArr, fileOid);
 
                     var caseElem = file.Element("Case").Elements("Attribute").FirstOrDefault(a => a.Attribute("Name").Value == "Folders");
                     if (caseElem != null)
@@ -908,29 +908,29 @@ namespace Bravilio.ixreRio.Service.ABE
             }
 
             string[] dsStatuses = { "Submitted", "Checked", "Issued" };
-            string filtFunc = "";
+            string statusFilter = "";
 
             for (int i = 0; i < dsStatuses.Length; i++)
             {
                 if (dsStatuses[i].ToLower().IndexOf(searchText.ToLower()) > -1)
                 {
-                    filtFunc = (i + 2).ToString();
+                    statusFilter = (i + 2).ToString();
                     break;
                 }
             }
-            if (string.IsNullOrEmpty(filtFunc))
+            if (string.IsNullOrEmpty(statusFilter))
                 return string.Empty;
 
             string oidResult = "";
             string lstOids;
-            List<DatasheetAttribute> kwList;
-            lstOids = session.listDatasheetsByStatus(filtFunc);
+            List<DatasheetAttribute> datasheets;
+            lstOids = session.listDatasheetsByStatus(statusFilter);
 
-            kwList = session.getOIDFromListDatasheetsByStatus(lstOids, filtFunc);
+            datasheets = session.getOIDFromListDatasheetsByStatus(lstOids, statusFilter);
 
-            foreach (var kt in kwList)
+            foreach (var datasheet in datasheets)
             {
-                oidResult += kt.OID + ",";
+                oidResult += datasheet.OID + ",";
             }
 
             return oidResult;
@@ -944,8 +944,8 @@ namespace Bravilio.ixreRio.Service.ABE
             }
 
             string strAZServiceType = "AZDBExplorerSvcs.Main";
-            JObject dim = new JObject();
-            string message = ExplorerServiceMessageCreator.createGetDocumentHierarchy(dim);
+            JObject parameters = new JObject();
+            string message = ExplorerServiceMessageCreator.createGetDocumentHierarchy(parameters);
 
             StringBuilder response = new StringBuilder();
 
@@ -968,7 +968,7 @@ namespace Bravilio.ixreRio.Service.ABE
 
         private static Dictionary<string, string[]> GetFoldersPath(this Session session)
         {
-            Dictionary<string, string[]> rez = new Dictionary<string, string[]>();
+            Dictionary<string, string[]> folders = new Dictionary<string, string[]>();
             string strAZServiceType = "AZDBExplorerSvcs.Main";
             JObject column = new JObject();
             column["FolderOID"] = "0";
@@ -981,12 +981,12 @@ namespace Bravilio.ixreRio.Service.ABE
             session.postRequest(strAZServiceType, ((int)ExplorerServiceMessageType.MSG_EXPLORER_GET_SUBFOLDERS).ToString(), message, response);
             XElement elements = XElement.Parse(response.ToString());
 
-            foreach (XElement mod in elements.Elements())
+            foreach (XElement folder in elements.Elements())
             {
-                UpdateFolderDict(rez, mod, "", ""); //we receive the full tree, we just create the paths
+                UpdateFolderDict(folders, folder, "", ""); //we receive the full tree, we just create the paths
             }
 
-            return rez;
+            return folders;
         }
         private static void UpdateFolderDict(Dictionary<string, string[]> folders, XElement xElement, string parentoid, string parentPath)
         {
@@ -1435,13 +1435,13 @@ namespace Bravilio.ixreRio.Service.ABE
                 {
                     stat = "Issued";
                 }
-                var cas = diagram.Attribute("Case").Value;
-                var cls = diagram.Attribute("DiagramClass").Value;
+                var caseName = diagram.Attribute("Case").Value;
+                var diagramClass = diagram.Attribute("DiagramClass").Value;
 
                 var duplDoc = documents.FirstOrDefault(d => d.OID == docOid);
                 if (duplDoc == null)
                 {
-                    documents.Add(new DatasheetAttribute() { OID = docOid, Status = stat, Case = cas, Class = cls });
+                    documents.Add(new DatasheetAttribute() { OID = docOid, Status = stat, Case = caseName, Class = diagramClass });
                 }
                 else
                 {
