@@ -608,17 +608,17 @@ namespace Bravilio.ixreRio.Service.ABE
             sr.Close();
             sr.Dispose();
 
-            Dimensions Dimensions = DimensionsHelp.Parse(strDimensions);
+            Dimensions savedDimensions = DimensionsHelp.Parse(strDimensions);
             Dimensions newDimensions = DimensionsHelp.Parse(strDimension);
 
-            if (Dimensions == null || newDimensions == null)
+            if (savedDimensions == null || newDimensions == null)
             {
                 return;
             }
 
             foreach (Dimension dim in newDimensions.Dimension)
             {
-                Dimension oldDim = Dimensions.Dimension.Where(p => p.Name == dim.Name).FirstOrDefault();
+                Dimension oldDim = savedDimensions.Dimension.Where(p => p.Name == dim.Name).FirstOrDefault();
                 if (oldDim == null)
                 {
                     continue;
@@ -642,7 +642,7 @@ namespace Bravilio.ixreRio.Service.ABE
                 }
             }
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(DimensionsHelp.ConvertToXMLMessage(Dimensions));
+            doc.LoadXml(DimensionsHelp.ConvertToXMLMessage(savedDimensions));
             doc.Save(filePath);
         }
         #endregion
@@ -742,9 +742,9 @@ namespace Bravilio.ixreRio.Service.ABE
             IEnumerable<XElement> allObjs = foldTree.Descendants("Object").Where(o => o.Attribute("InFolder").Value == "0");
             DSsAttributes = new List<DatasheetAttribute>();
             string filOids = ",";
-            foreach (XElement kbElem in allObjs)
+            foreach (XElement unfiledObject in allObjs)
             {
-                filOids += "," + kbElem.Attribute("OID").Value;
+                filOids += "," + unfiledObject.Attribute("OID").Value;
             }
             filOids += getUnfiledFileOIDs(session);
             filOids += getUnfiledBridgeOIDs(session);
@@ -801,10 +801,10 @@ namespace Bravilio.ixreRio.Service.ABE
             // The names are kept in a list, not a comma-joined string, since a name may hold a comma.
             List<string> fileLstNames = new List<string>();
 
-            foreach (XElement kbElem in foldItems.Elements())
+            foreach (XElement folderItem in foldItems.Elements())
             {
-                name = kbElem.Attribute("KnownName").Value;
-                var oid = kbElem.Attribute("OID").Value;
+                name = folderItem.Attribute("KnownName").Value;
+                var oid = folderItem.Attribute("OID").Value;
                 if (name.ToLower().IndexOf(strCommand.ToLower()) < 0
                     && !dsDiagrOIDsArr.Contains(oid))
                     continue;
@@ -1095,14 +1095,13 @@ namespace Bravilio.ixreRio.Service.ABE
                         string status = statusEntry.Status;
                         foreach (var stat in status.Split(','))
                         {
-                            string curStat = stat;
-                            if (!string.IsNullOrEmpty(foundDSStatusCrit) && foundDSStatusCrit != curStat)
+                            if (!string.IsNullOrEmpty(foundDSStatusCrit) && foundDSStatusCrit != stat)
                             {
                                 continue;
                             }
 
                             nObj = new ABEObj();
-                            nObj.KnownName = curStat != "Current" ? $"[{curStat}] {name}" : name;
+                            nObj.KnownName = stat != "Current" ? $"[{stat}] {name}" : name;
                             nObj.OID = docOid;
                             nObj.FolderPath = "All Documents" + fPath;
                             nObj.FolderOIDs = fPathOids + "," + docOid;
