@@ -1618,13 +1618,11 @@ namespace Bravilio.ixreRio.Service.ABE
                 tW.RenderBeginTag(HtmlTextWriterTag.Th);
                 tW.Write("Open");
                 tW.RenderEndTag();
-                String tN = "";
                 foreach (string d in dimms)
                 {
                     tW.AddAttribute(HtmlTextWriterAttribute.Id, "content_" + d);
                     tW.RenderBeginTag(HtmlTextWriterTag.Th);
-                    tN = d.Replace("_", " ");
-                    tW.Write(tN);
+                    tW.Write(d.Replace("_", " "));
                     tW.RenderEndTag();
                 }
 
@@ -1652,9 +1650,8 @@ namespace Bravilio.ixreRio.Service.ABE
                     {
 
                         var statuses = detls.Status;
-                        foreach (var st in statuses.Split(','))
+                        foreach (var stat in statuses.Split(','))
                         {
-                            var stat = st;
                             tW.AddAttribute(HtmlTextWriterAttribute.Class, "explorerEntry tableClass_Datasheet");
                             tW.AddAttribute(HtmlTextWriterAttribute.Id, "id_" + objOID);
                             tW.RenderBeginTag(HtmlTextWriterTag.Tr);
@@ -1703,9 +1700,8 @@ namespace Bravilio.ixreRio.Service.ABE
                     else if ((cls == "PFD" || cls == "SimDiagram" || cls == "PPID" || cls == "UFD" || cls == "PlotPlan" || cls == "Diagram") && detls != null)
                     {
                         var statuses = detls.Status;
-                        foreach (var st in statuses.Split(','))
+                        foreach (var stat in statuses.Split(','))
                         {
-                            var stat = st;
                             tW.AddAttribute(HtmlTextWriterAttribute.Class, "explorerEntry tableClass_Diagram");
                             tW.AddAttribute(HtmlTextWriterAttribute.Id, "id_" + objOID);
                             tW.RenderBeginTag(HtmlTextWriterTag.Tr);
