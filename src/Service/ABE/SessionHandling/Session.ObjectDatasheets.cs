@@ -126,7 +126,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
         /// status value of each document. Invalid XML throws from LoadXml. A document without OID,
         /// ClassDisplayName or Class attributes throws a NullReferenceException.
         /// </summary>
-        private string constructObjectsDSaDiagramResponse(string OID, string serverResponse, List<DatasheetAttribute> DSAttrDictionary)
+        private string constructObjectsDSaDiagramResponse(string OID, string serverResponse, List<DatasheetAttribute> datasheetAttributes)
         {
 
             string responseString = serverResponse.Trim();
@@ -154,7 +154,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
                 writer.NewLine = "";
                 writer.Indent = 0;
-                string Doc_name, content, Doc_type, Status, Case, UnDo, Reason, LastIssueDate, Last_Issued, ObjectType;
+                string Doc_name, content, Doc_type, Status, Case, filename, Reason, LastIssueDate, attributeName, ObjectType;
                 bool isSubmitted, isChecked;
                 /** Tree table and Table head start **/
                 writer.AddAttribute(HtmlTextWriterAttribute.Class, "eDatasheetTable");
@@ -278,57 +278,57 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 Doc_type = "";
                 Status = "";
                 Case = "";
-                UnDo = "";
+                filename = "";
                 Reason = "";
                 LastIssueDate = "";
                 ObjectType = "";
-                Last_Issued = "";
+                attributeName = "";
                 if (attrsList.Count != 0)
                 {
-                    foreach (XmlNode Attrs in attrsList)
+                    foreach (XmlNode document in attrsList)
                     {
-                        OID = Attrs.Attributes["OID"].Value;
+                        OID = document.Attributes["OID"].Value;
                         OID = escapeSpecialCharacters(OID);
-                        Doc_type = Attrs.Attributes["ClassDisplayName"].Value;
+                        Doc_type = document.Attributes["ClassDisplayName"].Value;
                         Doc_type = escapeSpecialCharacters(Doc_type);
-                        ObjectType = Attrs.Attributes["Class"].Value;
+                        ObjectType = document.Attributes["Class"].Value;
                         ObjectType = escapeSpecialCharacters(ObjectType);
                         isSubmitted = false;
                         isChecked = false;
-                        XmlNodeList caseList = Attrs.SelectNodes("Case");
+                        XmlNodeList caseList = document.SelectNodes("Case");
                         if (caseList.Count != 0)
                         {
-                            XmlNode Case_Node = caseList[0];
-                            Case = Case_Node.Attributes["Name"].Value;
+                            XmlNode firstCase = caseList[0];
+                            Case = firstCase.Attributes["Name"].Value;
                             Case = escapeSpecialCharacters(Case);
-                            XmlNodeList attrList = Case_Node.SelectNodes("Attribute");
+                            XmlNodeList attrList = firstCase.SelectNodes("Attribute");
                             if (attrList.Count != 0)
                             {
                                 foreach (XmlNode attr in attrList)
                                 {
-                                    Last_Issued = attr.Attributes["Name"].Value;
+                                    attributeName = attr.Attributes["Name"].Value;
                                     // Only the first case node is read. Each recognised attribute
                                     // is used only when its first child carries a Data attribute,
                                     // so a missing value leaves the earlier default in place.
-                                    if (Last_Issued == "DocumentName" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] !=null)
+                                    if (attributeName == "DocumentName" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] !=null)
                                     {
                                         Doc_name = GetAttributeDataValue(attr);
-                                    } else if (Last_Issued == "Filename" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] != null) {
-                                        UnDo = GetAttributeDataValue(attr);
-                                    } else if (Last_Issued == "CaseName" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] != null) {
+                                    } else if (attributeName == "Filename" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] != null) {
+                                        filename = GetAttributeDataValue(attr);
+                                    } else if (attributeName == "CaseName" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] != null) {
                                         Case = GetAttributeDataValue(attr);
-                                    } else if (Last_Issued == "LastIssueReason" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] != null) {
+                                    } else if (attributeName == "LastIssueReason" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] != null) {
                                         Reason = GetAttributeDataValue(attr);
-                                    } else if (Last_Issued == "LastIssuedDate" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] != null) {
+                                    } else if (attributeName == "LastIssuedDate" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] != null) {
                                         // The issue date is formatted here. Whether it is empty
                                         // also decides the issued flag passed to getStatusValue
                                         // below.
                                         LastIssueDate = FormatDate(GetAttributeDataValue(attr));
-                                    } else if (Last_Issued == "Status" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] != null) {
+                                    } else if (attributeName == "Status" && attr.HasChildNodes && attr.FirstChild.Attributes["Data"] != null) {
                                         Status = GetAttributeDataValue(attr);
-                                    } else if (Last_Issued == "SubmittedSchematic" && attr.HasChildNodes && attr.FirstChild.Attributes["Name"] !=null) {
+                                    } else if (attributeName == "SubmittedSchematic" && attr.HasChildNodes && attr.FirstChild.Attributes["Name"] !=null) {
                                         isSubmitted = true;
-                                    } else if (Last_Issued == "CheckedSchematic" && attr.HasChildNodes && attr.FirstChild.Attributes["Name"] != null) {
+                                    } else if (attributeName == "CheckedSchematic" && attr.HasChildNodes && attr.FirstChild.Attributes["Name"] != null) {
                                         isChecked = true;
                                     }
                                 }
@@ -383,12 +383,12 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
                             writer.AddAttribute(HtmlTextWriterAttribute.Class, "DisplayName");
                             writer.RenderBeginTag(HtmlTextWriterTag.Td);
-                            if (DSAttrDictionary != null)
+                            if (datasheetAttributes != null)
                             {
                                 // When a dictionary is passed, the name comes from it and replaces
                                 // any DocumentName read from the case. An OID with no matching
                                 // entry gives an empty name.
-                                DatasheetAttribute dsAttr = DSAttrDictionary.FirstOrDefault(a => a.OID == OID);
+                                DatasheetAttribute dsAttr = datasheetAttributes.FirstOrDefault(a => a.OID == OID);
                                 Doc_name = dsAttr != null ? dsAttr.Name : "";
                             }
                             writer.Write(escapeSpecialCharacters(Doc_name));
@@ -427,11 +427,11 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                         Doc_name = "";
                         Doc_type = "";
                         Case = "";
-                        UnDo = "";
+                        filename = "";
                         Status = "";
                         Reason = "";
                         LastIssueDate = "";
-                        Last_Issued = "";
+                        attributeName = "";
                     }
                 }
                 /** Table Body End **/
@@ -448,30 +448,30 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
         /// when the response lists A, B and A again. It also appends one name entry per new id to
         /// the caller's list. An empty or null response returns an empty string and adds nothing.
         /// </summary>
-        private string getOIDFromListDatasheetsByObject(string serverResponse, List<DatasheetAttribute> DSAttrDictionary)
+        private string getOIDFromListDatasheetsByObject(string serverResponse, List<DatasheetAttribute> datasheetAttributes)
         {
             if (string.IsNullOrEmpty(serverResponse))
                 return string.Empty;
             List<string> datasheetOIDs = new List<string>();
-            XElement tree = XElement.Parse(serverResponse.ToString());
+            XElement tree = XElement.Parse(serverResponse);
             // The server has status of 0 for datasheets which were deleted but not yet purged.
             // Filter out those datasheets whose status is 0 when sending the OID to retrieve the datasheet attributes
-            IEnumerable<XElement> ds =
+            IEnumerable<XElement> datasheets =
                     from el in tree.Descendants("Datasheet")
-                    where el.Attribute("Status").Value.ToString() != "0"
+                    where el.Attribute("Status").Value != "0"
                     select el;
-            foreach (XElement el in ds)
+            foreach (XElement el in datasheets)
             {
-                string oid = el.Attribute("DocumentId").Value.ToString();
+                string oid = el.Attribute("DocumentId").Value;
                 // The duplicate check uses the list of ids collected in this call only. Entries
-                // already in DSAttrDictionary from an earlier call can therefore be added again.
+                // already in datasheetAttributes from an earlier call can therefore be added again.
                 if (!datasheetOIDs.Contains(oid))
                 {
                     datasheetOIDs.Add(oid);
-                    DSAttrDictionary.Add(new DatasheetAttribute()
+                    datasheetAttributes.Add(new DatasheetAttribute()
                     {
                         OID =oid,
-                        Name = el.Attribute("Title").Value.ToString()
+                        Name = el.Attribute("Title").Value
                     });
                 }
             }
@@ -482,23 +482,23 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
         /// This works like the datasheet variant but reads Document elements and keys them by
         /// ServerReference. No status filter is applied, so every listed diagram is returned.
         /// </summary>
-        private string getOIDFromlistDiagramsByObject(string serverResponse, List<DatasheetAttribute> DSAttrDictionary)
+        private string getOIDFromlistDiagramsByObject(string serverResponse, List<DatasheetAttribute> datasheetAttributes)
         {
             if (string.IsNullOrEmpty(serverResponse))
                 return string.Empty;
             List<string> diagramsOIDs = new List<string>();
-            XElement tree = XElement.Parse(serverResponse.ToString());
+            XElement tree = XElement.Parse(serverResponse);
             IEnumerable<XElement> diagrams = tree.Descendants("Document");
             foreach (XElement el in diagrams)
             {
-                string oid = el.Attribute("ServerReference").Value.ToString();
+                string oid = el.Attribute("ServerReference").Value;
                 if (!diagramsOIDs.Contains(oid))
                 {
                     diagramsOIDs.Add(oid);
-                    DSAttrDictionary.Add(new DatasheetAttribute()
+                    datasheetAttributes.Add(new DatasheetAttribute()
                     {
                         OID = oid,
-                        Name = el.Attribute("Name").Value.ToString()
+                        Name = el.Attribute("Name").Value
                     });
                 }
             }
@@ -547,8 +547,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             StringBuilder Docxmlresp = new StringBuilder();
             // The ids are inserted into the request XML as they are, so they must not contain
             // quotes or other XML markup characters.
-            string URL = @"<?xml version=""1.0"" encoding=""utf-16""?><XMLMessage xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" TargetId=""App"" Status="""" xmlns=""http://tempuri.org/ABEExplorerServiceMessage.xsd"" ><CreateDocuments CaseId=""" + caseId + @""" CreateAsBuiltSummary=""0""><Datasheet ObjectId=""" + objectId + @""" TemplateId=""" + templateId + @""" /></CreateDocuments></XMLMessage>";
-            postRequest(zservice, zmethod, URL, Docxmlresp);
+            string message = @"<?xml version=""1.0"" encoding=""utf-16""?><XMLMessage xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" TargetId=""App"" Status="""" xmlns=""http://tempuri.org/ABEExplorerServiceMessage.xsd"" ><CreateDocuments CaseId=""" + caseId + @""" CreateAsBuiltSummary=""0""><Datasheet ObjectId=""" + objectId + @""" TemplateId=""" + templateId + @""" /></CreateDocuments></XMLMessage>";
+            postRequest(zservice, zmethod, message, Docxmlresp);
             return Docxmlresp.ToString();
         }
 
@@ -570,10 +570,10 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 {
                     XElement tree = XElement.Parse(serverResponse);
                     XElement objects = tree.Element("Objects");
-                    XElement objectid = objects.Element("ObjectId");
-                    if (objectid != null)
+                    XElement objectIdElement = objects.Element("ObjectId");
+                    if (objectIdElement != null)
                     {
-                        objectId = objectid.Value;
+                        objectId = objectIdElement.Value;
                     }
 
                 }
@@ -605,10 +605,10 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     IEnumerable<XElement> Cases = tree.Descendants("Case");
                     // A Case element without a Name attribute throws here, which the catch turns
                     // into an empty id.
-                    XElement Case = Cases.FirstOrDefault(a => a.Attribute("Name").Value.ToString() == caseName);
+                    XElement Case = Cases.FirstOrDefault(a => a.Attribute("Name").Value == caseName);
                     if (Case != null)
                     {
-                        caseId = Case.Attribute("ID").Value.ToString();
+                        caseId = Case.Attribute("ID").Value;
                     }
 
                 }
@@ -624,8 +624,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             string zservice = "AZDBGenericSvcs.Main";
             string zmethod = "ListCases";
             StringBuilder _xml = new StringBuilder();
-            string URL = @"<?xml version =""1.0"" encoding =""utf-16""?><ListCases xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns=""http://tempuri.org/ABEExplorerServiceMessage.xsd"" />";
-            postRequest(zservice, zmethod, URL, _xml);
+            string message = @"<?xml version =""1.0"" encoding =""utf-16""?><ListCases xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns=""http://tempuri.org/ABEExplorerServiceMessage.xsd"" />";
+            postRequest(zservice, zmethod, message, _xml);
             return _xml.ToString();
         }
 
@@ -649,7 +649,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     XElement tree = XElement.Parse(serverResponse);
                     XElement attributes = tree.Element("Attributes");
                     XElement Case = attributes.Elements("Case").First();
-                    XElement attributeStr = Case.Elements("Attribute").FirstOrDefault(a => a.Attribute("Name").Value.ToString() == "CaseName");
+                    XElement attributeStr = Case.Elements("Attribute").FirstOrDefault(a => a.Attribute("Name").Value == "CaseName");
                     caseName = attributeStr.Element("String").Attribute("Data").Value;
 
                 }
@@ -679,7 +679,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     XElement tree = XElement.Parse(serverResponse);
                     XElement attributes = tree.Element("Attributes");
                     XElement Case = attributes.Elements("Case").First();
-                    XElement attributeStr = Case.Elements("Attribute").FirstOrDefault(a => a.Attribute("Name").Value.ToString() == "TemplateId");
+                    XElement attributeStr = Case.Elements("Attribute").FirstOrDefault(a => a.Attribute("Name").Value == "TemplateId");
                     templateId = attributeStr.Element("String").Attribute("Data").Value;
 
                 }
@@ -695,8 +695,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             string zservice = "AZDBGenericSvcs.Main";
             string zmethod = "ObjectClass";
             StringBuilder _xml = new StringBuilder();
-            string URL = @"<?xml version = ""1.0"" encoding = ""utf-16""?><ObjectClass xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" OID=""" + OID + @""" xmlns=""http://tempuri.org/ABEExplorerServiceMessage.xsd"" />";
-            postRequest(zservice, zmethod, URL, _xml);
+            string message = @"<?xml version = ""1.0"" encoding = ""utf-16""?><ObjectClass xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" OID=""" + OID + @""" xmlns=""http://tempuri.org/ABEExplorerServiceMessage.xsd"" />";
+            postRequest(zservice, zmethod, message, _xml);
             return _xml.ToString();
         }
 
@@ -708,17 +708,17 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             string zservice = "AZDBDatasheetSvcs.Main";
             string zmethod = "ListDatasheetObjects";
             StringBuilder _xml = new StringBuilder();
-            string URL = OID;
-            postRequest(zservice, zmethod, URL, _xml);
+            string message = OID;
+            postRequest(zservice, zmethod, message, _xml);
             return _xml.ToString();
         }
         private string getModifyViewAttrPrivilege()
         {
             string zservice = "AZDBExplorerSvcs.Main";
             string zmethod = "GetModifyViewAttrPriviledge";
-            string URL = String.Empty;
+            string message = String.Empty;
             StringBuilder _xml = new StringBuilder();
-            postRequest(zservice, zmethod, URL, _xml);
+            postRequest(zservice, zmethod, message, _xml);
             return _xml.ToString();
         }
 
