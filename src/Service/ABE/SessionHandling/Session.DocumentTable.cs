@@ -116,15 +116,15 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             // Surrounding whitespace is trimmed first because XElement.Parse rejects text before
             // the root element.
             XElement allOIDS = XElement.Parse(response.Trim());
-            foreach (XElement item in allOIDS.Descendants("Datasheet"))
+            foreach (XElement datasheetElement in allOIDS.Descendants("Datasheet"))
             {
                 // Rows whose Status differs from filterStatus are skipped before any other
                 // attribute is read, so only matching rows need a DocumentId.
-                if (item.Attribute("Status").Value != filterStatus)
+                if (datasheetElement.Attribute("Status").Value != filterStatus)
                     continue;
-                string status = item.Attribute("Status").Value;
-                string oid = item.Attribute("DocumentId").Value;
-                DatasheetAttribute oNject = new DatasheetAttribute
+                string status = datasheetElement.Attribute("Status").Value;
+                string oid = datasheetElement.Attribute("DocumentId").Value;
+                DatasheetAttribute datasheetAttr = new DatasheetAttribute
                 {
                     OID = oid,
                     Status = status
@@ -132,9 +132,9 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
                 // Duplicates are dropped only as far as DatasheetAttribute equality goes; the list
                 // keeps first-seen order.
-                if (!objectIDs.Contains(oNject))
+                if (!objectIDs.Contains(datasheetAttr))
                 {
-                    objectIDs.Add(oNject);
+                    objectIDs.Add(datasheetAttr);
                 }
             }
             return objectIDs;
@@ -170,21 +170,21 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                     // The governing case is the first Case whose Governing attribute is "1".
                     // Without one, the first Case is used.
                     XmlNode governCase = Cases[0];
-                    foreach (XmlNode governingCase in Cases)
+                    foreach (XmlNode candidateCase in Cases)
                     {
-                        if (governingCase.Attributes["Governing"] != null && governingCase.Attributes["Governing"].Value == "1")
+                        if (candidateCase.Attributes["Governing"] != null && candidateCase.Attributes["Governing"].Value == "1")
                         {
-                            governCase = governingCase;
+                            governCase = candidateCase;
                             break;
                         }
                     }
                     // The case's own Name is the default, and a CaseName attribute with Data
                     // further down replaces it.
                     caseName = governCase.Attributes["Name"].Value;
-                    XmlNodeList nl = governCase.SelectNodes("Attribute");
-                    if (nl.Count != 0)
+                    XmlNodeList attributeNodes = governCase.SelectNodes("Attribute");
+                    if (attributeNodes.Count != 0)
                     {
-                        foreach (XmlNode childNode in nl)
+                        foreach (XmlNode childNode in attributeNodes)
                         {
                             string Name = childNode.Attributes["Name"].Value;
                             if (Name == "CaseName" && childNode.HasChildNodes && childNode.FirstChild.Attributes["Data"] != null)
@@ -346,9 +346,9 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
         {
             //parse the datatable xml
             string responseString = serverResponse.Trim();
-            XmlDocument errorResponse = new XmlDocument();
-            errorResponse.LoadXml(responseString);
-            XmlElement root = errorResponse.DocumentElement;
+            XmlDocument attributesDoc = new XmlDocument();
+            attributesDoc.LoadXml(responseString);
+            XmlElement root = attributesDoc.DocumentElement;
 
             XmlNodeList documentAtt = root.SelectNodes("Attributes");
 
@@ -365,17 +365,17 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             // by DocumentId for every Datasheet row below.
             string response = listDatasheetsByStatus();
             string responseMessage = response.Trim();
-            XmlDocument errorResponseMessage = new XmlDocument();
-            errorResponseMessage.LoadXml(responseMessage);
-            XmlElement rootResponse = errorResponseMessage.DocumentElement;
+            XmlDocument datasheetListDoc = new XmlDocument();
+            datasheetListDoc.LoadXml(responseMessage);
+            XmlElement rootResponse = datasheetListDoc.DocumentElement;
 
-            XmlNode res = rootResponse.SelectSingleNode("Documents");
+            XmlNode documentsNode = rootResponse.SelectSingleNode("Documents");
             XmlNodeList docs = null;
             // When the reply has no Documents node, docs stays null and Datasheet objects produce
             // no table row.
-            if (res != null)
+            if (documentsNode != null)
             {
-                docs = res.SelectNodes("Datasheet");
+                docs = documentsNode.SelectNodes("Datasheet");
             }
 
             string Class = "";
@@ -429,15 +429,15 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                 writer.RenderBeginTag(HtmlTextWriterTag.Th);
                 writer.Write("Open");
                 writer.RenderEndTag();
-                string header_ = "";
-                foreach (String row in header)
+                string headerText = "";
+                foreach (String columnName in header)
                 {
-                    writer.AddAttribute(HtmlTextWriterAttribute.Id, "content_" + row);
+                    writer.AddAttribute(HtmlTextWriterAttribute.Id, "content_" + columnName);
                     writer.RenderBeginTag(HtmlTextWriterTag.Th);
                     // The underscore replacement affects only header names that contain one; the
                     // id keeps the raw name.
-                    header_ = row.Replace("_", " ");
-                    writer.Write(header_);
+                    headerText = columnName.Replace("_", " ");
+                    writer.Write(headerText);
                     writer.RenderEndTag();
                 }
                 writer.RenderEndTag();
@@ -474,10 +474,10 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                             // attribute.
                             XmlNode governCase = cases[0];
                             caseName = escapeSpecialCharacters(governCase.Attributes["Name"].Value);
-                            XmlNodeList nl = governCase.SelectNodes("Attribute");
-                            if (nl.Count != 0)
+                            XmlNodeList attributeNodes = governCase.SelectNodes("Attribute");
+                            if (attributeNodes.Count != 0)
                             {
-                                foreach (XmlNode childNode in nl)
+                                foreach (XmlNode childNode in attributeNodes)
                                 {
                                     attributeName = escapeSpecialCharacters(childNode.Attributes["Name"].Value);
                                     switch (attributeName)
@@ -524,34 +524,34 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                         // there, and one row is written per matching entry.
                         if (launchType == "Datasheet" && docs != null)
                         {
-                            foreach (XmlNode cc in docs)
+                            foreach (XmlNode datasheetNode in docs)
                             {
-                                string docOID = cc.Attributes["DocumentId"].Value;
+                                string docOID = datasheetNode.Attributes["DocumentId"].Value;
 
                                 if (docOID == oid)
                                 {
-                                    string TmpDSStatus = escapeSpecialCharacters(cc.Attributes["Status"].Value);
+                                    string statusCode = escapeSpecialCharacters(datasheetNode.Attributes["Status"].Value);
                                     string DSStatus;
                                     // Status codes not found in datasheetStatus fall back to the
                                     // label for "1".
-                                    if (datasheetStatus.ContainsKey(TmpDSStatus))
+                                    if (datasheetStatus.ContainsKey(statusCode))
                                     {
-                                        DSStatus = datasheetStatus[TmpDSStatus];
+                                        DSStatus = datasheetStatus[statusCode];
                                     }
                                     else
                                     {
                                         DSStatus = datasheetStatus["1"];
                                     }
-                                    string caseN = escapeSpecialCharacters(cc.Attributes["Case"].Value);
-                                    string Title = escapeSpecialCharacters(cc.Attributes["Title"].Value);
-                                    string DSRevisionInt = "";
-                                    if (cc.Attributes["Revision"] != null)
+                                    string caseN = escapeSpecialCharacters(datasheetNode.Attributes["Case"].Value);
+                                    string Title = escapeSpecialCharacters(datasheetNode.Attributes["Title"].Value);
+                                    string revision = "";
+                                    if (datasheetNode.Attributes["Revision"] != null)
                                     {
-                                        DSRevisionInt = escapeSpecialCharacters(cc.Attributes["Revision"].Value);
+                                        revision = escapeSpecialCharacters(datasheetNode.Attributes["Revision"].Value);
                                     }
                                     writer.AddAttribute(HtmlTextWriterAttribute.Class, "explorerEntry tableClass_Datasheet");
                                     writer.AddAttribute(HtmlTextWriterAttribute.Id, tableRowId);
-                                    writer.AddAttribute("revision", DSRevisionInt);
+                                    writer.AddAttribute("revision", revision);
                                     writer.RenderBeginTag(HtmlTextWriterTag.Tr);
 
                                     writer.AddStyleAttribute(HtmlTextWriterStyle.Width, "37px");
@@ -663,7 +663,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
                             // Diagram classes get one row per comma-separated status label, all
                             // sharing the same row id. For example, "Current,Checked,Issued" gives
                             // three rows.
-                            foreach (String item in status.Split(','))
+                            foreach (String statusLabel in status.Split(','))
                             {
                                 writer.AddAttribute(HtmlTextWriterAttribute.Class, "explorerEntry tableClass_Diagram");
                                 writer.AddAttribute(HtmlTextWriterAttribute.Id, tableRowId);
@@ -701,7 +701,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
                                 writer.AddAttribute(HtmlTextWriterAttribute.Class, "Status");
                                 writer.RenderBeginTag(HtmlTextWriterTag.Td);
-                                writer.Write(item);
+                                writer.Write(statusLabel);
                                 writer.RenderEndTag();
 
                                 writer.AddAttribute(HtmlTextWriterAttribute.Class, "IssuedDate");
