@@ -28,12 +28,12 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 			// collected in first-seen order across cases, and each case's attributes are sorted by
 			// name first, so the row order is alphabetical within the first case that carries
 			// them.
-			string str = serverResponse.Trim();
+			string trimmedResponse = serverResponse.Trim();
 			XmlDocument xmlValues = new XmlDocument();
 
 			// LoadXml throws on malformed or empty input; nothing here catches it, so a bad reply
 			// fails the whole call.
-			xmlValues.LoadXml(str);
+			xmlValues.LoadXml(trimmedResponse);
 			XmlElement root = xmlValues.DocumentElement;
 
 			// An ObjectAttributes reply wraps the object one level deeper; the rest of the method
@@ -155,14 +155,14 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 							//check to see if there is a subviewclass on this attribute if so it overrides the table below
 							if (curAttribute.Attributes["ParentView"] != null)
 							{
-								subviewclass = escapeSpecialCharacters(curAttribute.Attributes["ParentView"].Value.ToString());
+								subviewclass = escapeSpecialCharacters(curAttribute.Attributes["ParentView"].Value);
 							}
 
 							if (curAttribute.Attributes["View"] != null)
 							{
 								if (!subViewClasses.ContainsKey(curAttribute.Attributes["Name"].Value))
 								{
-									subViewClasses.Add(curAttribute.Attributes["Name"].Value, curAttribute.Attributes["View"].Value.ToString());
+									subViewClasses.Add(curAttribute.Attributes["Name"].Value, curAttribute.Attributes["View"].Value);
 								}
 							}
 
@@ -414,7 +414,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 
 						// The vector header row carries no OID. Its expand button is hidden when
 						// the vector holds no Object elements.
-						XmlNodeList Objects = theVectors.SelectNodes("Object");
+						XmlNodeList objectNodes = theVectors.SelectNodes("Object");
 						htmlOutPut.AddAttribute(HtmlTextWriterAttribute.Class, "attributeRow");
 						htmlOutPut.AddAttribute("edittype", "TextBox");
 						if (editTypes.Keys.Contains(attbName))
@@ -453,7 +453,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 						htmlOutPut.AddAttribute(HtmlTextWriterAttribute.Class, "notClick subAttr");
 						htmlOutPut.RenderBeginTag(HtmlTextWriterTag.Td);
 						htmlOutPut.AddAttribute(HtmlTextWriterAttribute.Class, "subObjExpand");
-						if (Objects.Count == 0)
+						if (objectNodes.Count == 0)
 						{
 							htmlOutPut.AddStyleAttribute(HtmlTextWriterStyle.Display, "none");
 						}
@@ -480,7 +480,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 						htmlOutPut.RenderEndTag();
 
 						//now we want to put all the sub attributes name and style them as needed.
-						foreach (XmlNode vectorSubRow in Objects)
+						foreach (XmlNode vectorSubRow in objectNodes)
 						{
 							// Count is read from the vector node, not from the number of Object
 							// children. A missing or zero Count hides all sub-rows even when
@@ -712,7 +712,7 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 							htmlOutPut.AddAttribute("caseName", caseName);
 							// TryGetValue leaves null when this case lacks the attribute, and the
 							// null check turns that into an empty cell.
-							if ((object)workingValue != null)
+							if (workingValue != null)
 							{
 								workingValue = escapeSpecialCharacters(workingValue);
 
@@ -750,11 +750,9 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
 				htmlOutPut.RenderEndTag();
 			}
 
-			string HtmlOutput = w.ToString();
 			// Output is passed through the shared minify step with minifyReplacements before it is
 			// returned.
-			string minifiedHtmlOutput = XmlExtension.MinifyXml(HtmlOutput, minifyReplacements);
-			return minifiedHtmlOutput;
+			return XmlExtension.MinifyXml(w.ToString(), minifyReplacements);
 		}
 
 		public string escapeSpecialCharacters(string value)
