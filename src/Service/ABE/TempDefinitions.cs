@@ -10,7 +10,6 @@ using System.Web.Security;
 using System.Web;
 using Newtonsoft.Json.Linq;
 using Bravilio.ixreRio.ABE.Messaging;
-using System.Text; 
 using System.IO;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles; 
