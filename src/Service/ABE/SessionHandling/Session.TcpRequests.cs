@@ -34,8 +34,8 @@ namespace Bravilio.ixreRio.Service.ABE.SessionHandling
             // password is encrypted the same way.
             encpw = Encryption.AbeStrEncrypt(negoK, pw);
 
-            // If encryption yields an empty string, no workspace connect is tried, and connectResult stays
-            // 0.
+            // If encryption yields an empty string, no workspace connect is tried, and
+            // connectResult stays 0.
             if (encpw.Length != 0)
                 connectResult = aZDBServer.ConnectToWorkspace(application, userName, encpw, fQServername, moniker);
             if (connectResult != 0)
